@@ -1,0 +1,7 @@
+namespace VALMEBEX.Player.SCollector
+{
+    public enum ExperimentCase
+    {
+        TenDollarPrice
+    }
+}

@@ -1,0 +1,19 @@
+using System.IO;
+using System.Linq;
+
+
+namespace VALMEBEX.Miscellaneous.Tools
+{
+    public static class FilenameOperations
+    {
+        public static string ValidateFileName(string fileName)
+        {
+            string validPath = "";
+            validPath = fileName;
+
+            return new System.Collections.Generic.List<char>(Path.GetInvalidFileNameChars()) {'*'}
+                .Aggregate(validPath, (current, invalidFileChar) => current.Replace(invalidFileChar, '_'));
+        }
+    }
+
+}

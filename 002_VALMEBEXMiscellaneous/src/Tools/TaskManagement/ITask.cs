@@ -1,0 +1,8 @@
+namespace VALMEBEX.Miscellaneous.Tools.TaskManagement
+{
+    public interface ITask
+    {
+        void Execute();
+        void Cancel();
+    }
+}

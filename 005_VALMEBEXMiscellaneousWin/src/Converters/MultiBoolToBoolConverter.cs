@@ -1,0 +1,80 @@
+using System;
+using System.Globalization;
+using System.Windows;
+using System.Windows.Data;
+
+namespace VALMEBEX.Miscellaneous.Win.Converters
+{
+    [ValueConversion(typeof(bool), typeof(bool))]
+    public class MultiBoolToBoolConverter : IMultiValueConverter
+    {
+        public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
+        {
+            if (values.Length == 0)
+            {
+                return null;
+            }
+            var param = parameter as string;
+            if (string.IsNullOrEmpty(param))
+            {
+                return null;
+            }
+
+            bool result;
+            Action<bool> anonymous;
+
+            var invert = param.Contains("invert") || param.Contains("Invert");
+            if (param.Contains("or") || param.Contains("Or"))
+            {
+                result = invert;
+                if (!invert)
+                {
+                    anonymous = (val) => result = (val || result);
+                }
+                else
+                {
+                    anonymous = (val) => result = (!val && result);
+                }
+            }
+            else if (param.Contains("and") || param.Contains("And"))
+            {
+                result = !invert;
+                if (!invert)
+                {
+                    anonymous = (val) => result = (val && result);
+                }
+                else
+                {
+                    anonymous = (val) => result = (!val || result);
+                }
+            }
+            else
+            {
+                return null;
+            }
+
+            foreach (var value in values)
+            {
+                if (value == DependencyProperty.UnsetValue)
+                {
+                    anonymous(false);
+                    continue;
+                }
+                if (!(value is bool))
+                {
+                    throw new ArgumentException("All argument values must be 'bool'");
+                }
+
+                var val = (bool)value;
+                anonymous(val);
+            }
+
+            return result;
+        }
+
+        public object[] ConvertBack(object value, Type[] targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+    }
+}

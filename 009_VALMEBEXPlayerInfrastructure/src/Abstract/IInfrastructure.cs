@@ -1,0 +1,8 @@
+namespace VALMEBEX.Player.Infrastructure.Abstract
+{
+    public interface IInfrastructure
+    {
+		IProcessInfrastructure ProcessInfrastructure { get; }
+		INetworkInfrastructure NetworkInfrastructure { get; }
+    }
+}

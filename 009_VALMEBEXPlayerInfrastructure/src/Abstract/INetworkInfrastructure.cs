@@ -1,0 +1,7 @@
+namespace VALMEBEX.Player.Infrastructure.Abstract
+{
+	public interface INetworkInfrastructure
+    {
+		IHttpWebRequest Create(string url);
+    }
+}

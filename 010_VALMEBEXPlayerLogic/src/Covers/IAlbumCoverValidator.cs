@@ -1,0 +1,10 @@
+namespace VALMEBEX.Player.Logic.Covers
+{
+    using VALMEBEX.Player.Logic.Models;
+
+    public interface IAlbumCoverValidator
+    {
+        SearchResult SearchResult { get; set; }
+        bool IsEnabled { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace VALMEBEX.Player.Logic.Enums
+{
+    public enum ApplicationGlobalMessage
+    {
+        ApplicationClosing,
+        CheckForUpdates,
+        UpdateLicenseStatus,
+    }
+}

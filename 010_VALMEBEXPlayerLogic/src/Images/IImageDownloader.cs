@@ -1,0 +1,7 @@
+namespace VALMEBEX.Player.Logic.Images
+{
+    public interface IImageDownloader
+    {
+        IImage Download(string url);
+    }
+}

@@ -1,0 +1,7 @@
+namespace VALMEBEX.Player.Logic.Mobile.Models
+{
+    public interface IRandomProvider
+    {
+        int Next(int max);
+    }
+}

@@ -1,0 +1,10 @@
+namespace VALMEBEX.Player.Logic.Models
+{
+    public enum TrackType
+    {
+        SearchTrack,
+        FavoriteTrack,
+        RadioTrack,
+        FavoriteRadioTrack,
+    }
+}

@@ -1,0 +1,11 @@
+namespace VALMEBEX.Player.Logic.Playback.Base
+{
+    using System.Collections.ObjectModel;
+
+    using VALMEBEX.Player.Logic.Models;
+
+    public interface IPlaylist
+    {
+        ObservableCollection<Track> Tracks { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace VALMEBEX.Player.Logic.Search
+{
+    public interface IRequestGenerator
+    {
+        string GenerateRequest(string parameter);
+    }
+}

@@ -1,0 +1,7 @@
+namespace VALMEBEX.Player.Logic.Search.Requests
+{
+    public class GeneralSearchRequest : SearchRequest
+    {
+        public string Query { get; set; }
+    }
+}

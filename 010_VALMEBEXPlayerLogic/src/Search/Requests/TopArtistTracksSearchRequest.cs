@@ -1,0 +1,6 @@
+namespace VALMEBEX.Player.Logic.Search.Requests
+{
+    public class TopArtistTracksSearchRequest : GeneralSearchRequest
+    {
+    }
+}

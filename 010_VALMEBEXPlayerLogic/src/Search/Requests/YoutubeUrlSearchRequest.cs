@@ -1,0 +1,7 @@
+namespace VALMEBEX.Player.Logic.Search.Requests
+{
+    public class YoutubeUrlSearchRequest : GeneralSearchRequest
+    {
+        public string VideoId { get; set; }
+    }
+}

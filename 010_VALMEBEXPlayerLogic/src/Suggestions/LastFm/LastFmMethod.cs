@@ -1,0 +1,8 @@
+namespace VALMEBEX.Player.Logic.Suggestions.LastFm
+{
+    public enum LastFmMethod
+    {
+        artist,
+        track,
+    }
+}

@@ -1,0 +1,7 @@
+namespace VALMEBEX.Player.YoutubeContentSearcher
+{
+	public interface IYoutubeApiRequester
+	{
+		string GetSearchResult(string request);
+	}
+}

@@ -1,0 +1,7 @@
+namespace VALMEBEX.Player.PluginCommons
+{
+	public interface IYoutubeUrlTrack : ITrack
+	{
+		string VideoId { get; }
+	}
+}

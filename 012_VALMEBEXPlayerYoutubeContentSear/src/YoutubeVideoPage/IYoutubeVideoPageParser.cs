@@ -1,0 +1,7 @@
+namespace VALMEBEX.Player.YoutubeContentSearcher.YoutubeVideoPage
+{
+	public interface IYoutubeVideoPageParser
+	{
+		YoutubeVideoPageInfo Parse(string videoPageUrl);
+	}
+}
