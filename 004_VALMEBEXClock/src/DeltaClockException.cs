@@ -1,11 +1,13 @@
 using System;
+using System.Runtime.Serialization;
 
 namespace VALMEBEX.Clock
 {
 	/// <summary>
 	/// Исключение
 	/// </summary>
-	internal class DeltaClockException : Exception
+	[Serializable]
+	public class DeltaClockException : ApplicationException
 	{
 		/// <summary>
 		/// Сообщения
@@ -22,6 +24,28 @@ namespace VALMEBEX.Clock
 		public DeltaClockException(DeltaClockState code) : base(ErrorMessages[(int)code])
 		{
 			Code = code;
+		}
+
+		public DeltaClockException()
+			: this(DeltaClockState.Succeeded)
+		{
+		}
+
+		/// <summary>
+		/// Message-only constructors leave Code at its enum default. Code is readonly, so a
+		/// constructor is the only place it can be set.
+		/// </summary>
+		public DeltaClockException(string message) : base(message)
+		{
+		}
+
+		public DeltaClockException(string message, Exception inner) : base(message, inner)
+		{
+		}
+
+		protected DeltaClockException(SerializationInfo info, StreamingContext context)
+			: base(info, context)
+		{
 		}
 
 		/// <summary>

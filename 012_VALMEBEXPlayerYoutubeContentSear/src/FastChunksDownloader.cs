@@ -17,7 +17,8 @@ using System.Threading.Tasks;
 using VALMEBEX.Player.AudioExtractor;
 using VALMEBEX.Player.AudioExtractor.SignatureDeciphers;
 using VALMEBEX.Player.AudioExtractor.Youtube;
-using VALMEBEX.Miscellaneous.Tools.WebHelper;
+using VALMEBEX.Miscellaneous.Tools;
+using static VALMEBEX.Miscellaneous.Tools.WebHelper;
 
 namespace VALMEBEX.Player.YoutubeContentSearcher {
 

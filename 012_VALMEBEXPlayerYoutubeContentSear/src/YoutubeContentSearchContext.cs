@@ -1,4 +1,4 @@
-using VALMEBEX.Miscellaneous.Tools.WebHelper;
+using static VALMEBEX.Miscellaneous.Tools.WebHelper;
 using VALMEBEX.Player.AudioExtractor;
 using VALMEBEX.Player.AudioExtractor.SignatureDeciphers;
 using VALMEBEX.Player.AudioExtractor.Youtube;

@@ -22,13 +22,13 @@ namespace VALMEBEX.Miscellaneous.Tools
             }
         }
 
-        public static void Raise(Action action) { UnsafeRaise(action); }
-        public static void Raise(GenericEventHandler del) { UnsafeRaise(del); }
-        public static void Raise<T>(GenericEventHandler<T> del, T t) { UnsafeRaise(del, t); }
-        public static void Raise<T, U>(GenericEventHandler<T, U> del, T t, U u) { UnsafeRaise(del, t, u); }
-        public static void Raise<T, U, V>(GenericEventHandler<T, U, V> del, T t, U u, V v) { UnsafeRaise(del, t, u, v); }
-        public static void Raise(EventHandler del, object sender, EventArgs args) { UnsafeRaise(del, sender, args); }
-        public static void Raise<T>(EventHandler<T> del, object sender, T args) where T : EventArgs { UnsafeRaise(del, sender, args); }
-        public static void Raise(PropertyChangedEventHandler del, object sender, PropertyChangedEventArgs args) { UnsafeRaise(del, sender, args); }
+        public static void Raise(this Action action) { UnsafeRaise(action); }
+        public static void Raise(this GenericEventHandler del) { UnsafeRaise(del); }
+        public static void Raise<T>(this GenericEventHandler<T> del, T t) { UnsafeRaise(del, t); }
+        public static void Raise<T, U>(this GenericEventHandler<T, U> del, T t, U u) { UnsafeRaise(del, t, u); }
+        public static void Raise<T, U, V>(this GenericEventHandler<T, U, V> del, T t, U u, V v) { UnsafeRaise(del, t, u, v); }
+        public static void Raise(this EventHandler del, object sender, EventArgs args) { UnsafeRaise(del, sender, args); }
+        public static void Raise<T>(this EventHandler<T> del, object sender, T args) where T : EventArgs { UnsafeRaise(del, sender, args); }
+        public static void Raise(this PropertyChangedEventHandler del, object sender, PropertyChangedEventArgs args) { UnsafeRaise(del, sender, args); }
     }
 }

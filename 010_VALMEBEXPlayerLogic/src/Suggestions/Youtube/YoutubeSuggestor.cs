@@ -1,7 +1,8 @@
 using System;
 using System.Globalization;
 using System.Threading;
-using VALMEBEX.Miscellaneous.Tools.WebHelper;
+using VALMEBEX.Miscellaneous.Tools;
+using static VALMEBEX.Miscellaneous.Tools.WebHelper;
 using VALMEBEX.Player.Logic.Suggestions.Base;
 using VALMEBEX.Player.Logic.Threading;
 using SharpJSON;

@@ -1,0 +1,8 @@
+using System;
+
+namespace VALMEBEX.Player.PluginCommons
+{
+    public class BufferingEventArgs : EventArgs
+    {
+    }
+}

@@ -1,0 +1,12 @@
+namespace VALMEBEX.Player.PluginCommons
+{
+    public enum ContentDownloaderState
+    {
+        Waiting,
+        Loading,
+        Paused,
+        Complete,
+        Cancelled,
+        Error
+    }
+}

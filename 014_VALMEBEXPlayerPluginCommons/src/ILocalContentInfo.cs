@@ -1,0 +1,6 @@
+namespace VALMEBEX.Player.PluginCommons
+{
+    public interface ILocalContentInfo : IContentInfo
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace VALMEBEX.Player.PluginCommons
+{
+    public interface IPlaybackUrlProvider
+    {
+        string PlaybackUrl { get; }
+    }
+}

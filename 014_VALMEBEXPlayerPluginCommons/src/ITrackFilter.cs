@@ -1,0 +1,7 @@
+namespace VALMEBEX.Player.PluginCommons
+{
+    public interface ITrackFilter
+    {
+        bool IsBlocked(ITrack track);
+    }
+}

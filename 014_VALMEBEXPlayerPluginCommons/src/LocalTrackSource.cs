@@ -1,0 +1,8 @@
+namespace VALMEBEX.Player.PluginCommons
+{
+    public enum LocalTrackSource
+    {
+        Unknown,
+        YoutubeSearch
+    }
+}

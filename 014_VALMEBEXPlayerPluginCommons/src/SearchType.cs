@@ -1,0 +1,7 @@
+namespace VALMEBEX.Player.PluginCommons
+{
+    public enum SearchType
+    {
+        Trending
+    }
+}
