@@ -106,9 +106,9 @@ namespace VALMEBEX.Clock
 			//
 			_ntpServers = new List<string>(Resources.NtpServers.Split('|'));
 			string lastGoodNtpServer = _regUtils.LoadLastGoodNtpServer();
-			if (!string.IsNullOrEmpty(lastGoodNtpServer))
+			if (!string.IsNullOrEmpty(lastGoodNtpServer) && !_ntpServers.ToTop(lastGoodNtpServer))
 			{
-				_ntpServers.ToTop(lastGoodNtpServer);
+				_ntpServers.Insert(0, lastGoodNtpServer);
 			}
 
 			_stopwatch = new Stopwatch();

@@ -1,0 +1,32 @@
+using System;
+using System.Threading;
+using Microsoft.Win32;
+using VALMEBEX.Clock;
+using Xunit;
+
+namespace VALMEBEX.Tests
+{
+    [Collection("services")]
+    public class ClockTests
+    {
+        [Fact]
+        public void StartsFromTheLastGoodNtpServerAndKeepsItsDelta()
+        {
+            var settings = Registry.CurrentUser.CreateSubKey(@"Software\VALMEBEX.Tests\Clock");
+            settings.CreateSubKey("DeltaClock").SetValue("LastNtpServer", "127.0.0.1");
+
+            // A timeout below one NTP request's lets no server but the first be asked.
+            DeltaClock.Start(settings, 4000);
+            for (var i = 0; i < 100 && !DeltaClock.Instance.IsInitializationCompleted; i++)
+                Thread.Sleep(50);
+
+            var now = DeltaClock.Instance.GetCurrentDateTime();
+            Assert.Equal(DeltaClockType.NtpExact, now.Type);
+            Assert.InRange(now.DateTime - DateTime.UtcNow, TimeSpan.FromSeconds(-2), TimeSpan.FromSeconds(2));
+            var saved = settings.OpenSubKey("DeltaClock");
+            Assert.Equal("127.0.0.1", saved.GetValue("LastNtpServer"));
+            Assert.InRange(new DateTime((long)saved.GetValue("LastSynchronizationClock")), DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
+            Assert.NotNull(saved.GetValue("DeltaClock"));
+        }
+    }
+}
