@@ -29,6 +29,7 @@ namespace VALMEBEX.Player.SCollector
             BuyAlbumClick,
             BuyAlbumKeyAccepted,
             Diagnostics,
+            NetworkDiagnosticsOnSearch,
             InvitationFormShown,
             InvitationAccepted,
             ShareTrack,

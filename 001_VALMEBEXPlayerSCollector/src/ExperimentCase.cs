@@ -2,6 +2,8 @@ namespace VALMEBEX.Player.SCollector
 {
     public enum ExperimentCase
     {
-        TenDollarPrice
+        TenDollarPrice,
+        First,
+        A
     }
 }

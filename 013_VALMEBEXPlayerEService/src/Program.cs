@@ -52,9 +52,9 @@ namespace VALMEBEX.Player.EService
                     var collector = new IpcStatisticsCollector();
                     clientProcess.WaitForExit();
 
-                    if (collector.LastEventType != EventType.End)
+                    if (collector.LastEventType != EventType.SessionEnd)
                     {
-                        collector.CollectEvent(EventType.End, "Interrupted");
+                        collector.CollectEvent(EventType.SessionEnd, "Interrupted");
                     }
 
                     collector.WaitForFlush(15 * 1000);

@@ -929,7 +929,7 @@ namespace VALMEBEX.Player.UI.ViewModels
             FindAllTracksAndScheduleAlbumTracksForDownload();
             // Recorded as soon as the start is requested, even if scheduling later stops at the
             // track limit.
-            _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.Download, _albumDataString);
+            _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadAlbumStart, _albumDataString);
         }
 
         private void FindAllTracksAndScheduleAlbumTracksForDownload()
@@ -1233,7 +1233,7 @@ namespace VALMEBEX.Player.UI.ViewModels
         {
             // The usage is recorded even when FindAllTracks then returns early because the info is
             // already downloaded.
-            _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.MoreTracksUsage);
+            _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.SearchMoreTracks);
             FindAllTracks();
         }
 

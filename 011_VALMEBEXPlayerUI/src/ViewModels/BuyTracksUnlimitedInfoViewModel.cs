@@ -111,7 +111,7 @@ namespace VALMEBEX.Player.UI.ViewModels
             arg.Append(_tracksCount);
             arg.Append("&wait=");
             arg.Append(_tracksDownloadLimiter.TimeToWait.Ticks);
-            _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.TrackLimitReached, arg.ToString());
+            _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.TracksUnlimitedLimitReached, arg.ToString());
         }
         #endregion
     }

@@ -187,7 +187,7 @@ namespace VALMEBEX.Player.UI.ViewModels
 
         private void CollectUnlimitedTrackHugeAlbumShownEvent()
         {
-            _applicationContext.StatisticsContext.Collector.CollectEvent(SCollector.EventType.UnlimitedTrackHugeAlbumShown);
+            _applicationContext.StatisticsContext.Collector.CollectEvent(SCollector.EventType.UnlimitedTracksHugeAlbumShown);
         }
     }
 

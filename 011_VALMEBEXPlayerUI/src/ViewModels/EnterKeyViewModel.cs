@@ -211,11 +211,11 @@ namespace VALMEBEX.Player.UI.ViewModels
                 {
                     if (!_applicationContext.PaidFeaturesContext.LicenseChecker.IsExpirationKey(Key))
                     {
-                        _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.KeyAppliedForever);
+                        _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.TracksUnlimitedKeyAccepted);
                     }
                     else
                     {
-                        _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.KeyAppliedExpiration);
+                        _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.TracksUnlimitedExpirationKeyAccepted);
                     }
                 }
 

@@ -227,7 +227,7 @@ namespace VALMEBEX.Player.UI.ViewModels
         private void SelectedTagExecute(string tagName)
         {
             TagName = tagName;
-            _applicationContext.StatisticsContext.Collector.CollectEvent(SCollector.EventType.SelectTag, TagName);
+            _applicationContext.StatisticsContext.Collector.CollectEvent(SCollector.EventType.TagClicked, TagName);
         }
 
         #region helpers

@@ -47,7 +47,7 @@ namespace VALMEBEX.Player.UI.ViewModels
         private SearchResultViewModel _currentSearchResultViewModel;
         private bool _hasSearchResult;
         /// <summary>
-        /// Latch so that NothingFound is reported once per empty-result episode.
+        /// Latch so that SearchNothingFound is reported once per empty-result episode.
         /// CollectNothingFoundEvent clears it as soon as the condition stops holding.
         /// </summary>
         private bool _isNothingFoundSent;
@@ -225,11 +225,11 @@ namespace VALMEBEX.Player.UI.ViewModels
                     return;
                 }
                 _hasNewVersion = value;
-                // The equality guard above means UpdateButtonShown is reported only on a
+                // The equality guard above means UpdateAvailableShown is reported only on a
                 // false-to-true transition, not on every repeat of the same value.
                 if (_hasNewVersion)
                 {
-                    _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.UpdateButtonShown);
+                    _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.UpdateAvailableShown);
                 }
                 NotifyPropertyChanged("HasNewVersion");
                 UpdateIsGenresVisible();
@@ -395,7 +395,7 @@ namespace VALMEBEX.Player.UI.ViewModels
 
         /// <summary>
         /// Re-derives HasSearchResult from the tracked result collection. If the collection is
-        /// emptied, the value becomes false, which can trigger the NothingFound event.
+        /// emptied, the value becomes false, which can trigger the SearchNothingFound event.
         /// </summary>
         private void OnAlbumsCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
@@ -578,7 +578,7 @@ namespace VALMEBEX.Player.UI.ViewModels
             try
             {
                 Process.Start(_programUpdateChecker.UpdateLink);
-                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.UpdateButtonClicked);
+                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.UpdateButtonClick);
             }
             catch (Exception)
             {
@@ -607,7 +607,7 @@ namespace VALMEBEX.Player.UI.ViewModels
         }
 
         /// <summary>
-        /// Reports NothingFound once per episode in which a finished, non-empty request yields no
+        /// Reports SearchNothingFound once per episode in which a finished, non-empty request yields no
         /// albums. For example, a search for "xyz" ends with no albums: IsSearchRequestNotNull
         /// becomes true while HasSearchResult stays false, so the event is sent and latched. The
         /// next search sets IsSearching, the request flag drops to false and the latch resets, so a
@@ -619,7 +619,7 @@ namespace VALMEBEX.Player.UI.ViewModels
             {
                 if (!_isNothingFoundSent)
                 {
-                    _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.NothingFound);
+                    _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.SearchNothingFound);
                     _isNothingFoundSent = true;
                 }
             }

@@ -701,14 +701,14 @@ namespace VALMEBEX.Player.UI.ViewModels
                 // a plain search with its text, or a history search with its text.
                 if (!_isHistorySearch) {
                     if (!string.IsNullOrEmpty(videoId)) {
-                        _applicationContext.StatisticsContext.Collector.CollectEvent(SCollector.EventType.YoutubeLinkSearch);
+                        _applicationContext.StatisticsContext.Collector.CollectEvent(SCollector.EventType.SearchYoutubeUrl);
                     }
                     else {
                         _applicationContext.StatisticsContext.Collector.CollectEvent(SCollector.EventType.Search, SearchText);
                     }
                 }
                 else {
-                    _applicationContext.StatisticsContext.Collector.CollectEvent(SCollector.EventType.HistorySearch, SearchText);
+                    _applicationContext.StatisticsContext.Collector.CollectEvent(SCollector.EventType.SearchInHistory, SearchText);
                 }
             }
 
@@ -821,7 +821,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                 SubscribeToContinueSearchRequest();
                 SearchContext.InfoSearchController.Enqueue(_continueSearchRequest, true);
 
-                _applicationContext.StatisticsContext.Collector.CollectEvent(SCollector.EventType.ContinueSearch);
+                _applicationContext.StatisticsContext.Collector.CollectEvent(SCollector.EventType.SearchContinued);
             }
         }
 

@@ -302,12 +302,12 @@ namespace VALMEBEX.Player.UI.ViewModels
                 }
 
                 _currentThemeName = value;
-                // Persists the name and sends a SettingsColorThemeChange statistics event that
+                // Persists the name and sends a ThemeChanged statistics event that
                 // carries it. Setting only the name does not repaint anything; CurrentTheme does
                 // that.
                 _applicationContext.GlobalContext.UserSettings.ColorTheme = _currentThemeName;
 
-                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.SettingsColorThemeChange, _currentThemeName);
+                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.ThemeChanged, _currentThemeName);
 
                 NotifyPropertyChanged("CurrentThemeName");
             }

@@ -209,7 +209,7 @@ namespace VALMEBEX.Player.UI.ViewModels
 		{
 			System.Diagnostics.Process.Start(url + ShareLinkEnding);
 			var trackId = SharingLink.Replace(SharedTrackLinkBase, string.Empty);
-			_applicationContext.StatisticsContext.Collector.CollectEvent(EventType.GoToSharedTrack, trackId);
+			_applicationContext.StatisticsContext.Collector.CollectEvent(EventType.ShareTrack, trackId);
 			IsDone = true;
 		}
 	}

@@ -681,7 +681,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                 }
                 _applicationContext.PaidFeaturesContext.TracksDownloadLimiter.ReleaseTrack();
                 
-                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadingContentUnavailable, _trackDataString);
+                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadTrackNotAvailable, _trackDataString);
             }
         }
 
@@ -719,7 +719,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                     }
 
                     _applicationContext.PaidFeaturesContext.TracksDownloadLimiter.ReleaseTrack();
-                    _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadingContentUnavailable, _trackDataString);
+                    _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadTrackNotAvailable, _trackDataString);
                     return;
                 }
 
@@ -826,7 +826,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                         // DownloadingFilePath holds at this point.
                         Id3TagWriter.Write(DownloadingFilePath, _track);
 
-                        _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadingFinished, statisticsData);
+                        _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadTrackOk, statisticsData);
                     }
                     else if (_download.Downloader.State == ContentDownloaderState.FinishedWithError)
                     {
@@ -840,7 +840,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                         DoStop();
                         _applicationContext.PaidFeaturesContext.TracksDownloadLimiter.ReleaseTrack();
 
-                        _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadingFinisedWithError, statisticsData);
+                        _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadTrackFailed, statisticsData);
                     }
                 }
                 else if (args.PropertyName == "Rate")
@@ -913,7 +913,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                 {
                     return;
                 }
-                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadingTrackDownload, _trackDataString);
+                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadTrackStart, _trackDataString);
 
                 // Content infos already on the track, from an earlier search or history, skip the
                 // search and go straight to the transfer.
@@ -947,7 +947,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                 {
                     return;
                 }
-                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadingTrackDownload, _trackDataString);
+                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadTrackStart, _trackDataString);
                 
                 if (_track.ContentInfos == null || _track.ContentInfos.FirstOrDefault() == null)
                 {
@@ -1104,7 +1104,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                 // The statistics string is built first, because DoStop detaches _download and
                 // GetAdvancedDataString would then lose the source details.
                 string dataString = GetAdvancedDataString();
-                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadingTrackCancelDownloading, dataString);
+                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadTrackCancel, dataString);
 
                 // Three cases are handled here. With a Download object (queued, running or paused
                 // mid-transfer) it is stopped and its slot released. A pause taken before any
@@ -1458,7 +1458,7 @@ namespace VALMEBEX.Player.UI.ViewModels
         
         private void CollectDownloadStartActualEvent()
         {
-            _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadingTrackDownloadStartedActually, _trackDataString);
+            _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadTrackStartActual, _trackDataString);
         }
 
         #endregion

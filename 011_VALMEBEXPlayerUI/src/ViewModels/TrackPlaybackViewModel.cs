@@ -546,7 +546,7 @@ namespace VALMEBEX.Player.UI.ViewModels
         private void TrackPlayerOnErrorOccured(object sender, Exception exception)
         {
             // Runs only while active. A ContentUnavailable error shows the unavailable notice and
-            // is logged as PlaybackFailed. Every other error, typed or not, is logged as
+            // is logged as PlaybackTrackNotAvailable. Every other error, typed or not, is logged as
             // PlaybackError.
             TrackPlayerException trackPlayerException = exception as TrackPlayerException;
             if (trackPlayerException != null)
@@ -555,7 +555,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                 if (trackPlayerException.Error == TrackPlayerException.ErrorKind.ContentUnavailable)
                 {
                     IsContentUnavailable = true;
-                    CollectPlaybackErrorEvent(EventType.PlaybackFailed);
+                    CollectPlaybackErrorEvent(EventType.PlaybackTrackNotAvailable);
                 }
                 else
                 {
@@ -618,15 +618,15 @@ namespace VALMEBEX.Player.UI.ViewModels
         private void CollectPlaybackStartEvent()
         {
             // The start event kind depends on the type of the first content info: local content
-            // gives PlaybackLocalStart, anything else gives PlaybackSourceStart.
+            // gives PlaybackStartLocal, anything else gives PlaybackStartRemote.
             if (_track.ContentInfos.FirstOrDefault() is LocalContentInfo)
             {
-                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.PlaybackLocalStart, _trackDataString);
+                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.PlaybackStartLocal, _trackDataString);
 
             }
             else
             {
-                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.PlaybackSourceStart, _trackDataString);
+                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.PlaybackStartRemote, _trackDataString);
             }
             // Arms exactly one closing event: finished, stopped or an error, whichever is reported
             // first.
@@ -643,16 +643,16 @@ namespace VALMEBEX.Player.UI.ViewModels
             }
 
             // The distance played since the last seek decides the event. Seeking to 40 and ending
-            // at 100 gives 60, so PlaybackFinished is sent. Seeking to 70 and ending at 100 gives
-            // 30, so PlaybackStop is sent. Without a seek the baseline is 0, so reaching half of
+            // at 100 gives 60, so PlaybackEnough is sent. Seeking to 70 and ending at 100 gives
+            // 30, so PlaybackShort is sent. Without a seek the baseline is 0, so reaching half of
             // the track counts as finished.
             if (position - _lastSeekPosition >= 50)
             {
-                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.PlaybackFinished, _trackDataString);
+                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.PlaybackEnough, _trackDataString);
             }
             else
             {
-                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.PlaybackStop, _trackDataString);
+                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.PlaybackShort, _trackDataString);
             }
             _acceptFinishedEvent = false;
         }

@@ -1,0 +1,6 @@
+namespace VALMEBEX.Player.SCollector
+{
+    public interface IEvent
+    {
+    }
+}
