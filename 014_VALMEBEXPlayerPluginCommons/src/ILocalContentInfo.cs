@@ -2,5 +2,6 @@ namespace VALMEBEX.Player.PluginCommons
 {
     public interface ILocalContentInfo : IContentInfo
     {
+        string Path { get; }
     }
 }
