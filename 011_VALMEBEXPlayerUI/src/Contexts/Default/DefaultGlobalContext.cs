@@ -14,8 +14,8 @@ namespace VALMEBEX.Player.UI.Contexts.Default
 
     internal class DefaultGlobalContext : IGlobalContext
     {
-        private const string RegistryPathUserSettings     = @"SOFTWARE\MP3Jam\UserSettings";
-        private const string RegistryPathSystemSettings   = @"SOFTWARE\MP3Jam\SystemSettings";
+        internal const string RegistryPathUserSettings     = @"SOFTWARE\MP3Jam\UserSettings";
+        internal const string RegistryPathSystemSettings   = @"SOFTWARE\MP3Jam\SystemSettings";
         private const string RegistryPathSystemSettingsLicense = @"SOFTWARE\Classes\CLSID\{130F8154-E804-4BD5-A07B-35BE69039715}";
 
         public DefaultGlobalContext()
@@ -42,7 +42,7 @@ namespace VALMEBEX.Player.UI.Contexts.Default
             // must be built on the UI thread for MainDispatcher to marshal work there.
             MainDispatcher = Dispatcher.CurrentDispatcher;
 
-            TranslationManager.Instance.TranslationProvider = new ResxTranslationProvider(Resources.Player_UI.ResourceManager);
+            TranslationManager.Instance.TranslationProvider = new ResxTranslationProvider(Properties.Player_UI.ResourceManager);
             TranslationManager = TranslationManager.Instance;
 
             ColorThemeManager = new ColorThemeManager();

@@ -1,0 +1,51 @@
+/*
+ * Edits of a bound collection made on the dispatcher's thread: inline when already there, else
+ * through Invoke, so the caller sees the change done when the call returns. The action goes as a
+ * Delegate, the overload Mono's WindowsBase has too.
+ */
+using System;
+using System.Collections.ObjectModel;
+using System.Windows.Threading;
+
+namespace VALMEBEX.Player.UI.Tools
+{
+    public static class CollectionSyncExtensions
+    {
+        public static void SyncAdd<T>(this ObservableCollection<T> collection, Dispatcher dispatcher, T item)
+        {
+            Sync(dispatcher, () => collection.Add(item));
+        }
+
+        public static void SyncInsert<T>(this ObservableCollection<T> collection, Dispatcher dispatcher, int index, T item)
+        {
+            Sync(dispatcher, () => collection.Insert(index, item));
+        }
+
+        public static void SyncRemove<T>(this ObservableCollection<T> collection, Dispatcher dispatcher, T item)
+        {
+            Sync(dispatcher, () => collection.Remove(item));
+        }
+
+        public static void SyncMove<T>(this ObservableCollection<T> collection, Dispatcher dispatcher, int oldIndex, int newIndex)
+        {
+            Sync(dispatcher, () => collection.Move(oldIndex, newIndex));
+        }
+
+        public static void SyncClear<T>(this ObservableCollection<T> collection, Dispatcher dispatcher)
+        {
+            Sync(dispatcher, collection.Clear);
+        }
+
+        private static void Sync(Dispatcher dispatcher, Action action)
+        {
+            if (dispatcher.CheckAccess())
+            {
+                action();
+            }
+            else
+            {
+                dispatcher.Invoke((Delegate)action);
+            }
+        }
+    }
+}
