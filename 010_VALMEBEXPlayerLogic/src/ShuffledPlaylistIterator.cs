@@ -31,7 +31,7 @@ namespace VALMEBEX.Player.Logic
         private bool _hasPreviousTrack;
         private bool _isCurrentTrackLast;
 
-        private IRandomProvider _randomProvider;  
+        private IRandomProvider _randomProvider = new RandomProvider();
 
         public ShuffledPlaylistIterator(IPlaylist playlist)
         {

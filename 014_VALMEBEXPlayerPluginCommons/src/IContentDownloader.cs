@@ -7,6 +7,8 @@ namespace VALMEBEX.Player.PluginCommons
         ContentDownloaderState State { get; }
         double Rate { get; }
         double Progress { get; }
+        long Transfered { get; }
+        long FileSize { get; }
 
         void Start();
         void Stop();

@@ -328,7 +328,7 @@ namespace VALMEBEX.Player.Logic.Covers
         var size = description.GetString("size");
         var sizeLocation = Array.IndexOf(imageSizeOrder, size);
 
-        if (resultSizeLocation > sizeLocation)
+        if (sizeLocation >= 0 && resultSizeLocation > sizeLocation)
         {
           result = description.GetString("#text");
           resultSizeLocation = sizeLocation;

@@ -127,6 +127,10 @@ namespace VALMEBEX.Player.Logic.Covers
             try
             {
                 var cover = _imageDownloader.Download(artist.CoverUrl);
+                if (cover == null)
+                {
+                    throw new Exception(string.Format("Can not fetch cover for artist {0}", artist.Name));
+                }
                 ProcessValidationSuccess(artist, cover);
             }
             catch (Exception)

@@ -5,5 +5,11 @@ namespace VALMEBEX.Player.Logic.Enums
         ApplicationClosing,
         CheckForUpdates,
         UpdateLicenseStatus,
+        StopSearchController,
+        SearchTabChangeRequested,
+        // The names the UI sends and listens under for a licence status change: one message.
+        UpdateLicenseStatusRequested = UpdateLicenseStatus,
+        UpdatePaidFeatures = UpdateLicenseStatus,
+        CheckLicenseStatus = UpdateLicenseStatus,
     }
 }

@@ -50,7 +50,7 @@ namespace VALMEBEX.Player.Logic.History
                 {
                     switch (downloader.State)
                     {
-                        case ContentDownloaderState.Completed:
+                        case ContentDownloaderState.Complete:
                             try
                             {
                                 _historyStorage.Add(download.Track, download.Info, download.TargetPath);

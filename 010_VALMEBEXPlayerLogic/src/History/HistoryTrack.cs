@@ -49,10 +49,11 @@ namespace VALMEBEX.Player.Logic.History
         internal HistoryTrack(XmlElement childElement)
         {
             // Required attributes go through GetXmlAttriute, which throws IOException when one is
-            // missing or empty, so a partly written element fails to load.
+            // missing or empty, so a partly written element fails to load. Album and artist may
+            // be empty, as SaveToXml writes them for tracks that have none.
             TrackName = GetXmlAttriute(childElement, "TrackName");
-            AlbumName = GetXmlAttriute(childElement, "AlbumName");
-            ArtistName = GetXmlAttriute(childElement, "ArtistName");
+            AlbumName = childElement.GetAttribute("AlbumName");
+            ArtistName = childElement.GetAttribute("ArtistName");
             // AlbumYear is read directly because SaveToXml writes an empty string for a null year,
             // so "1999" becomes 1999 and "" becomes null.
             var albumYear = childElement.GetAttribute("AlbumYear");

@@ -16,6 +16,11 @@ namespace VALMEBEX.Player.Logic.Models
             End
         }
 
+        public SearchResult()
+            : this(null)
+        {
+        }
+
         public SearchResult(ITrackFilter trackFilter)
         {
             Albums = new ObservableCollection<Album>();

@@ -594,13 +594,13 @@ namespace VALMEBEX.Player.Logic.Playback {
             // run.
             _contentLoadController.ContentInfoLoaded += onContentInfoLoaded;
             _contentLoadController.TrackLoadingErrorOccurred += onTrackLoadingErrorOccurred;
-            _contentLoadController.Enqueue(CurrentTrack.NativeTrack, urgent: true);
+            _contentLoadController.Enqueue(CurrentTrack.NativeTrack, highestPriority: true);
             var waitResult = waiter.Wait(TrackPlayer.ContentSearchTimeout);
             _contentLoadController.ContentInfoLoaded -= onContentInfoLoaded;
             _contentLoadController.TrackLoadingErrorOccurred -= onTrackLoadingErrorOccurred;
             // A timeout fails the task, and TaskManagerErrorOccured handles it. A load error or an
             // empty result is reported here instead, and TrySkip moves to another track.
-            if (waitResult == DelegatedWaitingTask.WaitResult.TimedOut) {
+            if (waitResult == DelegatedWaitingTask.WaitResult.Timeout) {
                 throw new TrackPlayerException(TrackPlayerException.ErrorKind.ContentUnavailable, new TimeoutException("Content info searching timeout"));
             }
             if (waitResult == DelegatedWaitingTask.WaitResult.Released) {
@@ -639,7 +639,7 @@ namespace VALMEBEX.Player.Logic.Playback {
             this._contentPlayer.ErrorOccured -= onContentPlayerOnErrorOccured;
             // Timeouts and player errors are thrown before the cancellation check, so they reach
             // TaskManagerErrorOccured even for a cancelled session.
-            if (waitResult == DelegatedWaitingTask.WaitResult.TimedOut) {
+            if (waitResult == DelegatedWaitingTask.WaitResult.Timeout) {
                 throw new TrackPlayerException(TrackPlayerException.ErrorKind.PlayerInitializationFailed, new TimeoutException());
             }
             if (playerInitializationException != null) {

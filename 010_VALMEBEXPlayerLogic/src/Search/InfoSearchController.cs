@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using VALMEBEX.Player.PluginCommons;
 using VALMEBEX.Player.Logic.Models;
-using VALMEBEX.Miscellaneous.Extensions;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
-using VALMEBEX.Miscellaneous.Helpers;
 using VALMEBEX.Miscellaneous.Tools;
 using VALMEBEX.Player.Logic.Search.Requests;
 
@@ -124,6 +122,19 @@ namespace VALMEBEX.Player.Logic.Search
 
                 GiveWorkForFreeSearchers();
             }
+        }
+
+        public void Dequeue(SearchRequest request)
+        {
+            lock (_thisLock)
+            {
+                if (!_requestsQueue.Remove(request))
+                    return;
+
+                request.Dequeue();
+            }
+
+            request.NotifyOnDequeued();
         }
 
         public bool IsEnabled

@@ -219,6 +219,7 @@ namespace VALMEBEX.Player.Logic.Search.Apple
                     }
                 }
 
+                _isSearching = false;
                 if (_cancellationSource.IsCancellationRequested)
                     EventsHelper.Raise(Cancelled, this, EventArgs.Empty);
                 else

@@ -84,6 +84,13 @@ namespace VALMEBEX.Player.Logic.Suggestions.LastFm
             string track = suggestionJson.GetStringDefault("name", String.Empty);
             track = FilterableSuggestor.FilterTrackName(track);
 
+            // an artist.search match has only its own "name"
+            if (suggestionJson.GetStringDefault("artist", null) == null)
+            {
+                artist = suggestionJson.GetStringDefault("name", String.Empty);
+                track = String.Empty;
+            }
+
             if (artist.Length == 0 && track.Length == 0)
             {
                 return null;
