@@ -25,7 +25,7 @@ namespace VALMEBEX.Player.Logic.Threading
 
 		protected override void DoRequestGuiThreadAction(Action action)
 		{
-			_mainDispathcer.BeginInvoke(action);
+			_mainDispathcer.BeginInvoke(DispatcherPriority.Normal, action);
 		}
 	}
 }

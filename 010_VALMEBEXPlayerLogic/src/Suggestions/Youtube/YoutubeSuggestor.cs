@@ -51,7 +51,7 @@ namespace VALMEBEX.Player.Logic.Suggestions.Youtube
 
         private Suggestion GetSuggestion(string suggestionText)
         {
-            var parts = suggestionText.Split(new[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
+            var parts = suggestionText.Split(new[] { " - " }, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length != 2)
             {
                 return null;

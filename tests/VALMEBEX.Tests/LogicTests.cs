@@ -1,0 +1,344 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Threading;
+using VALMEBEX.Player.ContentSearch;
+using VALMEBEX.Player.Logic.Covers;
+using VALMEBEX.Player.Logic.Images;
+using VALMEBEX.Player.Logic.Models;
+using VALMEBEX.Player.Logic.Search;
+using VALMEBEX.Player.Logic.Search.Apple;
+using VALMEBEX.Player.Logic.Search.Requests;
+using VALMEBEX.Player.Logic.Suggestions.LastFm;
+using VALMEBEX.Player.Logic.Suggestions.Youtube;
+using VALMEBEX.Player.Logic.Threading;
+using VALMEBEX.Player.PluginCommons;
+using Xunit;
+using NativeTrack = VALMEBEX.Player.InfoSearch.Models.Track;
+
+namespace VALMEBEX.Tests
+{
+    /// <summary>
+    /// What the program's start sets up for the logic assembly (a GUI thread running a dispatcher,
+    /// image tools), and waiting for the outcome of a search request.
+    /// </summary>
+    internal static class Logic
+    {
+        private static readonly Lazy<bool> Started = new Lazy<bool>(() =>
+        {
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                GuiThreadDispatcher.InitializeInGuiThread(new GuiThreadDispatcherImplementor());
+                ready.Set();
+                Dispatcher.Run();
+            }) { IsBackground = true };
+            thread.Start();
+            ready.Wait();
+            ImageTools.InitializeImageTools(new ImageToolsImplementor());
+            return true;
+        });
+
+        public static void Start()
+        {
+            Assert.True(Started.Value);
+        }
+
+        public static void WaitFor(Func<bool> condition)
+        {
+            for (var i = 0; i < 400 && !condition(); i++)
+                Thread.Sleep(50);
+            Assert.True(condition());
+        }
+
+        public static T OnGuiThread<T>(Func<T> read)
+        {
+            var result = default(T);
+            GuiThreadDispatcher.Instance.InvokeGuiThreadAction(() => result = read());
+            return result;
+        }
+
+        /// <summary>
+        /// Queues the request and returns whether it completed with more results to come.
+        /// </summary>
+        public static bool Run(InfoSearchController controller, SearchRequest request)
+        {
+            bool? hasMore = null;
+            Exception error = null;
+            var done = new ManualResetEventSlim();
+            request.Completed += (r, more) => { hasMore = more; done.Set(); };
+            request.ErrorOccurred += (r, e) => { error = e; done.Set(); };
+            controller.Enqueue(request);
+            Assert.True(done.Wait(30000));
+            Assert.Null(error);
+            return hasMore.Value;
+        }
+
+        public class SearcherFactory : IInfoSearcherFactory
+        {
+            private readonly Func<Type, IInfoSearcher> _create;
+
+            public SearcherFactory(Func<Type, IInfoSearcher> create)
+            {
+                _create = create;
+            }
+
+            public IInfoSearcher Create(Type searchRequestType)
+            {
+                return _create(searchRequestType);
+            }
+        }
+    }
+
+    [Collection("services")]
+    public class LogicTests
+    {
+        [Fact]
+        public void TextSearchGroupsTracksIntoAlbumsAndContinuesWithTheNextPage()
+        {
+            var controller = new InfoSearchController(new Logic.SearcherFactory(t => new AppleTunesInfoSearcher("en", 4)));
+            var result = new SearchResult();
+            controller.Initialize(result);
+
+            Assert.True(Logic.Run(controller, new GeneralSearchRequest { Query = "nova lark" }));
+            var album = Assert.Single(result.Albums);
+            Assert.Equal(new object[] { "Glass Harbour", "Nova Lark", 2014 }, new object[] { album.Name, album.ArtistName, album.Year });
+            Assert.Equal(new[] { "Paper Satellites", "Glass Harbour", "Slow Signal", "Tidewater" }, album.Tracks.Select(t => t.Name));
+            Assert.Equal(TimeSpan.FromSeconds(214), album.Tracks[0].Duration);
+
+            Assert.True(Logic.Run(controller, new ContinueSearchRequest()));
+            Assert.Equal(new[] { "Glass Harbour", "Night Transit" }, result.Albums.Select(a => a.Name));
+            Assert.Equal(4, album.Tracks.Count);
+            Assert.Equal(new[] { "Last Train Home", "Neon Orchard", "Afterglow Radio" }, result.Albums[1].Tracks.Select(t => t.Name));
+        }
+
+        [Fact]
+        public void TrendingSearchGivesTheArtistsAlbums()
+        {
+            var controller = new InfoSearchController(new Logic.SearcherFactory(t => new AppleTunesInfoSearcher("en")));
+            var result = new SearchResult();
+            controller.Initialize(result);
+
+            Logic.Run(controller, new TopArtistTracksSearchRequest { Query = "The Quiet Engines" });
+            Assert.Equal(new[] { "Low Gears", "Signal Fires" }, result.Albums.Select(a => a.Name));
+            Assert.All(result.Albums, a => Assert.Equal(new[] { "The Quiet Engines", "3" }, new[] { a.ArtistName, a.Tracks.Count.ToString() }));
+        }
+
+        [Fact]
+        public void SuggestsTheArtistFirstThenItsTracksWithoutRepeats()
+        {
+            Logic.Start();
+            var suggestor = new LastFmImprovedByYoutubeSuggestor(
+                new LastFmSuggestor(new LastFmRequestGenerator(LastFmApiKeyStorage.GetKey())), new YoutubeSuggestor());
+            // The program builds it at start, well before the first key press.
+            Thread.Sleep(300);
+
+            suggestor.UpdateSuggestions("nova");
+            Logic.WaitFor(() => suggestor.Suggestions.Count > 0);
+            var suggestions = Logic.OnGuiThread(() => suggestor.Suggestions.ToList());
+            Assert.True(suggestions[0].CheckIsArtist());
+            Assert.Equal("Nova Lark", suggestions[0].Artist);
+            Assert.Equal(new[] { "Paper Satellites", "Glass Harbour", "Slow Signal", "Tidewater", "Last Train Home", "Neon Orchard", "Afterglow Radio" },
+                         suggestions.Skip(1).Select(s => s.Track));
+            Assert.All(suggestions.Skip(1), s => Assert.Equal("Nova Lark", s.Artist));
+        }
+
+        [Fact]
+        public void YoutubeSuggestionsSplitArtistAndTrackAtTheSeparatorOnly()
+        {
+            Logic.Start();
+            var suggestor = new YoutubeSuggestor();
+            var done = new ManualResetEventSlim();
+            suggestor.Completed += (s, e) => done.Set();
+
+            suggestor.UpdateSuggestions("jay-ohm");
+            Assert.True(done.Wait(10000));
+            Assert.Equal(new[] { "Jay-Ohm - Ohm's Law", "Jay-Ohm - Capacitor Blues", "Jay-Ohm - Short Circuit" },
+                         Logic.OnGuiThread(() => suggestor.Suggestions.Select(s => s.Artist + " - " + s.Track).ToList()));
+        }
+
+        [Fact]
+        public void FetchesAlbumCoversAndSavesTheLargeOne()
+        {
+            Logic.Start();
+            var unknownCover = ImageTools.Instance.CreateImageFromNative(new Bitmap(1, 1));
+            var result = new SearchResult();
+            result.AppendTrack(new NativeTrack { ArtistName = "Nova Lark", AlbumName = "Glass Harbour", TrackName = "Tidewater" });
+            result.AppendTrack(new NativeTrack { ArtistName = "Nova Lark", AlbumName = "Unreleased Demos", TrackName = "Sketch" });
+
+            var validator = new AlbumCoverValidationManager(unknownCover, LastFmApiKeyStorage.GetKey(), 3) { SearchResult = result, IsEnabled = true };
+            Logic.WaitFor(() => result.Albums.All(a => a.Cover != null));
+            var album = result.Albums[0];
+            Assert.Equal("http://img.catalog.example/covers/64s/glass-harbour.jpg", album.CoverUrl);
+            Assert.Equal("http://img.catalog.example/covers/300x300/glass-harbour.jpg", album.LargeCoverUrl);
+            Assert.Equal(64, album.Cover.Width);
+            Assert.Same(unknownCover, result.Albums[1].Cover);
+
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + "-cover.jpg");
+            new AlbumLargeCoverDownloader(new ImageSize(250, 250)).DownloadAlbumCoverAsync(album, path);
+            Logic.WaitFor(() =>
+            {
+                try
+                {
+                    using (var saved = new Bitmap(path))
+                        return saved.Width == 300;
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+            });
+            File.Delete(path);
+        }
+
+        [Fact]
+        public void DownloadsArtistPicturesAndShowsTheDefaultForAMissingOne()
+        {
+            Logic.Start();
+            var unknownCover = ImageTools.Instance.CreateImageFromNative(new Bitmap(1, 1));
+            var artists = new ObservableCollection<Artist>
+            {
+                new Artist("Nova Lark") { CoverUrl = "http://img.catalog.example/artists/nova-lark.jpg" },
+                new Artist("Nobody") { CoverUrl = "http://img.catalog.example/artists/nobody.jpg" }
+            };
+
+            var manager = new ArtistCoverValidationManager(unknownCover, 3) { Artists = artists, IsEnabled = true };
+            Logic.WaitFor(() => artists.All(a => a.Cover != null));
+            Assert.Equal(300, artists[0].Cover.Width);
+            Assert.Same(unknownCover, artists[1].Cover);
+        }
+    }
+
+    public class SearchQueueTests
+    {
+        /// <summary>
+        /// Stands in for the YouTube link searcher: finds one track named after the video id.
+        /// </summary>
+        private class VideoIdSearcher : IInfoSearcher
+        {
+            private readonly VALMEBEX.Player.InfoSearch.SearchResult _result = new VALMEBEX.Player.InfoSearch.SearchResult();
+            private string _videoId;
+
+            public ISearchResult Initialize(string query, ISearchResult previousSearchResult = null)
+            {
+                _videoId = query;
+                return _result;
+            }
+
+            public ISearchResult Initialize(string artist, string album, IEnumerable<ITrack> currentAlbumTracks)
+            {
+                throw new NotSupportedException();
+            }
+
+            public ISearchResult Initialize(string artist, SearchType searchType, ISearchResult previousSearchResult = null)
+            {
+                throw new NotSupportedException();
+            }
+
+            public void Start()
+            {
+                IsSearching = true;
+                _result.Results.Add(new NativeTrack { ArtistName = "Nova Lark", TrackName = "Video " + _videoId });
+                IsSearching = false;
+                Completed(this, new InfoSearcherCompletedEventArgs(false));
+            }
+
+            public void Stop()
+            {
+            }
+
+            public bool IsSearching { get; private set; }
+
+            public event EventHandler<InfoSearcherCompletedEventArgs> Completed;
+            public event EventHandler Cancelled;
+            public event EventHandler<ErrorOccurredEventArgs> ErrorOccurred;
+        }
+
+        /// <summary>
+        /// A content searcher that answers from a function on a worker thread; a thrown exception
+        /// is its error.
+        /// </summary>
+        private class FunctionContentSearcher : IContentSearcher
+        {
+            private readonly Func<ITrack, IContentInfo> _find;
+
+            public FunctionContentSearcher(Func<ITrack, IContentInfo> find)
+            {
+                _find = find;
+            }
+
+            public void Start(ITrack track)
+            {
+                Task.Run(() =>
+                {
+                    try
+                    {
+                        var found = _find(track);
+                        Completed(this, track, found == null ? null : new[] { found });
+                    }
+                    catch (Exception exception)
+                    {
+                        ErrorOccured(this, exception, track);
+                    }
+                });
+            }
+
+            public void Stop()
+            {
+            }
+
+            public bool IsSearching { get { return false; } }
+
+            public event GenericEventHandler<IContentSearcher, ITrack, IEnumerable<IContentInfo>> Completed;
+            public event EventHandler Cancelled;
+            public event GenericEventHandler<IContentSearcher, Exception, ITrack> ErrorOccured;
+        }
+
+        [Fact]
+        public void VideoIdRequestGoesToTheSearcherForItsTypeWithTheId()
+        {
+            var types = new List<Type>();
+            var controller = new InfoSearchController(new Logic.SearcherFactory(t => { types.Add(t); return new VideoIdSearcher(); }));
+            var result = new SearchResult();
+            controller.Initialize(result);
+
+            Assert.False(Logic.Run(controller, new YoutubeUrlSearchRequest { Query = string.Empty, VideoId = "nL4rkPpr01A" }));
+            Assert.Equal(new[] { typeof(YoutubeUrlSearchRequest) }, types);
+            Assert.Equal("Video nL4rkPpr01A", result.Albums.Single().Tracks.Single().Name);
+        }
+
+        [Fact]
+        public void ContentLoadQueueSearchesEachTrackAndReportsWhatWasFound()
+        {
+            var found = new ContentInfo { ProviderId = "vk.com", Rank = 0.5 };
+            var controller = new ContentLoadController(new ContentSearcherDelegatedFactory(() => new ContentSearchAggregator(new IContentSearcher[]
+            {
+                new FunctionContentSearcher(t => t.TrackName == "Broken" ? throw new WebException("service down") : t.TrackName == "Tidewater" ? found : null),
+                new FunctionContentSearcher(t => throw new WebException("service down"))
+            })), 1);
+            var events = new List<string>();
+            var outcomes = new CountdownEvent(3);
+            controller.ContentInfoLoaded += (t, infos) => { events.Add(t.TrackName + ": " + string.Join(",", infos.Select(i => i.ProviderId))); outcomes.Signal(); };
+            controller.TrackLoadingErrorOccurred += (t, e) => { events.Add(t.TrackName + ": " + e.Message); outcomes.Signal(); };
+            controller.TrackDequeued += t => events.Add(t.TrackName + " dequeued");
+            var tracks = new[] { "Tidewater", "Quiet Rooms", "Later", "Broken" }.Select(n => new NativeTrack { ArtistName = "Nova Lark", TrackName = n }).ToArray();
+
+            controller.Enqueue(tracks[0]);
+            controller.Enqueue(tracks[1]);
+            controller.Enqueue(tracks[2]);
+            controller.Enqueue(tracks[3], true);
+            Assert.Equal(new[] { tracks[3], tracks[0], tracks[1], tracks[2] }, controller.TracksQueue);
+            controller.Remove(tracks[2]);
+            controller.IsEnabled = true;
+
+            Assert.True(outcomes.Wait(10000));
+            Assert.Equal(new[] { "Later dequeued", "Broken: service down", "Tidewater: vk.com", "Quiet Rooms: " }, events);
+        }
+    }
+}
