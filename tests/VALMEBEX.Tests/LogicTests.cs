@@ -112,6 +112,8 @@ namespace VALMEBEX.Tests
             Assert.Equal(new[] { "Paper Satellites", "Glass Harbour", "Slow Signal", "Tidewater" }, album.Tracks.Select(t => t.Name));
             Assert.Equal(TimeSpan.FromSeconds(214), album.Tracks[0].Duration);
 
+            // Looking up an album's other tracks in between leaves the next page where it was.
+            Logic.Run(controller, new AlbumSearchRequest { Artist = "Nova Lark", Album = "Glass Harbour", Tracks = album.Tracks.Select(t => t.NativeTrack).ToList() });
             Assert.True(Logic.Run(controller, new ContinueSearchRequest()));
             Assert.Equal(new[] { "Glass Harbour", "Night Transit" }, result.Albums.Select(a => a.Name));
             Assert.Equal(4, album.Tracks.Count);

@@ -356,7 +356,8 @@ namespace VALMEBEX.Player.Logic.Search
                 _infoSearchers.Add(context.Searcher, context);
                 _infoSearcherResults.Add(context.Result.Results, context);
 
-                _previousSearchResult = context.Result;
+                if (!(context.Request is AlbumSearchRequest))
+                    _previousSearchResult = context.Result;
 
                 //notify request about start processing
                 context.Request.StartProcessing();

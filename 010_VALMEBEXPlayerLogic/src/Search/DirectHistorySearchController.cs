@@ -1,7 +1,8 @@
 using System.Linq;
+using VALMEBEX.Player.Logic.History;
 using VALMEBEX.Player.Logic.Models;
 
-namespace VALMEBEX.Player.Logic.History
+namespace VALMEBEX.Player.Logic.Search
 {
     /// <summary>
     /// Fills a search result with the whole download history, without a searcher.
