@@ -6,10 +6,6 @@ namespace VALMEBEX.Player.Logic.Enums
         CheckForUpdates,
         UpdateLicenseStatus,
         StopSearchController,
-        SearchTabChangeRequested,
-        // The names the UI sends and listens under for a licence status change: one message.
-        UpdateLicenseStatusRequested = UpdateLicenseStatus,
-        UpdatePaidFeatures = UpdateLicenseStatus,
-        CheckLicenseStatus = UpdateLicenseStatus,
+        SearchTabChangeRequested
     }
 }

@@ -223,7 +223,7 @@ namespace VALMEBEX.Player.UI.ViewModels
             _applicationContext.PaidFeaturesContext.LicenseChecker.LicenseUpdated += OnLicenseUpdated;
             // The mediator message re-evaluates the expired flag in both directions, unlike
             // OnLicenseUpdated.
-            Mediator<ApplicationGlobalMessage>.Instance.Register(OnUpdateLicenseStatusRequested, ApplicationGlobalMessage.UpdateLicenseStatusRequested);
+            Mediator<ApplicationGlobalMessage>.Instance.Register(OnUpdateLicenseStatusRequested, ApplicationGlobalMessage.UpdateLicenseStatus);
 
             // Runs last because AddTrack needs WordsToHighlight, _album.Tracks and the collection
             // subscription set up above.

@@ -221,7 +221,7 @@ namespace VALMEBEX.Player.UI.ViewModels
 
                 // The broadcast carries no payload and is sent whether or not the license turned
                 // out valid.
-                Mediator<ApplicationGlobalMessage>.Instance.NotifyColleagues(ApplicationGlobalMessage.UpdatePaidFeatures, null);
+                Mediator<ApplicationGlobalMessage>.Instance.NotifyColleagues(ApplicationGlobalMessage.UpdateLicenseStatus, null);
             }
             catch (Exception)
             {

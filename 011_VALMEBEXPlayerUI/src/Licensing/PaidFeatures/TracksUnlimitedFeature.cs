@@ -71,7 +71,7 @@ namespace VALMEBEX.Player.UI.Licensing.PaidFeatures
 
                 // Sent only when the loop ends normally; if a dialog throws, the finally block
                 // still clears the guard but no check is broadcast.
-                Mediator<ApplicationGlobalMessage>.Instance.NotifyColleagues(ApplicationGlobalMessage.CheckLicenseStatus, null);
+                Mediator<ApplicationGlobalMessage>.Instance.NotifyColleagues(ApplicationGlobalMessage.UpdateLicenseStatus, null);
             }
             finally
             {
