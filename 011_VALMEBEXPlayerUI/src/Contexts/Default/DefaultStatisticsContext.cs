@@ -130,7 +130,8 @@ namespace VALMEBEX.Player.UI.Contexts.Default
 
             }
             // The helper process is tried first. The remote fallback is built only when
-            // StartEService returns null, which it does on any exception.
+            // StartEService returns null, which it does on any exception or when the helper exits
+            // instead of serving.
             Collector = StartEService();
 
             if (Collector == null)
@@ -268,6 +269,12 @@ namespace VALMEBEX.Player.UI.Contexts.Default
                     // The handler is removed after the wait, so a later exit of the helper no
                     // longer touches the event.
                     processCollector.Exited -= onExited;
+
+                    // A helper that has exited serves nothing: the caller falls back.
+                    if (processCollector.HasExited)
+                    {
+                        return null;
+                    }
 
                     ChannelServices.RegisterChannel(new IpcClientChannel(), false);
 
