@@ -19,5 +19,7 @@ namespace VALMEBEX.Player.AudioExtractor
         public string Sig = null;
 
         public string Bitrate = null;
+
+        public int? StreamType = null;
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Net.Http;
 using VALMEBEX.Player.AudioExtractor.Youtube.Parser;
-using VALMEBEX.Player.AudioExtractor.Youtube.Utils;
 using Jint;
 using Newtonsoft.Json.Linq;
 

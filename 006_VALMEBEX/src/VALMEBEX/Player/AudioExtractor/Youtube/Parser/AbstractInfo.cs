@@ -1,0 +1,6 @@
+namespace VALMEBEX.Player.AudioExtractor.Youtube.Parser
+{
+    public abstract class AbstractInfo
+    {
+    }
+}
