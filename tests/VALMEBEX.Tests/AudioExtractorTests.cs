@@ -1,0 +1,156 @@
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using VALMEBEX.Miscellaneous.Tools;
+using VALMEBEX.Player.AudioExtractor;
+using VALMEBEX.Player.AudioExtractor.SignatureDeciphers;
+using VALMEBEX.Player.AudioExtractor.Youtube;
+using VALMEBEX.Player.AudioExtractor.Youtube.Parser;
+using Xunit;
+
+namespace VALMEBEX.Tests
+{
+    [Collection("services")]
+    public class AudioExtractorTests
+    {
+        private const string VideoId = "nL4rkPpr01A";
+        private const string AgeRestrictedVideoId = "nLkLiv3Hall";
+        private const string UnknownVideoId = "n0SuchV1deo";
+        private const string StreamUrl = "https://rr1---sn-vgqsknlz.googlevideo.com/videoplayback?";
+
+        private static string SourceMp4 => Path.Combine(ServicesFixture.RootDirectory, "stubs", "services", "media", "tone.mp4");
+
+        [Fact]
+        public void ResolvesAWatchPageToItsStreamWithTheSignatureDeciphered()
+        {
+            // As the search context makes it: a decipher without JS code of its own and a web context.
+            var parser = new YoutubeDirectLinkParser(new UltimateDecipher(), new WebHelper.WebContext());
+            var link = parser.GetContentDirectLink("/watch?v=" + VideoId, out var contentType);
+            Assert.Equal(DirectLinkContentType.VideoAndAudio, contentType);
+            Assert.StartsWith(StreamUrl, link);
+            Assert.Contains("&itag=18&", link);
+            AssertServesMp4(link);
+
+            parser.IsAudioOnlyContentAllowed = true;
+            link = parser.GetContentDirectLink(VideoId, out contentType);
+            Assert.Equal(DirectLinkContentType.AudioOnly, contentType);
+            Assert.Contains("&itag=140&", link);
+            AssertServesMp4(link);
+
+            // Behind the age gate the streams come from the embed page; no decipher given, as by the downloaders.
+            link = new YoutubeDirectLinkParser(null).GetContentDirectLink("/watch?v=" + AgeRestrictedVideoId);
+            Assert.StartsWith(StreamUrl, link);
+            AssertServesMp4(link);
+        }
+
+        [Fact]
+        public void ReportsAnUnknownVideoAndGivesNoLink()
+        {
+            var issues = new List<YoutubeIssueTypes>();
+            var parser = new UltimateYoutubeParser(new WebHelper.WebContext());
+            parser.IssueOccured += (url, type) => issues.Add(type);
+
+            var info = (SingleVideoInfo)parser.Parse(new PageData { Url = "https://www.youtube.com/watch?v=" + UnknownVideoId });
+
+            Assert.Empty(info.VideoLinkInfos);
+            Assert.Contains(YoutubeIssueTypes.GetVideoInfoFileNotFound, issues);
+            Assert.Equal(YoutubeIssueTypes.FmtMapIsEmpty, issues.Last());
+            Assert.Null(new YoutubeDirectLinkParser(null).GetContentDirectLink("/watch?v=" + UnknownVideoId, out var contentType));
+            Assert.Equal(DirectLinkContentType.Unknown, contentType);
+        }
+
+        [Fact]
+        public void ExtractsTheSoundOfARemoteMp4IntoAnM4a()
+        {
+            var m4a = Path.GetTempFileName();
+            using (var stream = new FileStream(m4a, FileMode.Create))
+            {
+                new RemoteMp4AudioExtractor(new SourceStreamProvider(), new ChunksDownloader(3), null).Extract("/watch?v=" + VideoId, stream);
+            }
+
+            Assert.Equal("audio", Probe(m4a, "-show_entries stream=codec_type"));
+            Assert.Equal(Probe(SourceMp4, "-select_streams a -show_entries stream=codec_name,duration,nb_frames"),
+                Probe(m4a, "-show_entries stream=codec_name,duration,nb_frames"));
+            Assert.Equal(Probe(SourceMp4, "-select_streams a -show_entries packet=pts,duration,size,data_hash -show_data_hash md5"),
+                Probe(m4a, "-show_entries packet=pts,duration,size,data_hash -show_data_hash md5"));
+            File.Delete(m4a);
+        }
+
+        [Fact]
+        public void DownloadsTheWholeMp4InChunks()
+        {
+            using (var stream = new MemoryStream())
+            {
+                new LocalMp4VideoAudioExtractor(new ChunksDownloader(3), null).Extract("/watch?v=" + VideoId, stream);
+                Assert.Equal(File.ReadAllBytes(SourceMp4), stream.ToArray());
+            }
+        }
+
+        private static void AssertServesMp4(string link)
+        {
+            var buffer = new byte[8];
+            WebHelper.GetWebContentAsBytes(link, buffer, 0, 8, new WebHelper.WebContext { RangeFrom = 0, RangeTo = 7 });
+            Assert.Equal("ftyp", Encoding.ASCII.GetString(buffer, 4, 4));
+        }
+
+        private static string Probe(string file, string arguments)
+        {
+            var start = new ProcessStartInfo("ffprobe", "-v error -of csv=p=0 " + arguments + " \"" + file + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            using (var process = Process.Start(start))
+            {
+                var output = process.StandardOutput.ReadToEnd().Trim();
+                process.WaitForExit();
+                return output;
+            }
+        }
+
+        /// <summary>
+        /// As the player's source stream provider: a web stream over the resolved link, here with a small
+        /// buffer so that the header is read over several range requests.
+        /// </summary>
+        private class SourceStreamProvider : ISourceStreamProvider
+        {
+            public Stream Create(string sourceUri, ITimestampDependedSignatureDecipher decipher)
+            {
+                return new WebFileStream(new YoutubeDirectLinkParser(decipher).GetContentDirectLink(sourceUri), null, 4096);
+            }
+        }
+
+        /// <summary>
+        /// As the player's chunk downloaders, one chunk after another: resolves the link, then fetches each chunk by range.
+        /// </summary>
+        private class ChunksDownloader : IChunksDownloader
+        {
+            public ChunksDownloader(int maxTasks)
+            {
+                MaxTasks = maxTasks;
+            }
+
+            public event PropertyChangedEventHandler PropertyChanged;
+
+            public int MaxTasks { get; }
+
+            public double Progress => 0;
+
+            public void Download(string uri, Chunk[] chunksMap, Stream destinationStream)
+            {
+                var link = new YoutubeDirectLinkParser(null).GetContentDirectLink(uri);
+                var last = chunksMap[chunksMap.Length - 1];
+                var buffer = new byte[last.DestinationRelativePosition + last.Size];
+                foreach (var chunk in chunksMap)
+                {
+                    var webContext = new WebHelper.WebContext { RangeFrom = chunk.Position, RangeTo = chunk.Position + chunk.Size - 1 };
+                    Assert.Equal(chunk.Size, WebHelper.GetWebContentAsBytes(link, buffer, (int)chunk.DestinationRelativePosition, (int)chunk.Size, webContext));
+                }
+                destinationStream.Write(buffer, 0, buffer.Length);
+            }
+        }
+    }
+}
