@@ -140,11 +140,11 @@ def embed(req):
 @route('youtube.com', '/get_video_info', www=True)
 def get_video_info(req):
     video_id = req.query.get('video_id', '')
-    if video_id not in VIDEOS:
-        return text(urlencode({'status': 'fail', 'errorcode': 100, 'reason': 'Video unavailable'}),
-                    ctype='application/x-www-form-urlencoded')
-    if age_restricted(video_id):
-        return text(urlencode({'status': 'fail', 'errorcode': 150, 'reason': AGE_GATE}),
+    failure = ((100, 'Video unavailable') if video_id not in VIDEOS
+               else (150, AGE_GATE) if age_restricted(video_id) else None)
+    if failure:
+        return text(urlencode({'status': 'fail', 'errorcode': failure[0], 'reason': failure[1],
+                               'player_response': json.dumps(player_response(video_id, True))}),
                     ctype='application/x-www-form-urlencoded')
     v = VIDEOS[video_id]
     return text(urlencode({'status': 'ok', 'video_id': video_id, 'title': v['title'],
