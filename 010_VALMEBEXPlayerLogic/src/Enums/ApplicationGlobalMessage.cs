@@ -5,5 +5,7 @@ namespace VALMEBEX.Player.Logic.Enums
         ApplicationClosing,
         CheckForUpdates,
         UpdateLicenseStatus,
+        StopSearchController,
+        SearchTabChangeRequested
     }
 }
