@@ -20,7 +20,6 @@ using System.Windows.Input;
 using VALMEBEX.Miscellaneous;
 using VALMEBEX.Player.Logic.History;
 using VALMEBEX.Player.Logic.Models;
-using VALMEBEX.Player.Logic.Playlists;
 using VALMEBEX.Player.Logic.Search;
 using VALMEBEX.Player.PluginCommons;
 using VALMEBEX.Player.SCollector;
@@ -759,7 +758,7 @@ namespace VALMEBEX.Player.UI.ViewModels
 
                 if (args.PropertyName == "State")
                 {
-                    if (_download.Downloader.State == ContentDownloaderState.Working)
+                    if (_download.Downloader.State == ContentDownloaderState.Loading)
                     {
                         // The start is reported here only for a download that waited in the queue;
                         // one that started at once was already reported by StartDownloading, so
@@ -779,7 +778,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                         IsPausing = false;
                         IsDownloading = false;
                     }
-                    else if (_download.Downloader.State == ContentDownloaderState.Removed)
+                    else if (_download.Downloader.State == ContentDownloaderState.Cancelled)
                     {
                         // Removal by the downloader ends the download with no file and no error
                         // flag, and frees the limiter slot so another track can start.
@@ -794,7 +793,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                         Progress = 0;
                         _applicationContext.PaidFeaturesContext.TracksDownloadLimiter.ReleaseTrack();
                     }
-                    else if (_download.Downloader.State == ContentDownloaderState.Finished)
+                    else if (_download.Downloader.State == ContentDownloaderState.Complete)
                     {
                         // The statistics string must be built before DetachFromDownload nulls
                         // _download, or it would hold only the plain track data without the source
@@ -828,7 +827,7 @@ namespace VALMEBEX.Player.UI.ViewModels
 
                         _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadTrackOk, statisticsData);
                     }
-                    else if (_download.Downloader.State == ContentDownloaderState.FinishedWithError)
+                    else if (_download.Downloader.State == ContentDownloaderState.Error)
                     {
                         // A failure keeps IsFinishedWithError set so the view can offer
                         // RetryDownload; DoStop resets the other flags and deletes any partial
@@ -897,7 +896,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                 if (!_applicationContext.PaidFeaturesContext.LicenseChecker.IsLicenseValid && !_applicationContext.PaidFeaturesContext.TracksDownloadLimiter.AddNewTrackDownload())
                 {
                     _applicationContext.GlobalContext.MainDispatcher.Invoke(
-                        () => _applicationContext.PaidFeaturesContext.TracksLimitDialogController.ShowDialog(PaidFeaturesChecker.TriggerType.DownloadLimitHit));
+                        () => _applicationContext.PaidFeaturesContext.TracksLimitDialogController.ShowDialog(1));
                     if (!_applicationContext.PaidFeaturesContext.LicenseChecker.IsLicenseValid)
                     {
                         return;

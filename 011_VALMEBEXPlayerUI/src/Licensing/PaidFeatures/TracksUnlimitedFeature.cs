@@ -155,8 +155,8 @@ namespace VALMEBEX.Player.UI.Licensing.PaidFeatures
                 // Any outcome except going back to purchase ends the flow, an accepted key
                 // included, and the license check then runs.
                 case EnterKeyViewModel.DialogResult.KeyAccepted:
-                case EnterKeyViewModel.DialogResult.Closed:
-                case EnterKeyViewModel.DialogResult.Exit:
+                case EnterKeyViewModel.DialogResult.None:
+                case EnterKeyViewModel.DialogResult.Cancel:
                     _isExitRequested = true;
                     break;
 
