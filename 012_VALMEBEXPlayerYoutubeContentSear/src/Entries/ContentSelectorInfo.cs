@@ -8,6 +8,8 @@ namespace VALMEBEX.Player.YoutubeContentSearcher.Entries
 		Youtube3x3,
 		Youtube3x3Failed,
 		YoutubeFirstRecord,
-		YoutubeUseFirstIfCanBuy
+		YoutubeUseFirstIfCanBuy,
+		NoMatch,
+		NotYoutubeVideoEntryUsed
 	}
 }

@@ -1,7 +1,6 @@
 using System.Threading;
 using VALMEBEX.Miscellaneous.Tools;
 using VALMEBEX.Player.InfoSearch;
-using VALMEBEX.Player.Logic.Tools;
 using VALMEBEX.Player.Logic.Threading;
 using VALMEBEX.Player.Logic.Threading.AsyncTasks;
 using VALMEBEX.Player.PluginCommons;

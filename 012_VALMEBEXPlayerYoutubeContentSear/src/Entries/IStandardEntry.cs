@@ -1,0 +1,6 @@
+namespace VALMEBEX.Player.YoutubeContentSearcher.Entries
+{
+	public interface IStandardEntry : IEntry
+	{
+	}
+}
