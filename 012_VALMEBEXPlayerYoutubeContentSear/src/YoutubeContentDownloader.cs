@@ -201,11 +201,17 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
         }
 
         /// <summary>
-        /// The task is created unstarted, so each call builds a fresh selector task from the
-        /// current download info before starting it.
+        /// A paused download goes on, as Resume. Otherwise the task is created unstarted, so each
+        /// call builds a fresh selector task from the current download info before starting it.
         /// </summary>
         public void Start()
         {
+            if (State == ContentDownloaderState.Paused)
+            {
+                Resume();
+                return;
+            }
+
             Initialize();
             _selectorTask.Start();
         }

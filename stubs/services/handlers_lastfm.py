@@ -61,11 +61,14 @@ def artist_search(q):
 
 
 def track_search(q):
+    # Words no catalog track or artist name holds are passed over, as the service's fuzzy search does.
+    names = [t['name'] + ' ' + a['name'] for a, al, t in tracks()]
+    term = ' '.join(w for w in q.get('track', '').split() if any(w.lower() in n.lower() for n in names))
     found = [{'name': t['name'], 'artist': a['name'], 'url': page_url(a['name'], '_', t['name']),
               'streamable': 'FIXME', 'listeners': str(a['listeners'] // (t['number'] + 1)),
               'image': images(al['cover']), 'mbid': ''}
              for a, al, t in tracks()
-             if matches(q.get('track', ''), t['name'] + ' ' + a['name'])
+             if matches(term, t['name'] + ' ' + a['name'])
              and (not q.get('artist') or matches(q['artist'], a['name']))]
     return search(q, 'track', found)
 

@@ -13,6 +13,7 @@ import time
 from urllib.parse import quote, urlencode
 
 from common import CATALOG, HERE, binary, not_found, route, text
+from handlers_youtube_search import buy_markup, song_video
 
 VIDEOS = {v['id']: v for v in CATALOG['videos']}
 MEDIA_HOST = 'rr1---sn-vgqsknlz.googlevideo.com'
@@ -64,12 +65,18 @@ def scramble(sig):
 assert decipher(scramble(signature('x', 18))) == signature('x', 18)
 
 
+def media(video_id):
+    """The video's song (handlers_youtube_search) for a video of a catalog track, else tone.mp4."""
+    return song_video(VIDEOS[video_id]) or MEDIA
+
+
 def stream(video_id, itag):
     kind, mime, label, bitrate, ciphered = FORMATS[itag]
+    size = len(media(video_id))
     url = 'https://%s/videoplayback?%s' % (MEDIA_HOST, urlencode({
         'expire': int(time.time()) + 21540, 'id': video_id, 'itag': itag, 'source': 'youtube',
-        'mime': mime.split(';')[0], 'clen': len(MEDIA), 'dur': '3.000'}))
-    entry = {'itag': int(itag), 'mimeType': mime, 'bitrate': bitrate, 'contentLength': str(len(MEDIA)),
+        'mime': mime.split(';')[0], 'clen': size, 'dur': '3.000'}))
+    entry = {'itag': int(itag), 'mimeType': mime, 'bitrate': bitrate, 'contentLength': str(size),
              'approxDurationMs': '3000', 'quality': 'medium' if label else 'tiny'}
     if label:
         entry['qualityLabel'] = label
@@ -122,9 +129,9 @@ def watch(req):
     gated = age_restricted(video_id)
     title = VIDEOS[video_id]['title'] + ' - YouTube' if video_id in VIDEOS else 'YouTube'
     gate = '<div id="player-age-gate-content">%s</div>' % AGE_GATE if gated else ''
-    return page(title, '%s<div id="player"></div><script nonce="yt">var ytInitialPlayerResponse = %s;'
+    return page(title, '%s%s<div id="player"></div><script nonce="yt">var ytInitialPlayerResponse = %s;'
                        'var meta = document.createElement(\'meta\');</script>'
-                % (gate, json.dumps(player_response(video_id, gated))))
+                % (gate, buy_markup(video_id), json.dumps(player_response(video_id, gated))))
 
 
 @route('youtube.com', '/embed/*', www=True)
@@ -150,7 +157,7 @@ def get_video_info(req):
     return text(urlencode({'status': 'ok', 'video_id': video_id, 'title': v['title'],
                            'length_seconds': v['duration'],
                            'keywords': ','.join(k for k in (v['artist'], v['track']) if k),
-                           'player_response': json.dumps(player_response(video_id))}),
+                           'player_response': json.dumps(player_response(video_id), separators=(',', ':'))}),
                 ctype='application/x-www-form-urlencoded')
 
 
@@ -161,4 +168,4 @@ def videoplayback(req):
         return not_found()
     if req.query.get('sig', req.query.get('signature')) != signature(video_id, itag):
         return text('wrong signature\n', 403)
-    return binary(MEDIA, FORMATS[itag][1].split(';')[0])
+    return binary(media(video_id), FORMATS[itag][1].split(';')[0])

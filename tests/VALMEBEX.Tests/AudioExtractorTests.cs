@@ -16,7 +16,8 @@ namespace VALMEBEX.Tests
     [Collection("services")]
     public class AudioExtractorTests
     {
-        private const string VideoId = "nL4rkPpr01A";
+        // A video of no catalog track: its streams serve tone.mp4.
+        private const string VideoId = "c4tP1an0x7Z";
         private const string AgeRestrictedVideoId = "nLkLiv3Hall";
         private const string UnknownVideoId = "n0SuchV1deo";
         private const string StreamUrl = "https://rr1---sn-vgqsknlz.googlevideo.com/videoplayback?";

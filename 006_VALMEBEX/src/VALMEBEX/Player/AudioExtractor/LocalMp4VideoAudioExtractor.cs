@@ -48,6 +48,7 @@ namespace VALMEBEX.Player.AudioExtractor
             }
 
             chunks[chunksAmount - 1].Size = webResponse.ContentLength - chunks[chunksAmount - 1].Position;
+            webResponse.Close();
 
             return chunks;
         }
