@@ -14,6 +14,8 @@ namespace VALMEBEX.Player.UI.LanguageManager
     {
         private static readonly TranslationManager _instance = new TranslationManager();
 
+        private CultureInfo _currentLanguage;
+
         public static TranslationManager Instance
         {
             get { return _instance; }
@@ -24,19 +26,21 @@ namespace VALMEBEX.Player.UI.LanguageManager
         public ITranslationProvider TranslationProvider { get; set; }
 
         /// <summary>
-        /// Setting it makes the language the UI culture of this thread and of threads started
-        /// later, so the resources are read in it.
+        /// Until a language is set, the UI culture of the calling thread. Setting it makes the
+        /// language the UI culture of this thread and of threads started later, so the resources
+        /// are read in it.
         /// </summary>
         public CultureInfo CurrentLanguage
         {
-            get { return Thread.CurrentThread.CurrentUICulture; }
+            get { return _currentLanguage ?? Thread.CurrentThread.CurrentUICulture; }
             set
             {
-                if (value.Equals(Thread.CurrentThread.CurrentUICulture))
+                if (value.Equals(_currentLanguage))
                 {
                     return;
                 }
 
+                _currentLanguage = value;
                 Thread.CurrentThread.CurrentUICulture = value;
                 CultureInfo.DefaultThreadCurrentUICulture = value;
                 var handler = LanguageChanged;

@@ -1,10 +1,11 @@
 /*
  * Edits of a bound collection made on the dispatcher's thread: inline when already there, else
- * through Invoke, so the caller sees the change done when the call returns. The action goes as a
- * Delegate, the overload Mono's WindowsBase has too.
+ * posted there and waited for, so the caller sees the change done when the call returns. (Posting
+ * and waiting, not Invoke: Mono's Dispatcher cannot Invoke from another thread.)
  */
 using System;
 using System.Collections.ObjectModel;
+using System.Threading;
 using System.Windows.Threading;
 
 namespace VALMEBEX.Player.UI.Tools
@@ -44,7 +45,21 @@ namespace VALMEBEX.Player.UI.Tools
             }
             else
             {
-                dispatcher.Invoke((Delegate)action);
+                using (var done = new ManualResetEventSlim())
+                {
+                    dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
+                    {
+                        try
+                        {
+                            action();
+                        }
+                        finally
+                        {
+                            done.Set();
+                        }
+                    }));
+                    done.Wait();
+                }
             }
         }
     }

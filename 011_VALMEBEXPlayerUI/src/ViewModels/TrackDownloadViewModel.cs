@@ -96,7 +96,8 @@ namespace VALMEBEX.Player.UI.ViewModels
         /// are inserted as they are, without escaping.
         /// </summary>
         private string _trackDataString;
-        private ShareTracksView _shareTracksView;
+        // Typed object, not the window, so the row loads where WPF is not.
+        private object _shareTracksView;
         /// <summary>
         /// Created on the first share and reused by later shares, while a new window is built each
         /// time.
@@ -1143,13 +1144,14 @@ namespace VALMEBEX.Player.UI.ViewModels
             // attached more than once.
             _shareTracksViewModel.PropertyChanged += OnShareTracksViewModelPropertyChanged;
 
-            _shareTracksView = new ShareTracksView();
-            _shareTracksView.Owner = Application.Current.MainWindow;
-            _shareTracksView.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner;
-            _shareTracksView.DataContext = _shareTracksViewModel;
+            var shareTracksView = new ShareTracksView();
+            _shareTracksView = shareTracksView;
+            shareTracksView.Owner = Application.Current.MainWindow;
+            shareTracksView.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner;
+            shareTracksView.DataContext = _shareTracksViewModel;
 
             _shareTracksViewModel.Process();
-            _shareTracksView.ShowDialog();
+            shareTracksView.ShowDialog();
 
             _shareTracksViewModel.Deinitialize();
         }
@@ -1163,7 +1165,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                 {
                     if (!string.IsNullOrEmpty(stvm.SharingLink))
                     {
-                        _shareTracksView.Close();
+                        ((System.Windows.Window)_shareTracksView).Close();
                     }
                 }
             }
@@ -1175,7 +1177,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                 {
                     if (stvm.IsDone)
                     {
-                        _shareTracksView.Close();
+                        ((System.Windows.Window)_shareTracksView).Close();
                     }
                 }
             }

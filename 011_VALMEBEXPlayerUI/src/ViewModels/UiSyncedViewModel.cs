@@ -64,7 +64,7 @@ namespace VALMEBEX.Player.UI.ViewModels
             // thread and read the property's value at that time, not at the time of the call. The
             // null check runs inside the queued action, so a handler attached after the call still
             // receives the event.
-            UiThreadDispatcher.BeginInvoke(new Action(() =>
+            UiThreadDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                 {
                     if (PropertyChanged != null)
                     {

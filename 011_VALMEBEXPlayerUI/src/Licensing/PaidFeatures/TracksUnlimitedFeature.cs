@@ -33,7 +33,8 @@ namespace VALMEBEX.Player.UI.Licensing.PaidFeatures
         private bool _isExitRequested;
         private bool _isBuyRequested;
         private bool _enterKeyFormRequested;
-        private Window _currentDialog;
+        // Typed object, not Window, so the context builds where WPF is not loaded.
+        private object _currentDialog;
         private string _fastSpringPaymentLink;
 
         public TracksUnlimitedFeature(IApplicationContext applicationContext)
@@ -129,7 +130,7 @@ namespace VALMEBEX.Player.UI.Licensing.PaidFeatures
                 view.DataContext = viewModel;
                 _currentDialog = view;
                 
-                _currentDialog.ShowDialog();
+                view.ShowDialog();
             }
             finally
             {
@@ -193,13 +194,13 @@ namespace VALMEBEX.Player.UI.Licensing.PaidFeatures
             CollectForeverPaymentRequestedEvent();
 
             _isBuyRequested = true;
-            _currentDialog.Close();
+            ((Window)_currentDialog).Close();
         }
 
         private void OnEnterKeyFormRequested(object sender, EventArgs args)
         {
             _enterKeyFormRequested = true;
-            _currentDialog.Close();
+            ((Window)_currentDialog).Close();
         }
 
         private void CollectForeverPaymentRequestedEvent()
