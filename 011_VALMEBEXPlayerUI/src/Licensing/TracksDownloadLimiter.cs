@@ -60,7 +60,10 @@ namespace VALMEBEX.Player.UI.Licensing
             }
             else
             {
-                TimeToWait = _globalContext.SystemSettings.TracksAvailableTimeToWait - parkedTime;
+                // Kept within the three slots' 900 s, as every change is, also when the saved
+                // time lies ahead of now.
+                TimeSpan restored = _globalContext.SystemSettings.TracksAvailableTimeToWait - parkedTime;
+                TimeToWait = restored < AllTracksReleassTimeout ? restored : AllTracksReleassTimeout;
             }
 
             // Saves the restored value with the current time, derives the slot count and starts
@@ -137,7 +140,7 @@ namespace VALMEBEX.Player.UI.Licensing
             // Checking and incrementing run as one dispatcher operation, so two callers cannot
             // both take the last free slot. The nested CanAddNewTrack call runs inline, because
             // Dispatcher.Invoke on its own thread executes directly.
-            _globalContext.MainDispatcher.Invoke(() =>
+            _globalContext.MainDispatcher.Invoke(new Action(() =>
             {
                 if (!CanAddNewTrack())
                 {
@@ -149,29 +152,29 @@ namespace VALMEBEX.Player.UI.Licensing
                 IncrementTimeToWait(TrackReleaseTimeout);
 
                 result = true;
-            });
+            }));
 
             return result;
         }
 
         public void ReleaseTrack()
         {
-            _globalContext.MainDispatcher.Invoke(() =>
+            _globalContext.MainDispatcher.Invoke(new Action(() =>
             {
                 // Gives back one slot's 300 s at once, floored at zero; e.g. 420 s drops to 120 s,
                 // and the free count rises from 1 to 2.
                 DecrementTimeToWait(TrackReleaseTimeout);
-            });
+            }));
         }
 
         public bool CanAddNewTrack()
         {
             bool result = false;
 
-            _globalContext.MainDispatcher.Invoke(() =>
+            _globalContext.MainDispatcher.Invoke(new Action(() =>
             {
                 result = TracksAvailableCount != 0;
-            });
+            }));
 
             return result;
         }
@@ -193,7 +196,7 @@ namespace VALMEBEX.Player.UI.Licensing
             }
 
             TimeSpan timeToWait = TimeSpan.Zero;
-            _globalContext.MainDispatcher.Invoke(() =>
+            _globalContext.MainDispatcher.Invoke(new Action(() =>
             {
                 int weWantToAddTracks = TracksAvailableDefault - tracksCount;
                 // The wait may remain at up to 300 s for each slot that need not be free; e.g. for
@@ -207,7 +210,7 @@ namespace VALMEBEX.Player.UI.Licensing
                 }
 
                 timeToWait = TimeToWait - delta;
-            });
+            }));
 
             return timeToWait;
         }

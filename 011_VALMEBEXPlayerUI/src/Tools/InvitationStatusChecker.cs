@@ -1,8 +1,9 @@
 /*
- * Checks with the invitation service whether the user's invitation was accepted. A stored
- * acceptance the service does not confirm is dropped; a confirmed one is stored and handed to the
- * paid features.
+ * Checks with the invitation service whether the user's invitation was accepted, once the program
+ * runs and whenever asked. A stored acceptance the service does not confirm is dropped; a
+ * confirmed one is stored and handed to the paid features.
  */
+using System;
 using System.ComponentModel;
 using VALMEBEX.Player.UI.Contexts;
 using VALMEBEX.Player.UI.Licensing;
@@ -17,6 +18,9 @@ namespace VALMEBEX.Player.UI.Tools
         public InvitationStatusChecker(IApplicationContext applicationContext)
         {
             _applicationContext = applicationContext;
+
+            // Posted: the paid features context is not set until the contexts are built.
+            _applicationContext.GlobalContext.MainDispatcher.BeginInvoke(new Action(Check));
         }
 
         /// <summary>

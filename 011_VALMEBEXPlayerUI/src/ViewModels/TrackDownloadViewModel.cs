@@ -896,7 +896,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                 if (!_applicationContext.PaidFeaturesContext.LicenseChecker.IsLicenseValid && !_applicationContext.PaidFeaturesContext.TracksDownloadLimiter.AddNewTrackDownload())
                 {
                     _applicationContext.GlobalContext.MainDispatcher.Invoke(
-                        () => _applicationContext.PaidFeaturesContext.TracksLimitDialogController.ShowDialog(1));
+                        new Action(() => _applicationContext.PaidFeaturesContext.TracksLimitDialogController.ShowDialog(PaidFeaturesChecker.TriggerType.DownloadLimitHit)));
                     if (!_applicationContext.PaidFeaturesContext.LicenseChecker.IsLicenseValid)
                     {
                         return;

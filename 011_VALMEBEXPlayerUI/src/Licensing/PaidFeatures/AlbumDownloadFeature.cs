@@ -1,7 +1,7 @@
 /*
- * The album download feature. It is unlocked by inviting a friend: RequestUnlock shows the invite
- * window until the user leaves it, and an accepted invitation tells every listener to check the
- * licence status again.
+ * The album download feature. It is unlocked by inviting a friend or by a licence: RequestUnlock
+ * shows the invite window until the user leaves it, going on to the purchase flow when the user
+ * turns to buying. An accepted invitation tells every listener to check the licence status again.
  */
 using System;
 using System.Windows;
@@ -26,8 +26,15 @@ namespace VALMEBEX.Player.UI.Licensing.PaidFeatures
         {
             var viewModel = new InviteFriendViewModel(_applicationContext);
             var view = new InviteFriendView { DataContext = viewModel, Owner = Application.Current.MainWindow };
+            var isBuyRequested = false;
             EventHandler close = (s, e) => view.Close();
+            EventHandler buy = (s, e) =>
+            {
+                isBuyRequested = true;
+                view.Close();
+            };
             viewModel.ExitRequested += close;
+            viewModel.ChangeAlternativeRequested += buy;
             try
             {
                 view.ShowDialog();
@@ -35,7 +42,14 @@ namespace VALMEBEX.Player.UI.Licensing.PaidFeatures
             finally
             {
                 viewModel.ExitRequested -= close;
+                viewModel.ChangeAlternativeRequested -= buy;
+                viewModel.Deinitialize();
                 view.DataContext = null;
+            }
+
+            if (isBuyRequested)
+            {
+                _applicationContext.PaidFeaturesContext.TracksUnlimitedFeature.RequestUnlock();
             }
         }
 

@@ -1,7 +1,11 @@
 /*
  * Shows the free-limit dialogs: the limit reached for some tracks, an album larger than the limit,
- * and an expired key. Choosing to pay or to enter a key there starts the unlimited-tracks flow.
+ * and an expired key. A payment chosen there opens the payment page and then the key form; the
+ * "already bought" link opens the key form alone, and going back from the key form leads to the
+ * unlimited-tracks offer.
  */
+using System.Diagnostics;
+using VALMEBEX.Player.SCollector;
 using VALMEBEX.Player.UI.Contexts;
 using VALMEBEX.Player.UI.ViewModels;
 using VALMEBEX.Player.UI.Views;
@@ -10,6 +14,8 @@ namespace VALMEBEX.Player.UI.Licensing.PaidFeatures
 {
     public class TracksLimitDialogController : ITracksLimitDialogController
     {
+        private const string OneDayButtonId = "tracksunlimitedoneday";
+
         private readonly IApplicationContext _applicationContext;
 
         public TracksLimitDialogController(IApplicationContext applicationContext)
@@ -34,9 +40,34 @@ namespace VALMEBEX.Player.UI.Licensing.PaidFeatures
 
         private void Show(BuyTracksUnlimitedInfoBaseViewModel viewModel)
         {
-            var result = viewModel.ShowModalDialog(new BuyTracksUnlimitedInfoView());
-            if (result != BuyTracksUnlimitedInfoBaseViewModel.DialogResult.Close
-                && result != BuyTracksUnlimitedInfoBaseViewModel.DialogResult.None)
+            switch (viewModel.ShowModalDialog(new BuyTracksUnlimitedInfoView()))
+            {
+                case BuyTracksUnlimitedInfoBaseViewModel.DialogResult.OneDayPayment:
+                    _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.OneDayPaymentRequested);
+                    OpenPaymentPage(OneDayButtonId);
+                    ShowKeyForm();
+                    break;
+
+                case BuyTracksUnlimitedInfoBaseViewModel.DialogResult.ForeverPayment:
+                    _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.ForeverPaymentRequested, "form=LimitDialog");
+                    OpenPaymentPage(string.Empty);
+                    ShowKeyForm();
+                    break;
+
+                case BuyTracksUnlimitedInfoBaseViewModel.DialogResult.EnterKeyFormRequested:
+                    ShowKeyForm();
+                    break;
+            }
+        }
+
+        private void OpenPaymentPage(string buttonId)
+        {
+            Process.Start(_applicationContext.PaidFeaturesContext.FastSpringPaymentLinkGenerator.Generate(buttonId));
+        }
+
+        private void ShowKeyForm()
+        {
+            if (EnterKeyViewModel.ShowModalDialog(new EnterKeyView(), _applicationContext) == EnterKeyViewModel.DialogResult.BackToPurchase)
             {
                 _applicationContext.PaidFeaturesContext.TracksUnlimitedFeature.RequestUnlock();
             }
