@@ -7,6 +7,8 @@
  * only on an idle, empty web tab. Only one result album collection is listened to at a time, and
  * it is swapped whenever a search view model publishes a new result model.
  */
+using VALMEBEX.Miscellaneous.Tools;
+using VALMEBEX.Player.Logic.Enums;
 using VALMEBEX.Player.SCollector;
 using VALMEBEX.Player.UI.Contexts;
 using VALMEBEX.Player.UI.Settings;
@@ -126,6 +128,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                     return;
                 }
                 _selectedTabIndex = value;
+                Mediator<ApplicationGlobalMessage>.Instance.NotifyColleagues(ApplicationGlobalMessage.SearchTabChangeRequested, null);
                 NotifyPropertyChanged("SelectedTabIndex");
                 // Runs after the notification, by which time OnMainViewModelPropertyChanged has
                 // already refreshed HasSearchResult and IsSearchRequestNotNull for the new tab.
