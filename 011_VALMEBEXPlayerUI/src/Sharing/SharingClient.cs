@@ -237,7 +237,7 @@ namespace VALMEBEX.Player.UI.Sharing
         {
             if (Thread.CurrentThread != _mainDispatcher.Thread)
             {
-                _mainDispatcher.BeginInvoke(new Action(() => ProcessSuccess(action)));
+                _mainDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => ProcessSuccess(action)));
                 return;
             }
             try
@@ -257,7 +257,7 @@ namespace VALMEBEX.Player.UI.Sharing
         {
             if (Thread.CurrentThread != _mainDispatcher.Thread)
             {
-                _mainDispatcher.BeginInvoke(new Action(() => ProcessError(exception)));
+                _mainDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => ProcessError(exception)));
                 return;
             }
             try

@@ -950,7 +950,7 @@ namespace VALMEBEX.Player.UI.ViewModels
         {
             // Runs later on the main dispatcher, so the track counts and license check use the
             // state at that moment.
-            _applicationContext.GlobalContext.MainDispatcher.BeginInvoke(new Action(() =>
+            _applicationContext.GlobalContext.MainDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
                                                                                          {
                                                                                              // A second trigger, for example a duplicate request
                                                                                              // outcome, finds the flag already cleared and does
