@@ -1,19 +1,19 @@
 /*
- * Code-behind for a popup settings window that closes itself when it loses focus and returns
- * activation to the main window. Clicking the change-path link sets a flag that suppresses this
- * auto-close, and the window's next activation clears the flag.
+ * Code-behind for the settings, shown in a popup window (SaveSettingsView) that closes itself
+ * when it loses focus and returns activation to the main window. Clicking the change-path link
+ * sets a flag that suppresses this auto-close, and the window's next activation clears the flag.
  */
 using System;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using VALMEBEX.Miscellaneous.Win.CustomControls;
 
 namespace VALMEBEX.Player.UI.Views
 {
     public partial class SettingsView
     {
         private bool _isClosing;
+        private Window _window;
 
         #region Properties
 
@@ -26,17 +26,29 @@ namespace VALMEBEX.Player.UI.Views
         public SettingsView()
         {
             InitializeComponent();
+            Loaded += OnLoaded;
 
-            var style = TryFindResource("PopupWindowStyle");
-            Style = (Style)style;
-
-            ShowInTaskbar = false;
             HasDialogOpened = false;
         }
 
         #endregion
 
         #region Private methods
+
+        /// <summary>
+        /// The window that hosts this view becomes the popup.
+        /// </summary>
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            _window = Window.GetWindow(this);
+            var style = TryFindResource("PopupWindowStyle");
+            _window.Style = (Style)style;
+
+            _window.ShowInTaskbar = false;
+            _window.Deactivated += NonRectWindow_Deactivated;
+            _window.Activated += NonRectWindow_Activated;
+            _window.Closing += NonRectWindow_Closing;
+        }
 
         private void btnChangePath_Click(object sender, RoutedEventArgs e)
         {
@@ -50,7 +62,7 @@ namespace VALMEBEX.Player.UI.Views
             if (!HasDialogOpened && !_isClosing)
             {
                 Application.Current.MainWindow.Activate();
-                Close();
+                _window.Close();
             }
         }
 
