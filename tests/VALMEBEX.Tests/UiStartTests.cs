@@ -81,11 +81,11 @@ namespace VALMEBEX.Tests
             return result;
         }
 
-        public static void WaitFor(Func<bool> condition, int seconds = 30)
+        public static void WaitFor(Func<bool> condition, string what)
         {
-            for (var i = 0; i < seconds * 20 && !OnUi(condition); i++)
+            for (var i = 0; i < 600 && !OnUi(condition); i++)
                 Thread.Sleep(50);
-            Assert.True(OnUi(condition));
+            Assert.True(OnUi(condition), what);
         }
     }
 
@@ -156,35 +156,40 @@ namespace VALMEBEX.Tests
             });
             Func<TrackViewModel> findTrack = () => search.SearchResultViewModel.Albums
                 .SelectMany(x => x.Tracks).FirstOrDefault(x => x.Track.Name == "Paper Satellites");
-            UiStart.WaitFor(() => findTrack() != null);
+            UiStart.WaitFor(() => findTrack() != null, "the track in the result");
             var row = UiStart.OnUi(findTrack).TrackPlaybackViewModel;
+            var player = UiStart.Context.PlaybackContext.Player;
 
             UiStart.OnUi(() =>
             {
                 row.PlayCommand.Execute(null);
                 return true;
             });
-            UiStart.WaitFor(() => row.IsPlayed);
-            UiStart.WaitFor(() => row.IsFinished);
-            Assert.Equal(100.0, UiStart.OnUi(() => row.Progress), 0);
-
-            var player = UiStart.Context.PlaybackContext.Player;
-            var bar = UiStart.Main.PlaybackViewModel;
-            UiStart.WaitFor(() => bar.HasNext);
+            UiStart.WaitFor(() => row.IsPlayed && row.Progress > 0, "playing");
+            // The catalog's video is longer than the served audio: seek to its last percent.
             UiStart.OnUi(() =>
             {
-                bar.NextTrackCommand.Execute(null);
+                row.SeekBeginCommand.Execute(null);
+                row.SeekEndCommand.Execute(99.0);
                 return true;
             });
-            UiStart.WaitFor(() => player.CurrentTrack.Name != "Paper Satellites");
-            var next = UiStart.OnUi(() => player.CurrentTrack.Name);
+            // Played to the end, the player goes on to the result's next track.
+            UiStart.WaitFor(() => player.CurrentTrack.Name == "Glass Harbour", "next track after the end");
+
+            var bar = UiStart.Main.PlaybackViewModel;
+            UiStart.WaitFor(() => bar.HasPrevious, "a previous track");
             UiStart.OnUi(() =>
             {
                 bar.PrevTrackCommand.Execute(null);
                 return true;
             });
-            UiStart.WaitFor(() => player.CurrentTrack.Name == "Paper Satellites");
-            Assert.NotEqual("Paper Satellites", next);
+            UiStart.WaitFor(() => player.CurrentTrack.Name == "Paper Satellites", "previous");
+            UiStart.OnUi(() =>
+            {
+                bar.NextTrackCommand.Execute(null);
+                return true;
+            });
+            UiStart.WaitFor(() => player.CurrentTrack.Name == "Glass Harbour", "next");
         }
     }
 }
