@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using Xunit;
 
 namespace VALMEBEX.Tests
@@ -29,6 +30,12 @@ namespace VALMEBEX.Tests
                 start.WaitForExit();
             }
             Assert.True(IsRunning(), "stubs/services does not answer");
+
+            // The code finds fpcalc.exe and the statistics helper beside the program: the tests' folder
+            // holds both, and the domain is entered through the helper, which returns at once when it
+            // gets no arguments.
+            if (Assembly.GetEntryAssembly() == null)
+                AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VALMEBEX.Player.EService.exe"));
         }
 
         public static string RootDirectory

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Reflection.Emit;
 using System.Threading;
 using MyDownloader.Core;
 using VALMEBEX.Player.AudioExtractor;
@@ -32,32 +31,7 @@ namespace VALMEBEX.Tests
         private static readonly NativeTrack GlassHarbour = new NativeTrack { ArtistName = "Nova Lark", AlbumName = "Glass Harbour", TrackName = "Glass Harbour", Duration = TimeSpan.FromSeconds(251) };
         private static readonly NativeTrack QuietRooms = new NativeTrack { ArtistName = "Mara Vell", AlbumName = "Blue Hours", TrackName = "Quiet Rooms", Duration = TimeSpan.FromSeconds(301) };
 
-        /// <summary>
-        /// The download context looks for fpcalc.exe beside the program: an empty program, run once in
-        /// the tests' domain, from a folder with the fpcalc.exe the build puts beside the tests.
-        /// </summary>
-        private static readonly Lazy<Assembly> Program = new Lazy<Assembly>(() =>
-        {
-            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(folder);
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "fpcalc.exe"), Path.Combine(folder, "fpcalc.exe"));
-            var builder = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("Program"), AssemblyBuilderAccess.Save, folder);
-            var type = builder.DefineDynamicModule("Program", "Program.exe").DefineType("Program");
-            var main = type.DefineMethod("Main", MethodAttributes.Static, typeof(void), Type.EmptyTypes);
-            main.GetILGenerator().Emit(OpCodes.Ret);
-            type.CreateType();
-            builder.SetEntryPoint(main);
-            builder.Save("Program.exe");
-            AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(folder, "Program.exe"));
-            return Assembly.GetEntryAssembly();
-        });
-
         private readonly string _directory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-
-        public YoutubeContentSearcherTests()
-        {
-            Assert.NotNull(Program.Value);
-        }
 
         public void Dispose()
         {
