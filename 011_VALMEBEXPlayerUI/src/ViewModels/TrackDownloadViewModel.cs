@@ -896,7 +896,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                 // the license became valid while the dialog was open.
                 if (!_applicationContext.PaidFeaturesContext.LicenseChecker.IsLicenseValid && !_applicationContext.PaidFeaturesContext.TracksDownloadLimiter.AddNewTrackDownload())
                 {
-                    _applicationContext.GlobalContext.MainDispatcher.Invoke(
+                    _applicationContext.GlobalContext.MainDispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Send,
                         new Action(() => _applicationContext.PaidFeaturesContext.TracksLimitDialogController.ShowDialog(PaidFeaturesChecker.TriggerType.DownloadLimitHit)));
                     if (!_applicationContext.PaidFeaturesContext.LicenseChecker.IsLicenseValid)
                     {
