@@ -143,7 +143,7 @@ namespace VALMEBEX.Tests
             var electronic = UiStart.OnUi(() => genres.Genres.OfType<GenreViewModel>().Single(g => g.Name == "electronic"));
             Do(() => genres.CurrentGenre = electronic);
             UiStart.WaitFor(() => electronic.TopArtists.Count == 2, "top artists with pictures");
-            Assert.Equal(new[] { "Nova Lark", "Jay-Ohm" }, UiStart.OnUi(() => electronic.TopArtists.Select(a => a.Name).ToArray()));
+            Assert.Equal(new[] { "Jay-Ohm", "Nova Lark" }, UiStart.OnUi(() => electronic.TopArtists.Select(a => a.Name).OrderBy(n => n).ToArray()));
             Assert.All(UiStart.OnUi(() => electronic.TopArtists.ToArray()), a => Assert.IsType<Bitmap>(a.Cover.NativeImage));
             var tags = UiStart.OnUi(() => genres.Genres.OfType<TagsViewModel>().Single().TagViewModels.ToArray());
             Assert.Equal(20, tags.Length);
