@@ -1174,8 +1174,11 @@ namespace VALMEBEX.Player.UI.ViewModels
                 linkName = String.Format(linkName, AlbumName, "", ArtistName);
                 linkName = RemoveIncorrectCharactersUrl(linkName);
             }
-            linkName = String.Format(linkName, AlbumName, "(" + AlbumYear + ")", ArtistName);
-            linkName = RemoveIncorrectCharactersUrl(linkName);
+            else
+            {
+                linkName = String.Format(linkName, AlbumName, "(" + AlbumYear + ")", ArtistName);
+                linkName = RemoveIncorrectCharactersUrl(linkName);
+            }
             
             // The album's large cover URL is used when present. Otherwise the fixed fallback image
             // is used.
