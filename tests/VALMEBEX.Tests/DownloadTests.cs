@@ -8,8 +8,8 @@ namespace VALMEBEX.Tests
 {
     /// <summary>
     /// Downloads from the search result's rows and albums, each test into a folder of its own. No
-    /// licence: every start takes one of the three free downloads; at the end the test gives back
-    /// what its downloads hold, as the licensing tests do, and removes its folder.
+    /// licence: every start takes one of the three free downloads, so each test first gives back
+    /// what earlier downloads hold, as the licensing tests do.
     /// </summary>
     [Collection("services")]
     public class DownloadTests : IDisposable
@@ -24,10 +24,6 @@ namespace VALMEBEX.Tests
             var settings = UiStart.Context.GlobalContext.UserSettings;
             settings.IsSaveToFolderAutomatically = true;
             settings.SaveToFolder = _folder;
-        }
-
-        public void Dispose()
-        {
             var limiter = UiStart.Context.PaidFeaturesContext.TracksDownloadLimiter;
             UiStart.OnUi(() =>
             {
@@ -35,6 +31,10 @@ namespace VALMEBEX.Tests
                     limiter.ReleaseTrack();
                 return true;
             });
+        }
+
+        public void Dispose()
+        {
             if (Directory.Exists(_folder))
                 Directory.Delete(_folder, true);
         }
