@@ -7,6 +7,7 @@
 using System;
 using System.Collections.Generic;
 using System.Timers;
+using System.Windows.Threading;
 using VALMEBEX.Player.UI.Contexts;
 
 namespace VALMEBEX.Player.UI.Licensing
@@ -24,7 +25,7 @@ namespace VALMEBEX.Player.UI.Licensing
             ExpiredKeys = new List<string>();
 
             _timer = new Timer { AutoReset = false };
-            _timer.Elapsed += (s, e) => _applicationContext.GlobalContext.MainDispatcher.BeginInvoke(new Action(Restart));
+            _timer.Elapsed += (s, e) => _applicationContext.GlobalContext.MainDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(Restart));
             StartTimer();
         }
 

@@ -226,7 +226,7 @@ namespace VALMEBEX.Player.UI.Licensing
             // wait, so the worker task ends before listeners run.
             if (Thread.CurrentThread != _mainDispatcher.Thread)
             {
-                _mainDispatcher.BeginInvoke(new Action(() =>
+                _mainDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                 {
                     ProcessSuccess(action);
                 }));
@@ -252,7 +252,7 @@ namespace VALMEBEX.Player.UI.Licensing
         {
             if (Thread.CurrentThread != _mainDispatcher.Thread)
             {
-                _mainDispatcher.BeginInvoke(new Action(() =>
+                _mainDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                 {
                     ProcessError(exception);
                 }));

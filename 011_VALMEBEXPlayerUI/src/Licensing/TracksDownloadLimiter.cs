@@ -9,6 +9,7 @@
 using System;
 using System.ComponentModel;
 using System.Timers;
+using System.Windows.Threading;
 using VALMEBEX.Clock;
 using VALMEBEX.Player.UI.Contexts;
 
@@ -140,7 +141,7 @@ namespace VALMEBEX.Player.UI.Licensing
             // Checking and incrementing run as one dispatcher operation, so two callers cannot
             // both take the last free slot. The nested CanAddNewTrack call runs inline, because
             // Dispatcher.Invoke on its own thread executes directly.
-            _globalContext.MainDispatcher.Invoke(new Action(() =>
+            OnMainThread(() =>
             {
                 if (!CanAddNewTrack())
                 {
@@ -152,29 +153,29 @@ namespace VALMEBEX.Player.UI.Licensing
                 IncrementTimeToWait(TrackReleaseTimeout);
 
                 result = true;
-            }));
+            });
 
             return result;
         }
 
         public void ReleaseTrack()
         {
-            _globalContext.MainDispatcher.Invoke(new Action(() =>
+            OnMainThread(() =>
             {
                 // Gives back one slot's 300 s at once, floored at zero; e.g. 420 s drops to 120 s,
                 // and the free count rises from 1 to 2.
                 DecrementTimeToWait(TrackReleaseTimeout);
-            }));
+            });
         }
 
         public bool CanAddNewTrack()
         {
             bool result = false;
 
-            _globalContext.MainDispatcher.Invoke(new Action(() =>
+            OnMainThread(() =>
             {
                 result = TracksAvailableCount != 0;
-            }));
+            });
 
             return result;
         }
@@ -196,7 +197,7 @@ namespace VALMEBEX.Player.UI.Licensing
             }
 
             TimeSpan timeToWait = TimeSpan.Zero;
-            _globalContext.MainDispatcher.Invoke(new Action(() =>
+            OnMainThread(() =>
             {
                 int weWantToAddTracks = TracksAvailableDefault - tracksCount;
                 // The wait may remain at up to 300 s for each slot that need not be free; e.g. for
@@ -210,7 +211,7 @@ namespace VALMEBEX.Player.UI.Licensing
                 }
 
                 timeToWait = TimeToWait - delta;
-            }));
+            });
 
             return timeToWait;
         }
@@ -223,7 +224,7 @@ namespace VALMEBEX.Player.UI.Licensing
         {
             // The one-second decrement is posted rather than run on the pool thread, keeping every
             // TimeToWait change on the dispatcher.
-            _globalContext.MainDispatcher.BeginInvoke(new Action(() =>
+            _globalContext.MainDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
                 DecrementTimeToWait(UpdateTimerInterval);
             }));
@@ -302,6 +303,22 @@ namespace VALMEBEX.Player.UI.Licensing
             else if (_timer.Enabled)
             {
                 _timer.Stop();
+            }
+        }
+
+        /// <summary>
+        /// Runs the action on the main dispatcher's thread and waits for it; on that thread it runs
+        /// at once, as Dispatcher.Invoke does.
+        /// </summary>
+        private void OnMainThread(Action action)
+        {
+            if (_globalContext.MainDispatcher.CheckAccess())
+            {
+                action();
+            }
+            else
+            {
+                _globalContext.MainDispatcher.Invoke(DispatcherPriority.Send, action);
             }
         }
 

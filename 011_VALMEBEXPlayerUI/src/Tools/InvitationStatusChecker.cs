@@ -5,6 +5,7 @@
  */
 using System;
 using System.ComponentModel;
+using System.Windows.Threading;
 using VALMEBEX.Player.UI.Contexts;
 using VALMEBEX.Player.UI.Licensing;
 
@@ -20,7 +21,7 @@ namespace VALMEBEX.Player.UI.Tools
             _applicationContext = applicationContext;
 
             // Posted: the paid features context is not set until the contexts are built.
-            _applicationContext.GlobalContext.MainDispatcher.BeginInvoke(new Action(Check));
+            _applicationContext.GlobalContext.MainDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(Check));
         }
 
         /// <summary>

@@ -897,7 +897,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                 if (!_applicationContext.PaidFeaturesContext.LicenseChecker.IsLicenseValid && !_applicationContext.PaidFeaturesContext.TracksDownloadLimiter.AddNewTrackDownload())
                 {
                     _applicationContext.GlobalContext.MainDispatcher.Invoke(
-                        new Action(() => _applicationContext.PaidFeaturesContext.TracksLimitDialogController.ShowDialog(PaidFeaturesChecker.TriggerType.DownloadLimitHit)));
+                        () => _applicationContext.PaidFeaturesContext.TracksLimitDialogController.ShowDialog(PaidFeaturesChecker.TriggerType.DownloadLimitHit));
                     if (!_applicationContext.PaidFeaturesContext.LicenseChecker.IsLicenseValid)
                     {
                         return;
