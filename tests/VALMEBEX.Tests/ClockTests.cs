@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using Microsoft.Win32;
 using VALMEBEX.Clock;
+using VALMEBEX.Player.UI.Contexts.Default;
 using Xunit;
 
 namespace VALMEBEX.Tests
@@ -12,7 +13,8 @@ namespace VALMEBEX.Tests
         [Fact]
         public void StartsFromTheLastGoodNtpServerAndKeepsItsDelta()
         {
-            var settings = Registry.CurrentUser.CreateSubKey(@"Software\VALMEBEX.Tests\Clock");
+            // The program's own settings key: the clock runs once a process, whichever test starts it.
+            var settings = Registry.CurrentUser.CreateSubKey(DefaultGlobalContext.RegistryPathSystemSettings);
             settings.CreateSubKey("DeltaClock").SetValue("LastNtpServer", "127.0.0.1");
 
             // A timeout below one NTP request's lets no server but the first be asked.

@@ -30,11 +30,14 @@ namespace VALMEBEX.Tests
     /// </summary>
     internal static class Logic
     {
+        public static Dispatcher Dispatcher;
+
         private static readonly Lazy<bool> Started = new Lazy<bool>(() =>
         {
             var ready = new ManualResetEventSlim();
             var thread = new Thread(() =>
             {
+                Dispatcher = Dispatcher.CurrentDispatcher;
                 GuiThreadDispatcher.InitializeInGuiThread(new GuiThreadDispatcherImplementor());
                 ready.Set();
                 Dispatcher.Run();

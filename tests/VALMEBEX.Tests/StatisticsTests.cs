@@ -58,6 +58,21 @@ namespace VALMEBEX.Tests
         }
 
         [Fact]
+        public void PlayerSendsDirectlyWhenTheHelperProgramStops()
+        {
+            // Under Mono the helper beside the program stops at the Windows account lookup.
+            UiStart.Start();
+            var statistics = UiStart.Context.StatisticsContext;
+
+            statistics.Collector.CollectEvent(EventType.SearchInHistory, "fallback");
+
+            Assert.True(statistics.Collector.WaitForFlush(10000));
+            var events = Events("statistics", "user_id", statistics.UserId.ToString(), 2);
+            Assert.Contains(events, e => (string)e["event"] == "SearchInHistory" && (string)e["data"] == "fallback");
+            Assert.All(events, e => Assert.Equal("TracksUnlimitedOneDollar", (string)e["experiment_name"]));
+        }
+
+        [Fact]
         public void DiagnosticsReportsEachResource()
         {
             var userId = Guid.NewGuid();

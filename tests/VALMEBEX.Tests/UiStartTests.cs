@@ -15,8 +15,8 @@ using Xunit;
 namespace VALMEBEX.Tests
 {
     /// <summary>
-    /// The program's start as App runs it, minus the window, on a UI thread that then runs its
-    /// dispatcher; the tests reach the view models on that thread.
+    /// The program's start as App runs it, minus the window, on the tests' UI thread; the tests
+    /// reach the view models on that thread.
     /// </summary>
     internal static class UiStart
     {
@@ -24,35 +24,24 @@ namespace VALMEBEX.Tests
         public static DefaultApplicationContext Context;
         public static MainViewModel Main;
 
-        private static readonly Lazy<Exception> Started = new Lazy<Exception>(() =>
+        private static readonly Lazy<bool> Started = new Lazy<bool>(() =>
         {
             Registry.CurrentUser.DeleteSubKeyTree(DefaultGlobalContext.RegistryPathUserSettings, false);
             Registry.CurrentUser.CreateSubKey(DefaultGlobalContext.RegistryPathSystemSettings).CreateSubKey("DeltaClock").SetValue("LastNtpServer", "127.0.0.1");
-            Exception error = null;
-            var ready = new ManualResetEventSlim();
-            var thread = new Thread(() =>
+            // One UI thread for all the tests: the one the logic tests start.
+            Logic.Start();
+            Dispatcher = Logic.Dispatcher;
+            return OnUi(() =>
             {
-                try
-                {
-                    Dispatcher = Dispatcher.CurrentDispatcher;
-                    Context = AppStarter.Start();
-                    Main = new MainViewModel(Context);
-                }
-                catch (Exception e)
-                {
-                    error = e;
-                }
-                ready.Set();
-                Dispatcher.Run();
-            }) { IsBackground = true };
-            thread.Start();
-            ready.Wait();
-            return error;
+                Context = AppStarter.Start();
+                Main = new MainViewModel(Context);
+                return true;
+            });
         });
 
         public static void Start()
         {
-            Assert.Null(Started.Value);
+            Assert.True(Started.Value);
         }
 
         /// <summary>
