@@ -15,8 +15,8 @@ using Xunit;
 namespace VALMEBEX.Tests
 {
     /// <summary>
-    /// The program's start as App runs it, minus the window, on a UI thread that then runs its
-    /// dispatcher; the tests reach the view models on that thread.
+    /// The program's start as App runs it, minus the window, on the tests' UI thread; the tests
+    /// reach the view models on that thread.
     /// </summary>
     internal static class UiStart
     {
@@ -24,35 +24,24 @@ namespace VALMEBEX.Tests
         public static DefaultApplicationContext Context;
         public static MainViewModel Main;
 
-        private static readonly Lazy<Exception> Started = new Lazy<Exception>(() =>
+        private static readonly Lazy<bool> Started = new Lazy<bool>(() =>
         {
             Registry.CurrentUser.DeleteSubKeyTree(DefaultGlobalContext.RegistryPathUserSettings, false);
             Registry.CurrentUser.CreateSubKey(DefaultGlobalContext.RegistryPathSystemSettings).CreateSubKey("DeltaClock").SetValue("LastNtpServer", "127.0.0.1");
-            Exception error = null;
-            var ready = new ManualResetEventSlim();
-            var thread = new Thread(() =>
+            // One UI thread for all the tests: the one the logic tests start.
+            Logic.Start();
+            Dispatcher = Logic.Dispatcher;
+            return OnUi(() =>
             {
-                try
-                {
-                    Dispatcher = Dispatcher.CurrentDispatcher;
-                    Context = AppStarter.Start();
-                    Main = new MainViewModel(Context);
-                }
-                catch (Exception e)
-                {
-                    error = e;
-                }
-                ready.Set();
-                Dispatcher.Run();
-            }) { IsBackground = true };
-            thread.Start();
-            ready.Wait();
-            return error;
+                Context = AppStarter.Start();
+                Main = new MainViewModel(Context);
+                return true;
+            });
         });
 
         public static void Start()
         {
-            Assert.Null(Started.Value);
+            Assert.True(Started.Value);
         }
 
         /// <summary>
@@ -81,11 +70,11 @@ namespace VALMEBEX.Tests
             return result;
         }
 
-        public static void WaitFor(Func<bool> condition, int seconds = 30)
+        public static void WaitFor(Func<bool> condition, string what)
         {
-            for (var i = 0; i < seconds * 20 && !OnUi(condition); i++)
+            for (var i = 0; i < 600 && !OnUi(condition); i++)
                 Thread.Sleep(50);
-            Assert.True(OnUi(condition));
+            Assert.True(OnUi(condition), what);
         }
     }
 
@@ -156,35 +145,40 @@ namespace VALMEBEX.Tests
             });
             Func<TrackViewModel> findTrack = () => search.SearchResultViewModel.Albums
                 .SelectMany(x => x.Tracks).FirstOrDefault(x => x.Track.Name == "Paper Satellites");
-            UiStart.WaitFor(() => findTrack() != null);
+            UiStart.WaitFor(() => findTrack() != null, "the track in the result");
             var row = UiStart.OnUi(findTrack).TrackPlaybackViewModel;
+            var player = UiStart.Context.PlaybackContext.Player;
 
             UiStart.OnUi(() =>
             {
                 row.PlayCommand.Execute(null);
                 return true;
             });
-            UiStart.WaitFor(() => row.IsPlayed);
-            UiStart.WaitFor(() => row.IsFinished);
-            Assert.Equal(100.0, UiStart.OnUi(() => row.Progress), 0);
-
-            var player = UiStart.Context.PlaybackContext.Player;
-            var bar = UiStart.Main.PlaybackViewModel;
-            UiStart.WaitFor(() => bar.HasNext);
+            UiStart.WaitFor(() => row.IsPlayed && row.Progress > 0, "playing");
+            // The catalog's video is longer than the served audio: seek to its last percent.
             UiStart.OnUi(() =>
             {
-                bar.NextTrackCommand.Execute(null);
+                row.SeekBeginCommand.Execute(null);
+                row.SeekEndCommand.Execute(99.0);
                 return true;
             });
-            UiStart.WaitFor(() => player.CurrentTrack.Name != "Paper Satellites");
-            var next = UiStart.OnUi(() => player.CurrentTrack.Name);
+            // Played to the end, the player goes on to the result's next track.
+            UiStart.WaitFor(() => player.CurrentTrack.Name == "Glass Harbour", "next track after the end");
+
+            var bar = UiStart.Main.PlaybackViewModel;
+            UiStart.WaitFor(() => bar.HasPrevious, "a previous track");
             UiStart.OnUi(() =>
             {
                 bar.PrevTrackCommand.Execute(null);
                 return true;
             });
-            UiStart.WaitFor(() => player.CurrentTrack.Name == "Paper Satellites");
-            Assert.NotEqual("Paper Satellites", next);
+            UiStart.WaitFor(() => player.CurrentTrack.Name == "Paper Satellites", "previous");
+            UiStart.OnUi(() =>
+            {
+                bar.NextTrackCommand.Execute(null);
+                return true;
+            });
+            UiStart.WaitFor(() => player.CurrentTrack.Name == "Glass Harbour", "next");
         }
     }
 }
