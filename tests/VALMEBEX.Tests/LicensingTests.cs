@@ -143,7 +143,7 @@ namespace VALMEBEX.Tests
                 Assert.False(licence.IsKeyExpired);
                 Assert.Empty(parts.Item2.ExpiredKeys);
 
-                UiStart.WaitFor(() => parts.Item2.ExpiredKeys.Contains("7Q2M-KX9D-41PB-ZC6T"), 15);
+                UiStart.WaitFor(() => parts.Item2.ExpiredKeys.Contains("7Q2M-KX9D-41PB-ZC6T"), "the key listed expired");
                 UiStart.OnUi(() =>
                 {
                     licence.UpdateLicense();
@@ -184,7 +184,7 @@ namespace VALMEBEX.Tests
                 Assert.True(checker.IsFreeAlbumDownloadExpired);
 
                 var invite = UiStart.OnUi(() => new InviteFriendViewModel(context));
-                UiStart.WaitFor(() => invite.InvitationLink != null || invite.IsError);
+                UiStart.WaitFor(() => invite.InvitationLink != null || invite.IsError, "the invitation link");
                 Assert.Equal("http://www.music-app.example/invite/?ref=" + settings.InviterId, invite.InvitationLink);
 
                 // The invitation service says not accepted: the albums stay locked.
@@ -193,7 +193,7 @@ namespace VALMEBEX.Tests
                     context.PaidFeaturesContext.InvitationStatusChecker.Check();
                     return true;
                 });
-                UiStart.WaitFor(() => settings.IsInvitationAccepted == false);
+                UiStart.WaitFor(() => settings.IsInvitationAccepted == false, "not accepted");
                 Assert.True(checker.IsFreeAlbumDownloadExpired);
                 Assert.Equal(0, statusChecks);
 
@@ -203,7 +203,7 @@ namespace VALMEBEX.Tests
                     context.PaidFeaturesContext.InvitationStatusChecker.Check();
                     return true;
                 }));
-                UiStart.WaitFor(() => settings.IsInvitationAccepted == true);
+                UiStart.WaitFor(() => settings.IsInvitationAccepted == true, "accepted");
                 Assert.StartsWith("GET http://www.music-app.example/invite/check.php?inviter_id=" + settings.InviterId + " ", request);
                 Assert.False(checker.IsFreeAlbumDownloadExpired);
                 Assert.Equal(1, statusChecks);
