@@ -97,7 +97,7 @@ namespace VALMEBEX.Tests
             Assert.Equal("ftyp", Encoding.ASCII.GetString(buffer, 4, 4));
         }
 
-        private static string Probe(string file, string arguments)
+        internal static string Probe(string file, string arguments)
         {
             var start = new ProcessStartInfo("ffprobe", "-v error -of csv=p=0 " + arguments + " \"" + file + "\"")
             {

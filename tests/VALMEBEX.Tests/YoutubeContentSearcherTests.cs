@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -146,8 +145,8 @@ namespace VALMEBEX.Tests
             Assert.Equal(new object[] { ContentDownloaderState.Complete, 100.0, target, ContentSelectorInfo.YoutubeFirstRecord },
                          new object[] { downloader.State, downloader.Progress, storage.Find(GlassHarbour).Path, downloader.YoutubeVideoEntry.ContentSelectorInfo });
             Assert.Equal(progress.OrderBy(p => p), progress);
-            Assert.Equal("mp3", Probe(target, "format=format_name"));
-            Assert.InRange(double.Parse(Probe(target, "format=duration"), CultureInfo.InvariantCulture), 248.5, 249.5);
+            Assert.Equal("mp3", AudioExtractorTests.Probe(target, "-show_entries format=format_name"));
+            Assert.InRange(double.Parse(AudioExtractorTests.Probe(target, "-show_entries format=duration"), CultureInfo.InvariantCulture), 248.5, 249.5);
 
             // Pause holds it, Start goes on as the download view resumes, Stop cancels it.
             var second = new Download { Track = QuietRooms, Info = info, TargetPath = Path.Combine(_directory, "second.mp3") };
@@ -187,21 +186,6 @@ namespace VALMEBEX.Tests
             chosen = selector.Select(null, entries);
             Assert.Same(entries[0], chosen);
             Assert.Equal(ContentSelectorInfo.Youtube3x3Failed, chosen.ContentSelectorInfo);
-        }
-
-        private static string Probe(string file, string entries)
-        {
-            var start = new ProcessStartInfo("ffprobe", "-v error -of csv=p=0 -show_entries " + entries + " \"" + file + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            };
-            using (var process = Process.Start(start))
-            {
-                var output = process.StandardOutput.ReadToEnd().Trim();
-                process.WaitForExit();
-                return output;
-            }
         }
     }
 }
