@@ -137,6 +137,8 @@ namespace VALMEBEX.Tests
         {
             UiStart.Start();
             var search = UiStart.Main.WebSearchViewModel;
+            // Past the search's one-second throttle, as other tests search too.
+            Thread.Sleep(1100);
             UiStart.OnUi(() =>
             {
                 search.SearchText = "Glass Harbour";
