@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Threading;
 using Microsoft.Win32;
 using VALMEBEX.Clock;
@@ -27,7 +28,7 @@ namespace VALMEBEX.Tests
             Assert.InRange(now.DateTime - DateTime.UtcNow, TimeSpan.FromSeconds(-2), TimeSpan.FromSeconds(2));
             var saved = settings.OpenSubKey("DeltaClock");
             Assert.Equal("127.0.0.1", saved.GetValue("LastNtpServer"));
-            Assert.InRange(new DateTime((long)saved.GetValue("LastSynchronizationClock")), DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
+            Assert.InRange(new DateTime((long)saved.GetValue("LastSynchronizationClock")), Process.GetCurrentProcess().StartTime.ToUniversalTime(), DateTime.UtcNow);
             Assert.NotNull(saved.GetValue("DeltaClock"));
         }
     }

@@ -13,6 +13,8 @@ using System.Windows.Threading;
 using VALMEBEX.Clock;
 using VALMEBEX.Player.UI.Contexts;
 
+using VALMEBEX.Player.UI.Tools;
+
 namespace VALMEBEX.Player.UI.Licensing
 {
     public class TracksDownloadLimiter : INotifyPropertyChanged
@@ -312,14 +314,7 @@ namespace VALMEBEX.Player.UI.Licensing
         /// </summary>
         private void OnMainThread(Action action)
         {
-            if (_globalContext.MainDispatcher.CheckAccess())
-            {
-                action();
-            }
-            else
-            {
-                _globalContext.MainDispatcher.Invoke(DispatcherPriority.Send, action);
-            }
+            _globalContext.MainDispatcher.Sync(action);
         }
 
         private void NotifyPropertyChanged(string propertyName)

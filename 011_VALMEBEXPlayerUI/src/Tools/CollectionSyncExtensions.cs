@@ -37,7 +37,7 @@ namespace VALMEBEX.Player.UI.Tools
             Sync(dispatcher, collection.Clear);
         }
 
-        private static void Sync(Dispatcher dispatcher, Action action)
+        public static void Sync(this Dispatcher dispatcher, Action action)
         {
             if (dispatcher.CheckAccess())
             {

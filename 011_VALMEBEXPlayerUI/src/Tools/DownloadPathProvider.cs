@@ -22,7 +22,8 @@ namespace VALMEBEX.Player.UI.Tools
                 return folder;
             }
 
-            return Path.Combine(folder, ToFileName(album.ArtistName + " - " + album.Name));
+            // The album's folder is made at once: its cover is saved before any track lands there.
+            return Directory.CreateDirectory(Path.Combine(folder, ToFileName(album.ArtistName + " - " + album.Name))).FullName;
         }
 
         /// <summary>
