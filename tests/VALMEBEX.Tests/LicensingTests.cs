@@ -216,8 +216,8 @@ namespace VALMEBEX.Tests
         }
 
         /// <summary>
-        /// Answers the next request sent through the proxy setting with body; returns its request
-        /// line.
+        /// Answers the next invitation check sent through the proxy setting with body; returns its
+        /// request line. Other requests under way meanwhile get 503.
         /// </summary>
         private static string AnswerOnceThroughProxy(string body, Action send)
         {
@@ -229,17 +229,24 @@ namespace VALMEBEX.Tests
                 WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
                 var answer = Task.Run(() =>
                 {
-                    using (var client = listener.AcceptTcpClient())
-                    using (var stream = client.GetStream())
+                    while (true)
                     {
-                        var reader = new StreamReader(stream);
-                        var requestLine = reader.ReadLine();
-                        while (!string.IsNullOrEmpty(reader.ReadLine()))
+                        using (var client = listener.AcceptTcpClient())
+                        using (var stream = client.GetStream())
                         {
+                            var reader = new StreamReader(stream);
+                            var requestLine = reader.ReadLine() ?? "";
+                            while (!string.IsNullOrEmpty(reader.ReadLine()))
+                            {
+                            }
+                            var isCheck = requestLine.Contains("/check.php");
+                            var response = Encoding.ASCII.GetBytes(isCheck
+                                ? "HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n" + body
+                                : "HTTP/1.1 503 Service Unavailable\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                            stream.Write(response, 0, response.Length);
+                            if (isCheck)
+                                return requestLine;
                         }
-                        var response = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n" + body);
-                        stream.Write(response, 0, response.Length);
-                        return requestLine;
                     }
                 });
                 send();
