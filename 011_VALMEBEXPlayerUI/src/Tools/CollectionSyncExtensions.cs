@@ -1,7 +1,7 @@
 /*
- * Edits of a bound collection made on the dispatcher's thread: inline when already there, else
- * posted there and waited for, so the caller sees the change done when the call returns. (Posting
- * and waiting, not Invoke: Mono's Dispatcher cannot Invoke from another thread.)
+ * Edits of a bound collection, and other work (Sync), made on the dispatcher's thread: inline when
+ * already there, else posted there and waited for, so the caller sees it done when the call
+ * returns. (Posting and waiting, not Invoke: Mono's Dispatcher cannot Invoke from another thread.)
  */
 using System;
 using System.Collections.ObjectModel;
