@@ -1,6 +1,8 @@
 """iTunes Search API (itunes.apple.com/search): songs of the catalog whose names hold every
-word of 'term' (attribute artistTerm, albumTerm or songTerm narrows to that name), as flat
-result objects the way the store answers.  Every store country sees the whole catalog."""
+word of 'term', punctuation around a word such as a tag's '#' left out (attribute artistTerm,
+albumTerm or songTerm narrows to that name), as flat result objects the way the store answers.
+Every store country sees the whole catalog."""
+import string
 import zlib
 from urllib.parse import quote_plus
 
@@ -21,9 +23,10 @@ def search(req):
     q = req.query
     field = FIELDS.get(q.get('attribute'), lambda a, al, t: ' '.join((a['name'], al['name'], t['name'])))
     country = q.get('country', 'US').upper()
+    term = ' '.join(w.strip(string.punctuation) for w in q.get('term', '').split())
     results = []
     for a, al, t in tracks():
-        if not matches(q.get('term', ''), field(a, al, t)):
+        if not matches(term, field(a, al, t)):
             continue
         slug = a['slug'] + '-' + t['name'].lower().replace(' ', '-').replace("'", '')
         results.append({

@@ -1,6 +1,7 @@
 """YouTube: watch pages, the embed page, get_video_info and the media streams (googlevideo),
-all computed from the catalog's videos.  Every stream serves media/tone.mp4 (3 s: a small
-video track and one AAC sound track).
+all computed from the catalog's videos.  A video of a catalog track streams that track's song
+as long as the video (handlers_youtube_search.song_video), any other video media/tone.mp4 (3 s);
+each has a small video track and one AAC sound track.
 
 Stream entries are plain (`url`, signature included) or ciphered (`signatureCipher` =
 s, sp, url): `s` is the real signature scrambled by scramble(), which the player's decipher
@@ -75,9 +76,9 @@ def stream(video_id, itag):
     size = len(media(video_id))
     url = 'https://%s/videoplayback?%s' % (MEDIA_HOST, urlencode({
         'expire': int(time.time()) + 21540, 'id': video_id, 'itag': itag, 'source': 'youtube',
-        'mime': mime.split(';')[0], 'clen': size, 'dur': '3.000'}))
+        'mime': mime.split(';')[0], 'clen': size}))
     entry = {'itag': int(itag), 'mimeType': mime, 'bitrate': bitrate, 'contentLength': str(size),
-             'approxDurationMs': '3000', 'quality': 'medium' if label else 'tiny'}
+             'quality': 'medium' if label else 'tiny'}
     if label:
         entry['qualityLabel'] = label
     if ciphered:

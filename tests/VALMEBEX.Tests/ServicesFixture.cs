@@ -20,16 +20,14 @@ namespace VALMEBEX.Tests
             WebRequest.DefaultWebProxy = new WebProxy(ProxyUrl, true, new[] { @"127\.0\.0\.1" });
             Environment.SetEnvironmentVariable("http_proxy", ProxyUrl);
             Environment.SetEnvironmentVariable("https_proxy", ProxyUrl);
-            if (!IsRunning())
+            // start.sh also fails when the time server does not answer.
+            var start = Process.Start(new ProcessStartInfo("bash", "stubs/services/start.sh")
             {
-                var start = Process.Start(new ProcessStartInfo("bash", "stubs/services/start.sh")
-                {
-                    WorkingDirectory = RootDirectory,
-                    UseShellExecute = false
-                });
-                start.WaitForExit();
-            }
-            Assert.True(IsRunning(), "stubs/services does not answer");
+                WorkingDirectory = RootDirectory,
+                UseShellExecute = false
+            });
+            start.WaitForExit();
+            Assert.True(start.ExitCode == 0 && IsRunning(), "stubs/services does not answer");
 
             // The code finds fpcalc.exe and the statistics helper beside the program: the tests' folder
             // holds both, and the domain is entered through the helper, which returns at once when it

@@ -150,8 +150,9 @@ namespace VALMEBEX.Tests
             Assert.All(tags, t => Assert.IsType<Bitmap>(t.Image.NativeImage));
 
             Thread.Sleep(1100);
-            Do(() => genres.SelectedTagCommand.Execute("chillout"));
-            UiStart.WaitFor(() => _search.SearchText == "#chillout" && !_search.IsSearching, "the tag's search");
+            Do(() => genres.SelectedTagCommand.Execute("blues"));
+            UiStart.WaitFor(() => _search.SearchText == "#blues" && !_search.IsSearching, "the tag's search");
+            Assert.Equal(new[] { "Jay-Ohm - Resistor Tales: Capacitor Blues" }, Albums(_search));
 
             Thread.Sleep(1100);
             Do(() => genres.SelectedArtistCommand.Execute("Jay-Ohm"));
