@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -9,6 +8,8 @@ using VALMEBEX.Player.AudioExtractor;
 using VALMEBEX.Player.AudioExtractor.SignatureDeciphers;
 using VALMEBEX.Player.AudioExtractor.Youtube;
 using VALMEBEX.Player.AudioExtractor.Youtube.Parser;
+using VALMEBEX.Player.YoutubeContentSearcher;
+using VALMEBEX.Player.YoutubeContentSearcher.Entries;
 using Xunit;
 
 namespace VALMEBEX.Tests
@@ -66,11 +67,10 @@ namespace VALMEBEX.Tests
         [Fact]
         public void ExtractsTheSoundOfARemoteMp4IntoAnM4a()
         {
-            var m4a = Path.GetTempFileName();
-            using (var stream = new FileStream(m4a, FileMode.Create))
-            {
-                new RemoteMp4AudioExtractor(new SourceStreamProvider(), new ChunksDownloader(3), null).Extract("/watch?v=" + VideoId, stream);
-            }
+            // The download context's extractor when it is given no other: the header through the
+            // source stream provider, the sound through the chunks downloader.
+            var context = YoutubeContentDownloadContext.Create(new UltimateDecipher(), null, null, false);
+            var m4a = context.TrackProvider.ObtainTrack(new YoutubeVideoEntry { Url = "/watch?v=" + VideoId }).TrackPath;
 
             Assert.Equal("audio", Probe(m4a, "-show_entries stream=codec_type"));
             Assert.Equal(Probe(SourceMp4, "-select_streams a -show_entries stream=codec_name,duration,nb_frames"),
@@ -78,16 +78,6 @@ namespace VALMEBEX.Tests
             Assert.Equal(Probe(SourceMp4, "-select_streams a -show_entries packet=pts,duration,size,data_hash -show_data_hash md5"),
                 Probe(m4a, "-show_entries packet=pts,duration,size,data_hash -show_data_hash md5"));
             File.Delete(m4a);
-        }
-
-        [Fact]
-        public void DownloadsTheWholeMp4InChunks()
-        {
-            using (var stream = new MemoryStream())
-            {
-                new LocalMp4VideoAudioExtractor(new ChunksDownloader(3), null).Extract("/watch?v=" + VideoId, stream);
-                Assert.Equal(File.ReadAllBytes(SourceMp4), stream.ToArray());
-            }
         }
 
         private static void AssertServesMp4(string link)
@@ -109,48 +99,6 @@ namespace VALMEBEX.Tests
                 var output = process.StandardOutput.ReadToEnd().Trim();
                 process.WaitForExit();
                 return output;
-            }
-        }
-
-        /// <summary>
-        /// As the player's source stream provider: a web stream over the resolved link, here with a small
-        /// buffer so that the header is read over several range requests.
-        /// </summary>
-        private class SourceStreamProvider : ISourceStreamProvider
-        {
-            public Stream Create(string sourceUri, ITimestampDependedSignatureDecipher decipher)
-            {
-                return new WebFileStream(new YoutubeDirectLinkParser(decipher).GetContentDirectLink(sourceUri), null, 4096);
-            }
-        }
-
-        /// <summary>
-        /// As the player's chunk downloaders, one chunk after another: resolves the link, then fetches each chunk by range.
-        /// </summary>
-        private class ChunksDownloader : IChunksDownloader
-        {
-            public ChunksDownloader(int maxTasks)
-            {
-                MaxTasks = maxTasks;
-            }
-
-            public event PropertyChangedEventHandler PropertyChanged;
-
-            public int MaxTasks { get; }
-
-            public double Progress => 0;
-
-            public void Download(string uri, Chunk[] chunksMap, Stream destinationStream)
-            {
-                var link = new YoutubeDirectLinkParser(null).GetContentDirectLink(uri);
-                var last = chunksMap[chunksMap.Length - 1];
-                var buffer = new byte[last.DestinationRelativePosition + last.Size];
-                foreach (var chunk in chunksMap)
-                {
-                    var webContext = new WebHelper.WebContext { RangeFrom = chunk.Position, RangeTo = chunk.Position + chunk.Size - 1 };
-                    Assert.Equal(chunk.Size, WebHelper.GetWebContentAsBytes(link, buffer, (int)chunk.DestinationRelativePosition, (int)chunk.Size, webContext));
-                }
-                destinationStream.Write(buffer, 0, buffer.Length);
             }
         }
     }

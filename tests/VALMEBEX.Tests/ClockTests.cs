@@ -18,7 +18,8 @@ namespace VALMEBEX.Tests
             var settings = Registry.CurrentUser.CreateSubKey(DefaultGlobalContext.RegistryPathSystemSettings);
             settings.CreateSubKey("DeltaClock").SetValue("LastNtpServer", "127.0.0.1");
 
-            // A timeout below one NTP request's lets no server but the first be asked.
+            // The last good server, this machine's responder (start.sh checks that it answers), is asked
+            // first; the timeout bounds the start.
             DeltaClock.Start(settings, 4000);
             for (var i = 0; i < 100 && !DeltaClock.Instance.IsInitializationCompleted; i++)
                 Thread.Sleep(50);

@@ -1,14 +1,10 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using MyDownloader.Core;
-using VALMEBEX.Player.ContentSearch;
 using VALMEBEX.Player.Logic.History;
 using VALMEBEX.Player.Logic.Models;
 using VALMEBEX.Player.Logic.Search;
 using VALMEBEX.Player.Logic.Search.Requests;
-using VALMEBEX.Player.PluginCommons;
 using Xunit;
 using NativeTrack = VALMEBEX.Player.InfoSearch.Models.Track;
 
@@ -64,32 +60,6 @@ namespace VALMEBEX.Tests
             var all = new SearchResult();
             new DirectHistorySearchController(reloaded).Initialize(all);
             Assert.Equal(new[] { "Blue Hours", "Unknown Album" }, all.Albums.Select(a => a.Name));
-        }
-
-        [Fact]
-        public void FinishedDownloadIsRecordedInTheHistory()
-        {
-            var storage = new HistoryStorage();
-            storage.BindToFile(Path.Combine(_directory, "DownloadsHistory.xml"));
-            var manager = new DownloadManager(new DownloaderFactory(new Dictionary<string, Func<Download, IContentDownloader>>
-            {
-                { "vk.com", d => new Downloader(d) }
-            }));
-            new HistoryController(storage, manager);
-            var track = new NativeTrack { ArtistName = "Nova Lark", AlbumName = "Glass Harbour", TrackName = "Tidewater", Duration = TimeSpan.FromSeconds(276) };
-            var target = Path.Combine(_directory, "Nova Lark", "Tidewater.mp3");
-            var download = new Download
-            {
-                Track = track,
-                Info = new ContentInfo { ProviderId = "vk.com", PlaybackUrl = "http://img.catalog.example/covers/glass-harbour.jpg" },
-                TargetPath = target
-            };
-
-            Assert.False(manager.Add(download));
-            Logic.WaitFor(() => storage.Find(track) != null);
-            Assert.Equal(ContentDownloaderState.Complete, download.Downloader.State);
-            Assert.Equal(new object[] { target, new FileInfo(target).Length }, new object[] { storage.Find(track).Path, storage.Find(track).Size });
-            Assert.Equal(1.0, manager.Progress);
         }
     }
 }

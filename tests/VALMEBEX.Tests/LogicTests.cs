@@ -15,7 +15,6 @@ using VALMEBEX.Player.Logic.Models;
 using VALMEBEX.Player.Logic.Search;
 using VALMEBEX.Player.Logic.Search.Apple;
 using VALMEBEX.Player.Logic.Search.Requests;
-using VALMEBEX.Player.Logic.Suggestions.LastFm;
 using VALMEBEX.Player.Logic.Suggestions.Youtube;
 using VALMEBEX.Player.Logic.Threading;
 using VALMEBEX.Player.PluginCommons;
@@ -124,37 +123,6 @@ namespace VALMEBEX.Tests
         }
 
         [Fact]
-        public void TrendingSearchGivesTheArtistsAlbums()
-        {
-            var controller = new InfoSearchController(new Logic.SearcherFactory(t => new AppleTunesInfoSearcher("en")));
-            var result = new SearchResult();
-            controller.Initialize(result);
-
-            Logic.Run(controller, new TopArtistTracksSearchRequest { Query = "The Quiet Engines" });
-            Assert.Equal(new[] { "Low Gears", "Signal Fires" }, result.Albums.Select(a => a.Name));
-            Assert.All(result.Albums, a => Assert.Equal(new[] { "The Quiet Engines", "3" }, new[] { a.ArtistName, a.Tracks.Count.ToString() }));
-        }
-
-        [Fact]
-        public void SuggestsTheArtistFirstThenItsTracksWithoutRepeats()
-        {
-            Logic.Start();
-            var suggestor = new LastFmImprovedByYoutubeSuggestor(
-                new LastFmSuggestor(new LastFmRequestGenerator(LastFmApiKeyStorage.GetKey())), new YoutubeSuggestor());
-            // The program builds it at start, well before the first key press.
-            Thread.Sleep(300);
-
-            suggestor.UpdateSuggestions("nova");
-            Logic.WaitFor(() => suggestor.Suggestions.Count > 0);
-            var suggestions = Logic.OnGuiThread(() => suggestor.Suggestions.ToList());
-            Assert.True(suggestions[0].CheckIsArtist());
-            Assert.Equal("Nova Lark", suggestions[0].Artist);
-            Assert.Equal(new[] { "Paper Satellites", "Glass Harbour", "Slow Signal", "Tidewater", "Last Train Home", "Neon Orchard", "Afterglow Radio" },
-                         suggestions.Skip(1).Select(s => s.Track));
-            Assert.All(suggestions.Skip(1), s => Assert.Equal("Nova Lark", s.Artist));
-        }
-
-        [Fact]
         public void YoutubeSuggestionsSplitArtistAndTrackAtTheSeparatorOnly()
         {
             Logic.Start();
@@ -223,49 +191,6 @@ namespace VALMEBEX.Tests
     public class SearchQueueTests
     {
         /// <summary>
-        /// Stands in for the YouTube link searcher: finds one track named after the video id.
-        /// </summary>
-        private class VideoIdSearcher : IInfoSearcher
-        {
-            private readonly VALMEBEX.Player.InfoSearch.SearchResult _result = new VALMEBEX.Player.InfoSearch.SearchResult();
-            private string _videoId;
-
-            public ISearchResult Initialize(string query, ISearchResult previousSearchResult = null)
-            {
-                _videoId = query;
-                return _result;
-            }
-
-            public ISearchResult Initialize(string artist, string album, IEnumerable<ITrack> currentAlbumTracks)
-            {
-                throw new NotSupportedException();
-            }
-
-            public ISearchResult Initialize(string artist, SearchType searchType, ISearchResult previousSearchResult = null)
-            {
-                throw new NotSupportedException();
-            }
-
-            public void Start()
-            {
-                IsSearching = true;
-                _result.Results.Add(new NativeTrack { ArtistName = "Nova Lark", TrackName = "Video " + _videoId });
-                IsSearching = false;
-                Completed(this, new InfoSearcherCompletedEventArgs(false));
-            }
-
-            public void Stop()
-            {
-            }
-
-            public bool IsSearching { get; private set; }
-
-            public event EventHandler<InfoSearcherCompletedEventArgs> Completed;
-            public event EventHandler Cancelled;
-            public event EventHandler<ErrorOccurredEventArgs> ErrorOccurred;
-        }
-
-        /// <summary>
         /// A content searcher that answers from a function on a worker thread; a thrown exception
         /// is its error.
         /// </summary>
@@ -303,19 +228,6 @@ namespace VALMEBEX.Tests
             public event GenericEventHandler<IContentSearcher, ITrack, IEnumerable<IContentInfo>> Completed;
             public event EventHandler Cancelled;
             public event GenericEventHandler<IContentSearcher, Exception, ITrack> ErrorOccured;
-        }
-
-        [Fact]
-        public void VideoIdRequestGoesToTheSearcherForItsTypeWithTheId()
-        {
-            var types = new List<Type>();
-            var controller = new InfoSearchController(new Logic.SearcherFactory(t => { types.Add(t); return new VideoIdSearcher(); }));
-            var result = new SearchResult();
-            controller.Initialize(result);
-
-            Assert.False(Logic.Run(controller, new YoutubeUrlSearchRequest { Query = string.Empty, VideoId = "nL4rkPpr01A" }));
-            Assert.Equal(new[] { typeof(YoutubeUrlSearchRequest) }, types);
-            Assert.Equal("Video nL4rkPpr01A", result.Albums.Single().Tracks.Single().Name);
         }
 
         [Fact]

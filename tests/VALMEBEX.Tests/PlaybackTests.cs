@@ -1,32 +1,16 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using VALMEBEX.Player.Logic.History;
 using VALMEBEX.Player.Playback;
-using VALMEBEX.Player.PluginCommons;
 using Xunit;
 
 namespace VALMEBEX.Tests
 {
     public class PlaybackTests
     {
-        private class LocalFile : ILocalContentInfo
-        {
-            public LocalFile(string path)
-            {
-                Path = path;
-            }
-
-            public string Path { get; private set; }
-            public object ProviderId { get { return "HistoryStorageProvider"; } }
-            public double Rank { get { return 0; } }
-            public long Size { get { return 0; } }
-            public TimeSpan Duration { get { return TimeSpan.Zero; } }
-            public event PropertyChangedEventHandler PropertyChanged;
-        }
-
         [Fact]
         public void SleeperPlayerPlaysLocalFileToTheEnd()
         {
@@ -51,7 +35,7 @@ namespace VALMEBEX.Tests
                 player.TrackStarted += () => started = true;
                 player.ErrorOccured += e => error = e;
 
-                player.Initialize(new LocalFile(file));
+                player.Initialize(new LocalContentInfo { Path = file });
                 Assert.True(player.IsInitialized);
                 Assert.InRange(player.Duration.TotalSeconds, 1.95, 2.1);
 
@@ -71,7 +55,7 @@ namespace VALMEBEX.Tests
                 Assert.Null(error);
                 Assert.Subset(new HashSet<string>(changes), new HashSet<string> { "IsInitialized", "Duration", "Position", "IsFinished" });
 
-                player.Initialize(new LocalFile(Path.Combine(directory, "missing.mp3")));
+                player.Initialize(new LocalContentInfo { Path = Path.Combine(directory, "missing.mp3") });
                 Assert.NotNull(error);
                 Assert.False(player.IsInitialized);
             }

@@ -157,7 +157,7 @@ namespace VALMEBEX.Tests
                 return true;
             });
             UiStart.WaitFor(() => row.IsPlayed && row.Progress > 0, "playing");
-            // The catalog's video is longer than the served audio: seek to its last percent.
+            // Seek to the last percent, so the track soon plays to its end.
             UiStart.OnUi(() =>
             {
                 row.SeekBeginCommand.Execute(null);
