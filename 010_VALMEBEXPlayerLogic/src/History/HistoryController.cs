@@ -51,12 +51,17 @@ namespace VALMEBEX.Player.Logic.History
                     switch (downloader.State)
                     {
                         case ContentDownloaderState.Complete:
-                            try
+                            // Downloads complete on their own threads, and the history collection
+                            // can't be changed while its handlers run, so additions go one at a time.
+                            lock (_subscribingDownloadsLock)
                             {
-                                _historyStorage.Add(download.Track, download.Info, download.TargetPath);
-                            }
-                            catch (Exception)
-                            {
+                                try
+                                {
+                                    _historyStorage.Add(download.Track, download.Info, download.TargetPath);
+                                }
+                                catch (Exception)
+                                {
+                                }
                             }
                             download.Downloader.PropertyChanged -= OnDownloaderStateChanged;
                             lock (_subscribingDownloadsLock)
