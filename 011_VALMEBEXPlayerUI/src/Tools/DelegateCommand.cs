@@ -8,41 +8,15 @@ using System.Windows.Input;
 
 namespace VALMEBEX.Player.UI.Tools
 {
-    public class DelegateCommand : ICommand
+    /// <summary>
+    /// A command that takes no parameter.
+    /// </summary>
+    public class DelegateCommand : DelegateCommand<object>
     {
-        private readonly Action _execute;
-        private readonly Func<bool> _canExecute;
-
         public DelegateCommand(Action execute, Func<bool> canExecute = null)
+            : base(execute == null ? null : new Action<object>(parameter => execute()),
+                   canExecute == null ? null : new Func<object, bool>(parameter => canExecute()))
         {
-            if (execute == null)
-            {
-                throw new ArgumentNullException("execute");
-            }
-
-            _execute = execute;
-            _canExecute = canExecute;
-        }
-
-        public event EventHandler CanExecuteChanged;
-
-        public bool CanExecute(object parameter)
-        {
-            return _canExecute == null || _canExecute();
-        }
-
-        public void Execute(object parameter)
-        {
-            _execute();
-        }
-
-        public void RaiseCanExecuteChanged()
-        {
-            var handler = CanExecuteChanged;
-            if (handler != null)
-            {
-                handler(this, EventArgs.Empty);
-            }
         }
     }
 
