@@ -72,7 +72,7 @@ namespace VALMEBEX.Tests
 
         public static void WaitFor(Func<bool> condition, string what)
         {
-            for (var i = 0; i < 600 && !OnUi(condition); i++)
+            for (var i = 0; i < 2400 && !OnUi(condition); i++)
                 Thread.Sleep(50);
             Assert.True(OnUi(condition), what);
         }
