@@ -12,7 +12,6 @@ using System.Timers;
 using System.Windows.Threading;
 using VALMEBEX.Clock;
 using VALMEBEX.Player.UI.Contexts;
-
 using VALMEBEX.Player.UI.Tools;
 
 namespace VALMEBEX.Player.UI.Licensing
