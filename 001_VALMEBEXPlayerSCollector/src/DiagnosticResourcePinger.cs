@@ -72,6 +72,10 @@ namespace VALMEBEX.Player.SCollector
             }
             catch (WebException ex)
             {
+                if (ex.Response != null)
+                {
+                    ex.Response.Close();
+                }
                 return string.Format("exception={0}", ex.Status);
             }
             catch (Exception)

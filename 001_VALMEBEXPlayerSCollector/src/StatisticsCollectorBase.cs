@@ -128,7 +128,7 @@ namespace VALMEBEX.Player.SCollector
                         Thread.Sleep(500);
                     }
                 }
-                while (retryCount != 0);
+                while (true);
             }
             catch (Exception)
             {

@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using VALMEBEX.Player.SCollector;
 using VALMEBEX.Player.SCollector.Properties;
@@ -41,6 +46,52 @@ namespace VALMEBEX.Tests
             Assert.All(events, e => Assert.Equal("TracksUnlimitedOneDollar", (string)e["experiment_name"]));
             Assert.All(events, e => Assert.Equal("First", (string)e["case"]));
             Assert.Single(events.Select(e => (string)e["session_id"]).Distinct());
+        }
+
+        [Fact]
+        public void RemoteCollectorSendsWhatWaitedOnceTheStatisticsHostAnswersAgain()
+        {
+            var port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            var prefix = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
+            port.Stop();
+            var collector = new RemoteStatisticsCollector(Guid.NewGuid(), prefix, "TracksUnlimitedOneDollar", ExperimentCase.First);
+
+            // Nothing listens yet: the ten sends of the first event fail, half a second apart.
+            collector.CollectEvent(EventType.Search, "while down");
+            Thread.Sleep(6000);
+
+            var received = new List<string>();
+            using (var host = new HttpListener())
+            {
+                host.Prefixes.Add(prefix);
+                host.Start();
+                Task.Run(() =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            var context = host.GetContext();
+                            lock (received)
+                                received.Add(context.Request.QueryString["event"]);
+                            var ok = Encoding.ASCII.GetBytes("ok");
+                            context.Response.OutputStream.Write(ok, 0, ok.Length);
+                            context.Response.Close();
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // the host stops with the test
+                    }
+                });
+
+                collector.CollectEvent(EventType.Search, "back");
+
+                Assert.True(collector.WaitForFlush(10000));
+                lock (received)
+                    Assert.Equal(new[] { "SessionBegin", "Search", "Search" }, received);
+            }
         }
 
         [Fact]
