@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -56,6 +57,36 @@ namespace VALMEBEX.Tests
                 Assert.Equal("content", WebHelper.GetAllWebContentAsText(url, context));
                 Assert.Equal(3, requests);
             }
+
+            // The first answer announces 14 bytes and closes after 7.
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            requests = 0;
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                        using (var client = server.AcceptTcpClient())
+                        {
+                            var stream = client.GetStream();
+                            var reader = new StreamReader(stream);
+                            while (reader.ReadLine() != "")
+                            {
+                            }
+                            var reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 14\r\nConnection: close\r\n\r\n"
+                                + (++requests == 1 ? "content" : "whole content!"));
+                            stream.Write(reply, 0, reply.Length);
+                        }
+                }
+                catch (Exception)
+                {
+                }
+            }) { IsBackground = true }.Start();
+            var shortened = string.Format("http://127.0.0.1:{0}/", ((IPEndPoint)server.LocalEndpoint).Port);
+            Assert.Equal("whole content!", WebHelper.GetAllWebContentAsText(shortened, new WebHelper.WebContext { AttemptionsTimeout = 10 }));
+            Assert.Equal(2, requests);
+            server.Stop();
 
             using (var listener = new HttpListener())
             {

@@ -168,8 +168,7 @@ namespace VALMEBEX.Miscellaneous.Models
                 }
                 catch (Exception)
                 {
-                    if(SuggestionsUpdated!=null)
-                        SuggestionsUpdated(this, query, new List<Interface.Common>());
+                    // the empty results are reported below
                 }
                 _isBusy = false;
                 if(_query==query)

@@ -115,7 +115,7 @@ namespace VALMEBEX.Miscellaneous.Models
                        string.Equals(lastQuery.SearchText, textToSearch, StringComparison.InvariantCultureIgnoreCase);
             }
 
-            return !string.IsNullOrEmpty(textToSearch) &&
+            return !string.IsNullOrEmpty(textToSearch) && lastQuery.Artist == null && lastQuery.Album == null &&
                    string.Equals(lastQuery.SearchText, textToSearch, StringComparison.InvariantCultureIgnoreCase);
         }
 

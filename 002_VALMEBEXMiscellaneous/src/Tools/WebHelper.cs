@@ -117,6 +117,7 @@ namespace VALMEBEX.Miscellaneous.Tools
                 AttemptionsCount = webContext.AttemptionsCount;
                 AttemptionsTimeout = webContext.AttemptionsTimeout;
                 Cancellation = webContext.Cancellation;
+                CookieContainer = webContext.CookieContainer;
             }
         }
         #endregion
@@ -323,7 +324,8 @@ namespace VALMEBEX.Miscellaneous.Tools
                         else
                         {
                             buffer = new byte[response.ContentLength];
-                            ReadBufferFromStream(responseStream, webContext, buffer, 0, buffer.Length);
+                            if (ReadBufferFromStream(responseStream, webContext, buffer, 0, buffer.Length) != buffer.Length)
+                                throw new IOException("The connection was closed before the whole content was read.");
                         }
                     }
                 }

@@ -21,12 +21,14 @@ namespace VALMEBEX.Miscellaneous.Tools.GeoIp
         {
             try
             {
-                var httpClient = new HttpClient(new ProgramIdentificatorHandler())
+                using (var httpClient = new HttpClient(new ProgramIdentificatorHandler())
                 {
                     Timeout = TimeSpan.FromSeconds(timeoutInSeconds)
-                };
-                var result = httpClient.GetStringAsync(_uri).Result;
-                return result;
+                })
+                {
+                    var result = httpClient.GetStringAsync(_uri).Result;
+                    return result;
+                }
             }
             catch (Exception)
             {
