@@ -302,6 +302,7 @@ namespace VALMEBEX.Clock
 
 				_delta = serverTime - (_localTimerStartTime + _stopwatch.Elapsed);
 				_clockType = DeltaClockType.NtpExact;
+				_lastSynchronization = serverTime;
 				_regUtils.SaveLastSynchronizationTime(serverTime);
 				_regUtils.SaveDeltaTime(_delta);
 				
@@ -387,6 +388,7 @@ namespace VALMEBEX.Clock
 			catch (ThreadAbortException)
 			{
 				state = DeltaClockState.ForceTerminated;
+				Thread.ResetAbort();
 			}
 			catch (Exception)
 			{
@@ -425,7 +427,11 @@ namespace VALMEBEX.Clock
 			}
 			catch
 			{
-				_timerToRefresh.Change(RefreshTimeoutWhenOfflineMs, -1);
+				// Stop cancels the refresh and disposes the timer: it is not set again then
+				if (!_cancelRefreshing.WaitOne(0))
+				{
+					_timerToRefresh.Change(RefreshTimeoutWhenOfflineMs, -1);
+				}
 			}
 		}
 	}

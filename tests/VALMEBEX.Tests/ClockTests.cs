@@ -31,6 +31,7 @@ namespace VALMEBEX.Tests
             Assert.Equal("127.0.0.1", saved.GetValue("LastNtpServer"));
             Assert.InRange(new DateTime((long)saved.GetValue("LastSynchronizationClock")), Process.GetCurrentProcess().StartTime.ToUniversalTime(), DateTime.UtcNow);
             Assert.NotNull(saved.GetValue("DeltaClock"));
+            Assert.InRange(DeltaClock.Instance.LastSynchronization, Process.GetCurrentProcess().StartTime.ToUniversalTime(), DateTime.UtcNow);
         }
     }
 }
