@@ -30,6 +30,7 @@ namespace VALMEBEX.Player.ContentSearch
                     throw new InvalidOperationException("Cannot start new search because previous one hasn't completed yet");
                 }
 
+                contentInfos = new List<IContentInfo>();
                 var runningTask = new TaskFactory(TaskScheduler.Default)
                     .StartNew(StartInternal, track);
             }
