@@ -51,6 +51,7 @@ namespace VALMEBEX.Miscellaneous.Win.Controls
           {
             base.PrepareContainerForItemOverride(item.Key, item.Value);
           }
+          _hiddenObjects.Clear();
         }
         else
         {
@@ -74,7 +75,7 @@ namespace VALMEBEX.Miscellaneous.Win.Controls
         {
           if (element != null)
           {
-            _hiddenObjects.Add(element, item);
+            _hiddenObjects[element] = item;
           }
         }
       }
