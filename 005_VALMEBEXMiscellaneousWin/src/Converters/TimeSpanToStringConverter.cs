@@ -32,6 +32,10 @@ namespace VALMEBEX.Miscellaneous.Win.Converters
             if (timeSpan == null)
                 return null;
 
+            var param = parameter as string;
+            if (param != null)
+                return TimeSpan.ParseExact(timeSpan, param, culture);
+
             return TimeSpan.Parse(timeSpan);
         }
     }

@@ -45,7 +45,13 @@ namespace VALMEBEX.Miscellaneous.Win.Converters.BaseConverters
             if (timeSpan == null)
                 return null;
 
-            return TimeSpan.Parse(timeSpan);
+            var param = parameter as string;
+            var splitter = string.IsNullOrEmpty(param) ? ':' : param[0];
+            var parts = timeSpan.Split(splitter);
+            if (parts.Length == 2)
+                return new TimeSpan(0, int.Parse(parts[0]), int.Parse(parts[1]));
+
+            return TimeSpan.Parse(timeSpan.Replace(splitter, ':'));
         }
     }
 }
