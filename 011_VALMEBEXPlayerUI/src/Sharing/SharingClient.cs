@@ -45,8 +45,8 @@ namespace VALMEBEX.Player.UI.Sharing
         private string _videoId;
         private Dispatcher _mainDispatcher;
         /// <summary>
-        /// Set by the searcher's error and cancel handlers and read after the wait; reset at the
-        /// start of each update.
+        /// Set by the searcher's error and cancel handlers, and by its Completed handler when no
+        /// entry came back, and read after the wait; reset at the start of each update.
         /// </summary>
         private bool _errorGettingLink;        
         private string DefaultAlbumCoverUrl = "http://www.player-site.example/share/defaultAlbumCoverImage.png";
@@ -56,6 +56,7 @@ namespace VALMEBEX.Player.UI.Sharing
         /// search.
         /// </summary>
         private EventWaitHandle _videoIdExist;
+        private readonly object _updateLock = new object();
 
         /// <summary>
         /// Construct this on the thread that should receive SharingLink changes and errors, because
@@ -77,19 +78,26 @@ namespace VALMEBEX.Player.UI.Sharing
 
         /// <summary>
         /// Returns at once; the result arrives later as a SharingLink assignment or an
-        /// ErrorOccurred event. The video id goes into a field that the started task reads.
+        /// ErrorOccurred event. The started task puts the video id into the field it reads; tasks
+        /// of calls made before the last one ends run one after another.
         /// </summary>
         public void UpdateSharingLink(Track track, string videoId = null)
         {
-            _videoId = videoId;
-            Task updateLinkTask = new Task(() => UpdateSharingLinkSync(track));
+            Task updateLinkTask = new Task(() =>
+            {
+                lock (_updateLock)
+                {
+                    UpdateSharingLinkSync(track, videoId);
+                }
+            });
             updateLinkTask.Start();            
         }        
 
-        private void UpdateSharingLinkSync(Track track)
+        private void UpdateSharingLinkSync(Track track, string videoId)
         {
             try
             {
+                _videoId = videoId;
                 _errorGettingLink = false;
                 var newLink = ObtainLink(track);
                 
@@ -126,8 +134,8 @@ namespace VALMEBEX.Player.UI.Sharing
                 _videoIdExist.WaitOne();
             }
 
-            // Set by the error or cancel handler. The exception thrown here is caught in
-            // UpdateSharingLinkSync and reported through ProcessError.
+            // Set by the error or cancel handler, or when no entry came back. The exception thrown
+            // here is caught in UpdateSharingLinkSync and reported through ProcessError.
             if (_errorGettingLink)
             {
                 throw new Exception("Error occured, while getting link...");
@@ -184,12 +192,15 @@ namespace VALMEBEX.Player.UI.Sharing
 
         /// <summary>
         /// Takes the first entry of the first search result and removes "/watch?v=" from its URL,
-        /// leaving the bare video id.
+        /// leaving the bare video id. No result or no entry counts as an error.
         /// </summary>
         private void OnYoutubeContentSearcherCompleted(IContentSearcher contentSearcher, ITrack track, IEnumerable<IContentInfo> contentInfos)
         {
             var firstYoutubeContentInfo = contentInfos.FirstOrDefault() as YoutubeContentInfo;
-            _videoId = firstYoutubeContentInfo.YoutubeEntries[0].Url.Replace("/watch?v=", string.Empty);
+            if (firstYoutubeContentInfo == null || firstYoutubeContentInfo.YoutubeEntries.Length == 0)
+                _errorGettingLink = true;
+            else
+                _videoId = firstYoutubeContentInfo.YoutubeEntries[0].Url.Replace("/watch?v=", string.Empty);
             DeattachFromYoutubeContentSearcher();
         }
 

@@ -161,6 +161,10 @@ namespace VALMEBEX.Player.UI.ViewModels
 				OpenShareLink(_sharingClient.SharingLink);
 				return;
 			}
+			// A retry on the kept client detaches the handlers of the failed request first, so each
+			// is attached once.
+			_sharingClient.PropertyChanged -= OnSharingClientPropertyChanged;
+			_sharingClient.ErrorOccurred -= OnSharingClientErrorOccurred;
 			_sharingClient.PropertyChanged += OnSharingClientPropertyChanged;
 			_sharingClient.ErrorOccurred += OnSharingClientErrorOccurred;
 			// Only the first YouTube content entry is used; a track without one still requests a
