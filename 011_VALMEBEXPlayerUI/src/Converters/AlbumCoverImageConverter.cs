@@ -28,11 +28,13 @@ namespace VALMEBEX.Player.UI.Converters
 
             if (value is Bitmap)
             {
+                var hBit = IntPtr.Zero;
                 try
                 {
                     // The bitmap's GDI handle is wrapped into a BitmapSource at full size, with no
-                    // palette, and the whole image is used as the source rectangle.
-                    var hBit = ((Bitmap)value).GetHbitmap();
+                    // palette, and the whole image is used as the source rectangle. The source holds
+                    // its own copy, so the handle is deleted afterwards.
+                    hBit = ((Bitmap)value).GetHbitmap();
                     var sizeOptions = BitmapSizeOptions.FromEmptyOptions();
 
                     return Imaging.CreateBitmapSourceFromHBitmap(hBit, IntPtr.Zero, Int32Rect.Empty, sizeOptions);
@@ -40,6 +42,13 @@ namespace VALMEBEX.Player.UI.Converters
                 catch (Exception)
                 {
                     return null;
+                }
+                finally
+                {
+                    if (hBit != IntPtr.Zero)
+                    {
+                        ImageBaseConverter.DeleteObject(hBit);
+                    }
                 }
             }
             
