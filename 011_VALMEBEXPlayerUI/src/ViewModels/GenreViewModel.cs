@@ -125,12 +125,12 @@ namespace VALMEBEX.Player.UI.ViewModels
             _currentItemsCountRestriction += nextPageItemsCount;
 
             // Takes the next artists in model order that the validator doesn't hold yet. Only
-            // those with a cover become visible now; the rest appear later through
-            // OnArtistPropertyChanged once their Cover is set.
+            // those with a cover that a rebuild has not already shown become visible now; the rest
+            // appear later through OnArtistPropertyChanged once their Cover is set.
             var unready = GenreModel.TopArtists.Where(x => !_readyToLoadCoverArtists.Contains(x)).Take(nextPageItemsCount).ToArray();
             foreach (Artist artist in unready)
             {
-                if (artist.Cover != null)
+                if (artist.Cover != null && !TopArtists.Contains(artist))
                 {
                     TopArtists.Add(artist);
                 }
@@ -234,8 +234,9 @@ namespace VALMEBEX.Player.UI.ViewModels
 
         /// <summary>
         /// Once a tracked artist's Cover becomes non-null, it is appended if there is room under
-        /// the cap, so visible order follows the order in which covers arrive. The subscription is
-        /// then dropped, while a Cover that is still null keeps it.
+        /// the cap and the genre still lists it, so visible order follows the order in which
+        /// covers arrive. The subscription is then dropped, while a Cover that is still null keeps
+        /// it.
         /// </summary>
         private void OnArtistPropertyChanged(Object sender, PropertyChangedEventArgs args)
         {
@@ -244,7 +245,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                 Artist artist = (Artist)sender;
                 if (artist.Cover != null)
                 {
-                    if (TopArtists.Count < _currentItemsCountRestriction && !TopArtists.Contains(artist))
+                    if (TopArtists.Count < _currentItemsCountRestriction && !TopArtists.Contains(artist) && GenreModel.TopArtists.Contains(artist))
                     {
                         TopArtists.Add(artist);
                     }

@@ -75,9 +75,8 @@ namespace VALMEBEX.Player.UI.ViewModels
             _webSearchViewModel = new SearchViewModel(applicationContext, applicationContext.SearchContext, false);
             _historySearchViewModel = new SearchViewModel(applicationContext, applicationContext.HistoryContext, true);
 
-            // Both search view models share one handler. Whichever one last publishes a new
-            // SearchResultViewModel becomes the tracked result model, regardless of which tab is
-            // selected.
+            // Both search view models share one handler. A new SearchResultViewModel of the search
+            // on the selected tab becomes the tracked result model; a tab switch tracks that tab's.
             _webSearchViewModel.PropertyChanged += OnSearchViewModelPropertyChanged;
             _historySearchViewModel.PropertyChanged += OnSearchViewModelPropertyChanged;
 
@@ -410,8 +409,9 @@ namespace VALMEBEX.Player.UI.ViewModels
         }
 
         /// <summary>
-        /// Keeps the album subscription pointed at the latest result model. The old Albums handler
-        /// is detached before the new one is attached. HasSearchResult is then re-read at once,
+        /// Keeps the album subscription pointed at the latest result model of the selected tab's
+        /// search; the other search's are ignored. The old Albums handler is detached before the
+        /// new one is attached. HasSearchResult is then re-read at once,
         /// because the new collection may already hold albums. The request flag is set to true only
         /// when that search is idle and has non-empty text.
         /// </summary>
@@ -420,7 +420,7 @@ namespace VALMEBEX.Player.UI.ViewModels
             if (e.PropertyName == "SearchResultViewModel")
             {
                 SearchViewModel searchViewModel = sender as SearchViewModel;
-                if (_currentSearchResultViewModel == searchViewModel.SearchResultViewModel)
+                if (_currentSearchResultViewModel == searchViewModel.SearchResultViewModel || searchViewModel != (SelectedTabIndex == 1 ? HistorySearchViewModel : WebSearchViewModel))
                 {
                     return;
                 }
@@ -517,14 +517,18 @@ namespace VALMEBEX.Player.UI.ViewModels
                 switch (SelectedTabIndex)
                 {
                     // Tab 0 is web search and tab 1 is history. The IsActive flags are swapped,
-                    // and HasSearchResult and IsSearchRequestNotNull are recomputed from the newly
-                    // shown search, so the nothing-found and genres logic follow the visible tab.
+                    // HasSearchResult and IsSearchRequestNotNull are recomputed from the newly
+                    // shown search and its albums become the tracked ones, so the nothing-found
+                    // and genres logic follow the visible tab.
                     // Any other index leaves every flag as it was.
                     case 0:
                         {
                             WebSearchViewModel.IsActive = true;
                             HistorySearchViewModel.IsActive = false;
                             HasSearchResult = WebSearchViewModel.SearchResultViewModel.Albums.Any();
+                            _currentSearchResultViewModel.Albums.CollectionChanged -= OnAlbumsCollectionChanged;
+                            _currentSearchResultViewModel = WebSearchViewModel.SearchResultViewModel;
+                            _currentSearchResultViewModel.Albums.CollectionChanged += OnAlbumsCollectionChanged;
                             if (!WebSearchViewModel.IsSearching && !string.IsNullOrEmpty(WebSearchViewModel.SearchText))
                             {
                                 IsSearchRequestNotNull = true;
@@ -540,6 +544,9 @@ namespace VALMEBEX.Player.UI.ViewModels
                             WebSearchViewModel.IsActive = false;
                             HistorySearchViewModel.IsActive = true;
                             HasSearchResult = HistorySearchViewModel.SearchResultViewModel.Albums.Any();
+                            _currentSearchResultViewModel.Albums.CollectionChanged -= OnAlbumsCollectionChanged;
+                            _currentSearchResultViewModel = HistorySearchViewModel.SearchResultViewModel;
+                            _currentSearchResultViewModel.Albums.CollectionChanged += OnAlbumsCollectionChanged;
                             if (!HistorySearchViewModel.IsSearching && !string.IsNullOrEmpty(HistorySearchViewModel.SearchText))
                             {
                                 IsSearchRequestNotNull = true;

@@ -23,7 +23,7 @@ namespace VALMEBEX.Player.UI.ViewModels
         private bool _isReady;
         private TimeSpan _duration;
         private double _progress;
-        private double _volume;
+        private double _volume = double.NaN;
         private string _artistName;
         private string _trackName;
         private IApplicationContext _applicationContext;
@@ -51,9 +51,8 @@ namespace VALMEBEX.Player.UI.ViewModels
             _playlistIterator = _trackPlayer.PlaylistIterator;
             _playlistIterator.PropertyChanged += OnPlaylistIteratorPropertyChanged;
 
-            // Restores the saved level through the setter so the player is updated as well. A
-            // saved level of 0 equals the field's default, so the setter returns early and neither
-            // the player nor the settings are written.
+            // Restores the saved level through the setter so the player is updated as well. The
+            // field starts as no number, so a saved level of 0 reaches the player too.
             Volume = _applicationContext.GlobalContext.UserSettings.VolumeLevel;
         }
 

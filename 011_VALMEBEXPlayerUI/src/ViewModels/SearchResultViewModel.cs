@@ -71,16 +71,18 @@ namespace VALMEBEX.Player.UI.ViewModels
                 throw new NullReferenceException("searchResult.Albums is null");
             }
             _albumViewModels = new ObservableCollection<AlbumViewModel>();
+            // A null list becomes an empty one; the same collection instance is shared by every
+            // album view model.
+            _wordsToHighlight = wordsToHighlight ?? new ObservableCollection<String>();
             // Albums present at construction are wrapped immediately with false as the third
-            // argument; albums added later go through OnAlbumsCollectionChanged.
+            // argument and watched like those added later through OnAlbumsCollectionChanged.
             foreach (Album album in _searchResult.Albums)
             {
                 AlbumViewModel albumViewModel = new AlbumViewModel(applicationContext, album, /*highLight:*/false);
+                albumViewModel.WordsToHighlight = _wordsToHighlight;
+                albumViewModel.PropertyChanged += OnAlbumViewModelPropertyChanged;
                 Albums.Add(albumViewModel);
             }
-            // A null list becomes an empty one; the same collection instance is shared by every
-            // album view model added later.
-            _wordsToHighlight = wordsToHighlight ?? new ObservableCollection<String>();
             _isHistorySearch = isHistorySearch;
             _searchResult.Albums.CollectionChanged += OnAlbumsCollectionChanged;
 

@@ -378,8 +378,8 @@ namespace VALMEBEX.Player.UI.ViewModels
                 }
 
                 _searchContext = value;
-                // The controller may be null. StartSearch and TryContinueSearch check for that
-                // before using it.
+                // The controller may be null. StartSearch, TryContinueSearch, ClearSearch and
+                // RestoreSearchQuery check for that before using it.
                 if (_searchContext.InfoSearchController != null) {
                     _searchContext.InfoSearchController.ErrorOccurred += OnInfoSearchControllerErrorOccurred;
                 }
@@ -888,7 +888,9 @@ namespace VALMEBEX.Player.UI.ViewModels
                 StartSearch(false);
             }
             else {
-                SearchContext.InfoSearchController.Reset();
+                if (SearchContext.InfoSearchController != null) {
+                    SearchContext.InfoSearchController.Reset();
+                }
                 SearchResult searchResult = new SearchResult();
                 SearchResultViewModel = new SearchResultViewModel(_applicationContext, searchResult, null,
                                                                   _isHistorySearch);
@@ -940,7 +942,9 @@ namespace VALMEBEX.Player.UI.ViewModels
             // An empty entry, either the first placeholder or one from ClearSearch, resets to an
             // empty result. StartSearch then sees blank text.
             if (String.IsNullOrEmpty(search.SearchText)) {
-                    SearchContext.InfoSearchController.Reset();
+                    if (SearchContext.InfoSearchController != null) {
+                        SearchContext.InfoSearchController.Reset();
+                    }
                     SearchResult searchResult = new SearchResult();
                     SearchResultViewModel = new SearchResultViewModel(_applicationContext, searchResult, null,
                                                                       _isHistorySearch);

@@ -62,9 +62,8 @@ namespace VALMEBEX.Player.UI.ViewModels
             _userSettings = _applicationContext.GlobalContext.UserSettings;
             _systemSettings = _applicationContext.GlobalContext.SystemSettings;
 
-            // This goes through the setter, so the stored user setting is true whenever this view
-            // model has been built.
-            IsCreateDirectoryStructureForAlbum = true;
+            // The field starts from the stored user setting, which is left as the user chose it.
+            _isCreateDirectoryStructureForAlbum = _userSettings.IsCreateDirectoryStructureForAlbum;
 
             SupportedLanguages = new ObservableCollection<LanguageDescription>();
             _hasChecked = false;
@@ -228,7 +227,7 @@ namespace VALMEBEX.Player.UI.ViewModels
             }
             set
             {
-                if (_limitOfSpeedDownload == value)
+                if (_userSettings.LimitOfSpeedDownload == value)
                 {
                     return;
                 }
@@ -500,9 +499,9 @@ namespace VALMEBEX.Player.UI.ViewModels
 
         private void RestartApplicationCommandExecute()
         {
-            // Only the file name part of the entry assembly's code base is kept. It is started as
-            // a new process before the current application shuts down.
-            var programName = System.IO.Path.GetFileName(Assembly.GetEntryAssembly().GetName().CodeBase);
+            // The entry assembly's full path is started as a new process before the current
+            // application shuts down, whatever the working directory is.
+            var programName = Assembly.GetEntryAssembly().Location;
             if (programName != null)
             {
                 Process.Start(programName);
@@ -528,8 +527,9 @@ namespace VALMEBEX.Player.UI.ViewModels
             _programUpdateChecker.PropertyChanged += OnProgramUpdateCheckerPropertyChanged;
 
             Version version = Assembly.GetExecutingAssembly().GetName().Version;
-            // The running version and the chosen UI language are passed to the checker.
-            CultureInfo culture = CultureInfo.GetCultureInfoByIetfLanguageTag(CurrentLanguage.CultureName);
+            // The running version and the stored UI language are passed to the checker; that is the
+            // chosen one, or the stored culture when no supported language matches it.
+            CultureInfo culture = CultureInfo.GetCultureInfoByIetfLanguageTag(_userSettings.Culture);
 
             _programUpdateChecker.CheckForUpdates(version, culture);
         }
