@@ -198,7 +198,8 @@ namespace VALMEBEX.Player.UI.CustomControls
                 patten.Append(Regex.Escape(word));
             }
 
-            searchPattern = patten.ToString();
+            // No words, as after a cleared search, give no pattern, so the text stays one plain run.
+            searchPattern = first ? null : patten.ToString();
         }
     }
 }

@@ -350,12 +350,12 @@ namespace VALMEBEX.Player.UI.ViewModels
                 else if (e.PropertyName == "Left")
                 {
 
-                    // TimeSpan.MaxValue is shown as an empty string; otherwise only the minutes
-                    // and seconds components are printed, so 2 minutes 7 seconds gives "2 min 7
-                    // sec".
+                    // TimeSpan.MaxValue is shown as an empty string; otherwise the whole minutes
+                    // and the seconds component are printed, so 1 hour 2 minutes 7 seconds gives
+                    // "62 min 7 sec".
                     if (_downloadManager.Left != TimeSpan.MaxValue)
                     {
-                        Left = String.Format("{0:%m} min {0:%s} sec", _downloadManager.Left);
+                        Left = String.Format("{0} min {1:%s} sec", (int)_downloadManager.Left.TotalMinutes, _downloadManager.Left);
                     }
                     else
                     {

@@ -535,7 +535,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                 LocalContentInfo localContentInfo = _historyStorage.Find(_track.NativeTrack);
                 if (localContentInfo != null)
                 {
-                    filePath = Path.GetDirectoryName(localContentInfo.Path);
+                    filePath = localContentInfo.Path;
                 }
                 else
                 {
