@@ -130,6 +130,24 @@ namespace VALMEBEX.Tests
                 settings.CurrentLanguage = settings.SupportedLanguages.Single(x => x.CultureName == "en-US");
                 return culture;
             }));
+
+            // A new screen keeps the folder structure turned off, saves a speed limit set back to
+            // zero, and checks for updates with a stored culture of no listed language.
+            var user = context.GlobalContext.UserSettings;
+            UiStart.OnUi(() =>
+            {
+                user.IsCreateDirectoryStructureForAlbum = false;
+                user.LimitOfSpeedDownload = 100;
+                user.Culture = "ru-RU";
+                var settings = new SettingsViewModel(context);
+                settings.LimitOfSpeedDownload = 0;
+                settings.CheckForUpdateCommand.Execute(null);
+                return true;
+            });
+            stored = new UserSettings(DefaultGlobalContext.RegistryPathUserSettings);
+            Assert.Equal(new object[] { false, 0 }, new object[] { stored.IsCreateDirectoryStructureForAlbum, stored.LimitOfSpeedDownload });
+            user.IsCreateDirectoryStructureForAlbum = true;
+            user.Culture = "en-US";
         }
 
         [Fact]

@@ -1,9 +1,19 @@
 using System;
+using System.Collections.ObjectModel;
 using System.Drawing;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using VALMEBEX.Player.Logic.Covers;
+using VALMEBEX.Player.Logic.Images;
+using VALMEBEX.Player.Logic.Mobile.Search.LastFm;
+using VALMEBEX.Player.Logic.Models;
+using VALMEBEX.Player.Logic.Search;
+using VALMEBEX.Player.Logic.Suggestions.Base;
+using VALMEBEX.Player.UI.Contexts;
+using VALMEBEX.Player.UI.Search.GenreInfo;
+using VALMEBEX.Player.UI.Tools;
 using VALMEBEX.Player.UI.ViewModels;
 using Xunit;
 
@@ -179,6 +189,108 @@ namespace VALMEBEX.Tests
             Do(() => settings.CheckForUpdateCommand.Execute(null));
             UiStart.WaitFor(() => settings.HasChecked, "the settings' update check");
             Assert.True(UiStart.OnUi(() => settings.HasUpdate));
+        }
+
+        /// <summary>
+        /// The search context the code allows: one without an info search controller.
+        /// </summary>
+        private class NoControllerSearchContext : ISearchContext
+        {
+            private readonly ISearchContext _context = UiStart.Context.SearchContext;
+            public IInfoSearchController InfoSearchController { get { return null; } }
+            public IAlbumCoverValidator CoverValidator { get { return _context.CoverValidator; } }
+            public IGenreInfoLoader GenreInfoLoader { get { return _context.GenreInfoLoader; } }
+            public ISuggestor Suggestor { get { return _context.Suggestor; } }
+            public ServiceAvailabilityChecker LastFmAvailabilityChecker { get { return _context.LastFmAvailabilityChecker; } }
+            public IVideoIdExtractor VideoIdExtractor { get { return _context.VideoIdExtractor; } }
+        }
+
+        [Fact]
+        public void ClearsAndGoesBackWithoutAnInfoSearchController()
+        {
+            var search = UiStart.OnUi(() => new SearchViewModel(UiStart.Context, new NoControllerSearchContext()));
+            Do(() =>
+            {
+                search.ClearAllChunksCommand.Execute(null);
+                search.ClearAllChunksCommand.Execute(null);
+                search.PreviousSearchCommand.Execute(null);
+            });
+            Assert.Equal(new object[] { "", 0 }, UiStart.OnUi(() => new object[] { search.SearchText, search.SearchResultViewModel.Albums.Count }));
+        }
+
+        [Fact]
+        public void SearchResultFlagFollowsTheWebTabAfterAVisitToHistory()
+        {
+            var main = UiStart.Main;
+            Do(() => _search.ClearAllChunksCommand.Execute(null));
+            Do(() => main.SelectedTabIndex = 1);
+            UiStart.WaitFor(() => main.HistorySearchViewModel.SearchResultViewModel != null, "the history result");
+            Do(() => main.SelectedTabIndex = 0);
+            // An album coming into the history result while the empty web result shows.
+            var history = UiStart.OnUi(() => main.HistorySearchViewModel.SearchResultViewModel.Albums);
+            var album = UiStart.OnUi(() => new AlbumViewModel(UiStart.Context, new Album("Elsewhere", "Someone Else")));
+            Do(() => history.Add(album));
+            Assert.False(UiStart.OnUi(() => main.HasSearchResult));
+            Do(() => history.Remove(album));
+        }
+
+        [Fact]
+        public void AlbumsPresentAtTheStartKeepOneSelectedTrackAndTheHighlights()
+        {
+            Search(_search, "a");
+            var words = new ObservableCollection<string> { "a" };
+            var result = UiStart.OnUi(() =>
+            {
+                var searchResult = new SearchResult();
+                foreach (var a in _search.SearchResultViewModel.Albums)
+                    searchResult.Albums.Add(a.AlbumModel);
+                return new SearchResultViewModel(UiStart.Context, searchResult, words);
+            });
+            var albums = UiStart.OnUi(() => result.Albums.ToArray());
+            Do(() => albums[0].SelectedTrack = albums[0].Tracks[0]);
+            Do(() => albums[1].SelectedTrack = albums[1].Tracks[0]);
+            Assert.Equal(new object[] { albums[1].Tracks[0], null, words }, UiStart.OnUi(() => new object[] { result.SelectedTrack, albums[0].SelectedTrack, albums[0].WordsToHighlight }));
+        }
+
+        [Fact]
+        public void GenreShowsEachArtistOnceAndOnlyWhileTheGenreListsIt()
+        {
+            var cover = UiStart.OnUi(() => ImageTools.Instance.CreateImageFromNative(Player.UI.Properties.Resources.ImgUnknownAlbumCover));
+            var genre = new Genre("test");
+            // Thirty artists still without a cover, then ten with one.
+            foreach (var i in Enumerable.Range(0, 40))
+                genre.TopArtists.Add(new Artist("Artist " + i) { Cover = i < 30 ? null : cover });
+            var first = genre.TopArtists[0];
+            var view = UiStart.OnUi(() => new GenreViewModel(UiStart.Context, genre));
+            Do(() => view.AppendNextPage());
+            Assert.Equal(10, UiStart.OnUi(() => view.TopArtists.Count));
+
+            // The genre's list is reset; then the cover of an artist no longer listed arrives.
+            Do(() =>
+            {
+                genre.TopArtists.Clear();
+                first.Cover = cover;
+            });
+            Assert.Empty(UiStart.OnUi(() => view.TopArtists.ToArray()));
+        }
+
+        [Fact]
+        public void ASavedVolumeOfZeroReachesThePlayer()
+        {
+            var player = UiStart.Context.PlaybackContext.Player;
+            var settings = UiStart.Context.GlobalContext.UserSettings;
+            var saved = settings.VolumeLevel;
+            var volume = UiStart.OnUi(() =>
+            {
+                player.Volume = 50;
+                settings.VolumeLevel = 0;
+                new PlaybackViewModel(UiStart.Context);
+                var result = player.Volume;
+                player.Volume = saved;
+                settings.VolumeLevel = saved;
+                return result;
+            });
+            Assert.Equal(0, volume);
         }
     }
 }
