@@ -411,9 +411,9 @@ namespace VALMEBEX.Player.UI.ViewModels
         /// <summary>
         /// Keeps the album subscription pointed at the latest result model of the selected tab's
         /// search; the other search's are ignored. The old Albums handler is detached before the
-        /// new one is attached. HasSearchResult is then re-read at once,
-        /// because the new collection may already hold albums. The request flag is set to true only
-        /// when that search is idle and has non-empty text.
+        /// new one is attached. HasSearchResult is then re-read at once, because the new collection
+        /// may already hold albums. The request flag is set to true only when that search is idle
+        /// and has non-empty text.
         /// </summary>
         private void OnSearchViewModelPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
