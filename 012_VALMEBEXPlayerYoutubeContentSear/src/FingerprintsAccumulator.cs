@@ -39,6 +39,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
                         if (_fingerprintComparer.Compare(newEntryInfo.Fingerprint, _entryInfos[entryInfo.SimilarEntryIndices[j]].Fingerprint) < _differenceThreshold)
                         {
                             entryInfo.Entry.ContentSelectorInfo = ContentSelectorInfo.Youtube3x3;
+                            _entryInfos.Add(newEntryInfo);
                             return entryInfo.Entry;
                         }
                     }

@@ -51,6 +51,10 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
                 .Do(videoId =>
                     {
                         var youtubeEntries = _searchContext.YoutubeDirectVideoIdEntriesProvider.GetEntries(new YoutubeUrlTrack { VideoId = videoId }, 0, 0);
+                        if (youtubeEntries == null || youtubeEntries.Length == 0)
+                        {
+                            throw new YoutubeContentSearcherException("Youtube content not found");
+                        }
                         OnCompleted(lastFmTrack, new[] { new YoutubeContentInfo("youtube.com", 0.99, 0, TimeSpan.Zero, null, youtubeEntries) });
                     }, () =>
                     {

@@ -49,7 +49,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
             _track = track;
 
             TaskFactory taskFactory = new TaskFactory(TaskScheduler.Default);
-            taskFactory.StartNew(ObtainContentInfo, _cancellationTokenSource.Token);
+            taskFactory.StartNew(ObtainContentInfo);
         }
 
         private void ObtainContentInfo()
@@ -67,8 +67,14 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
                     result = ObtainYoutubeContentInfoFromIYoutubeUrlTrack(youtubeUrlTrack);
                 }
 
+                _cancellationTokenSource.Token.ThrowIfCancellationRequested();
                 IsSearching = false;
                 NotifySearchCompleted(_track, result);
+            }
+            catch (OperationCanceledException)
+            {
+                IsSearching = false;
+                NotifyCancelled(this);
             }
             catch(Exception ex)
             {
@@ -96,7 +102,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
             int entriesCount = YoutubeSortedVideoEntriesForReturn;
             int entriesProcessingCount = YoutubeSortedVideoEntriesForProcessing;
             YoutubeVideoEntry[] entries = _searchContext.YoutubeVideoEntriesProvider.GetEntries(track, entriesCount, entriesProcessingCount);
-            if (entries == null)
+            if (entries == null || entries.Length == 0)
             {
                 throw new YoutubeContentSearcherException("Youtube content not found");
             }
@@ -116,6 +122,10 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
         private YoutubeContentInfo ObtainYoutubeContentInfoFromIYoutubeUrlTrack(IYoutubeUrlTrack youtubeUrlTrack)
         {
             YoutubeVideoEntry[] entries = _searchContext.YoutubeDirectVideoIdEntriesProvider.GetEntries(youtubeUrlTrack, 0, 0);
+            if (entries == null || entries.Length == 0)
+            {
+                throw new YoutubeContentSearcherException("Youtube content not found");
+            }
 
             YoutubeContentInfo result = new YoutubeContentInfo("youtube.com", 0.99, 0, TimeSpan.Zero, null, entries);
 

@@ -16,6 +16,7 @@ using VALMEBEX.Player.Logic.Search.Requests;
 using VALMEBEX.Player.PluginCommons;
 using VALMEBEX.Player.YoutubeContentSearcher;
 using VALMEBEX.Player.YoutubeContentSearcher.Entries;
+using VALMEBEX.Player.YoutubeContentSearcher.Fingerprints;
 using VALMEBEX.Player.YoutubeContentSearcher.InfoSearcher;
 using Xunit;
 using NativeTrack = VALMEBEX.Player.InfoSearch.Models.Track;
@@ -82,6 +83,22 @@ namespace VALMEBEX.Tests
             Assert.Empty(Search(aggregator, QuietRooms));
             // Alone the YouTube searcher reports it, after its fallback to the API feed found nothing either.
             Assert.Contains("no results found", Assert.ThrowsAny<Exception>(() => Search(new YoutubeContentSearcher(SearchContext()), QuietRooms)).Message);
+        }
+
+        [Fact]
+        public void StopRightAfterStartCancelsTheSearchAndTheNextOneRuns()
+        {
+            var searcher = new YoutubeContentSearcher(SearchContext()) { IsStandardEntrySearchingEnabled = false };
+            var cancelled = new ManualResetEventSlim();
+            var completed = false;
+            searcher.Cancelled += (s, e) => cancelled.Set();
+            searcher.Completed += (s, t, infos) => completed = true;
+            searcher.Start(GlassHarbour);
+            searcher.Stop();
+
+            Assert.True(cancelled.Wait(60000));
+            Assert.False(completed);
+            Assert.Single(Search(searcher, GlassHarbour));
         }
 
         [Fact]
@@ -164,6 +181,29 @@ namespace VALMEBEX.Tests
             second.Downloader.Stop();
             Logic.WaitFor(() => second.Downloader.State == ContentDownloaderState.Cancelled);
             Assert.Null(storage.Find(QuietRooms));
+        }
+
+        /// <summary>
+        /// Compares numbers as fingerprints: their distance.
+        /// </summary>
+        private class DistanceComparer : IFingerprintsComparer
+        {
+            public float Compare(object firstFingerprint, object secondFingerprint)
+            {
+                return Math.Abs((float)firstFingerprint - (float)secondFingerprint);
+            }
+        }
+
+        [Fact]
+        public void AccumulatorKeepsTheEntryThatCompletedThreeAlike()
+        {
+            var accumulator = new FingerprintsAccumulator(new DistanceComparer(), 1f);
+            var fingerprints = new[] { 1f, 2.1f, 2.5f, 1.8f, 1.5f };
+            var entries = fingerprints.Select(f => new YoutubeVideoEntry()).ToArray();
+
+            // 1.8 is near 1 and completes 2.1 and 2.5; then 1.5 is near 1 and 1.8.
+            var chosen = entries.Select((e, i) => accumulator.CheckAndAccumulate(e, fingerprints[i])).ToList();
+            Assert.Equal(new IEntry[] { null, null, null, entries[1], entries[0] }, chosen);
         }
 
         [Fact]
