@@ -133,7 +133,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
             string artistName;
             string trackName;
             PrepareTrackInfo(track, out artistName, out trackName);
-            string webRequestString = string.Format("{0}{1}+{2}", BaseITunesUrl, artistName, trackName);
+            string webRequestString = string.Format("{0}{1}+{2}", BaseITunesUrl, Uri.EscapeDataString(artistName), Uri.EscapeDataString(trackName));
 
             IHttpWebRequest webRequest = _infrastructure.NetworkInfrastructure.Create(webRequestString);
             webRequest.Timeout = WaitingTimeout;
@@ -155,7 +155,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
             artistName = track.ArtistName.Trim();
             trackName = track.TrackName.Trim();
 
-            MatchCollection matchCollection = Regex.Matches(artistName, "(f/|ft|f\\.|&|/).*", RegexOptions.IgnoreCase);
+            MatchCollection matchCollection = Regex.Matches(artistName, "(\\bf/|\\bft\\b|\\bf\\.|&|/).*", RegexOptions.IgnoreCase);
             if (matchCollection.Count == 1)
             {
                 string matchString = matchCollection[0].ToString();

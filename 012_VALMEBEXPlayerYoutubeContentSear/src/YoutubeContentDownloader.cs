@@ -371,7 +371,10 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
                     // No callback is given, so the encoder writes straight to OutputFile. It
                     // receives the data pulled from the channel by each BASS_ChannelGetData call
                     // below.
-                    encoder.Start((ENCODEPROC)null, IntPtr.Zero, false);
+                    if (!encoder.Start((ENCODEPROC)null, IntPtr.Zero, false))
+                    {
+                        throw new Exception("BASS encoder starting has been finished with error: " + Bass.BASS_ErrorGetCode());
+                    }
 
                     var length = Bass.BASS_ChannelGetLength(stream);
                     long total = 0;
