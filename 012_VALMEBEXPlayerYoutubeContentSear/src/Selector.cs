@@ -75,6 +75,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
 
 				// Check if we need to stop
 				IEntry criteriaSatisfyingEntry = fingerprintsAccumulator.CheckAndAccumulate(youtubeVideoEntry, youtubeEntryFingerprint);
+				EntriesAnalyzed++;
 
 				// Check out result and stop if we found what we want
 				if (criteriaSatisfyingEntry != null)

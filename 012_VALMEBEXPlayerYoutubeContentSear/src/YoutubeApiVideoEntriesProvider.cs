@@ -102,7 +102,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
         {
             try
             {
-                title = Uri.UnescapeDataString(title).Replace('+', ' ');
+                title = Uri.UnescapeDataString(title.Replace('+', ' '));
                 var result = WebUtility.HtmlDecode(title);
                 return result;
             }

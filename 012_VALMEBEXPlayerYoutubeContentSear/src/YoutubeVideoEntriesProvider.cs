@@ -112,7 +112,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
             foreach (Match match in matches)
             {
                 string title = match.Groups[3].ToString();
-                if (youtubeVideoEntries.Any(x => x.Url == title))
+                if (youtubeVideoEntries.Any(x => x.Url == match.Groups[1].ToString()))
                 {
                     continue;
                 }
