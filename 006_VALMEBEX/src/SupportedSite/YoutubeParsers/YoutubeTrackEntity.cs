@@ -53,7 +53,7 @@ namespace SupportedSite.YoutubeParsers
         public override int GetHashCode() {
             // Each value's hash is folded in by multiplying the running total by 397 and XOR-ing,
             // and unchecked lets the multiplication wrap instead of throwing.
-            return unchecked((((((0*397) ^ QualityInfo.Itag.GetHashCode())*397 ^ Url.GetHashCode())*397 ^ Length.GetHashCode())*397 ^ IsDash.GetHashCode())*397 ^ IsProtected.GetHashCode());
+            return unchecked((((((0*397) ^ QualityInfo.Itag.GetHashCode())*397 ^ Url.GetHashCode())*397 ^ Length.GetHashCode())*397 ^ IsDash.GetHashCode()));
         }
     }
 }
