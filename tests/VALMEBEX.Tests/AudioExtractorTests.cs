@@ -1,8 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Newtonsoft.Json;
 using VALMEBEX.Miscellaneous.Tools;
 using VALMEBEX.Player.AudioExtractor;
 using VALMEBEX.Player.AudioExtractor.SignatureDeciphers;
@@ -62,6 +64,27 @@ namespace VALMEBEX.Tests
             Assert.Equal(YoutubeIssueTypes.FmtMapIsEmpty, issues.Last());
             Assert.Null(new YoutubeDirectLinkParser(null).GetContentDirectLink("/watch?v=" + UnknownVideoId, out var contentType));
             Assert.Equal(DirectLinkContentType.Unknown, contentType);
+        }
+
+        [Fact]
+        public void ParsesTheStreamsOfAGivenWatchPage()
+        {
+            // No get_video_info answer for an unknown video: the streams come from the page alone.
+            var parser = new UltimateYoutubeParser(new WebHelper.WebContext());
+            var url = "https://www.youtube.com/watch?v=" + UnknownVideoId;
+
+            // A 3gp stream is left out and a stream listed twice is given once.
+            var formats = new[] { 17, 18, 18 }.Select(itag => new { itag, mimeType = itag == 17 ? "video/3gpp" : "video/mp4", bitrate = 80000, url = StreamUrl + "itag=" + itag });
+            var info = (SingleVideoInfo)parser.Parse(new PageData { Url = url, Data = "var ytInitialPlayerResponse = "
+                + JsonConvert.SerializeObject(new { responseContext = new { }, playabilityStatus = new { status = "OK" }, streamingData = new { formats } }) + ";" });
+            Assert.Equal(new[] { 18 }, info.VideoLinkInfos.Select(q => q.m_qualityID));
+
+            // A legacy player config with one stream map of the two.
+            var videoDetails = new { title = "Old player", lengthSeconds = "3", thumbnail = new { thumbnails = new[] { new { url = "https://i.ytimg.com/vi/x/default.jpg" } } } };
+            var args = new { url_encoded_fmt_stream_map = "itag=18&type=video%2Fmp4&url=" + Uri.EscapeDataString(StreamUrl + "itag=18"), player_response = JsonConvert.SerializeObject(new { videoDetails }) };
+            info = (SingleVideoInfo)parser.Parse(new PageData { Url = url, Data = "ytplayer.config = " + JsonConvert.SerializeObject(new { args }) + ";" });
+            Assert.Equal("Old player", info.m_title);
+            Assert.Equal(3, info.m_duration);
         }
 
         [Fact]

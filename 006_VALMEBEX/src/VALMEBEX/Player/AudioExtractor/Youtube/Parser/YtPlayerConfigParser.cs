@@ -39,8 +39,8 @@ namespace VALMEBEX.Player.AudioExtractor.Youtube.Parser
                 Title = videoDetails["title"].ToString(),
                 Thumbnail = videoDetails["thumbnail"]["thumbnails"].Last["url"].ToString(),
                 VideoDuration = TimeSpan.FromSeconds(long.Parse(videoDetails["lengthSeconds"].ToString())),
-                AdaptiveFmtMap = videoInfoFromYtPlayerConfig["adaptive_fmts"],
-                FmtMap = videoInfoFromYtPlayerConfig["url_encoded_fmt_stream_map"]
+                AdaptiveFmtMap = videoInfoFromYtPlayerConfig.TryGetValue("adaptive_fmts", out var adaptiveFmtMap) ? adaptiveFmtMap : null,
+                FmtMap = videoInfoFromYtPlayerConfig.TryGetValue("url_encoded_fmt_stream_map", out var fmtMap) ? fmtMap : null
             };
         }
 
