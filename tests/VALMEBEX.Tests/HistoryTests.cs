@@ -61,5 +61,28 @@ namespace VALMEBEX.Tests
             new DirectHistorySearchController(reloaded).Initialize(all);
             Assert.Equal(new[] { "Blue Hours", "Unknown Album" }, all.Albums.Select(a => a.Name));
         }
+
+        [Fact]
+        public void HistoryFileKeepsRemovalsAndSavesWhenNoDownloadIsLeftOnDisk()
+        {
+            var historyFile = Path.Combine(_directory, "DownloadsHistory.xml");
+            var velvetRain = new NativeTrack { ArtistName = "Mara Vell", AlbumName = "Blue Hours", TrackName = "Velvet Rain" };
+            var storage = new HistoryStorage();
+            storage.BindToFile(historyFile);
+            storage.Add(velvetRain, null, File("velvet.mp3", 300));
+            storage.Remove(velvetRain);
+
+            var reloaded = new HistoryStorage();
+            Assert.True(reloaded.BindToFile(historyFile));
+            Assert.Empty(reloaded.Tracks);
+
+            // The user deletes the other download's file; it is left out of the file that follows.
+            var concert = new NativeTrack { ArtistName = "Nova Lark", TrackName = "Live at Harbour Hall" };
+            reloaded.Add(velvetRain, null, File("velvet.mp3", 300));
+            reloaded.Add(concert, null, File("concert.mp3", 500));
+            System.IO.File.Delete(Path.Combine(_directory, "concert.mp3"));
+            reloaded.Remove(velvetRain);
+            Assert.True(new HistoryStorage().BindToFile(historyFile));
+        }
     }
 }

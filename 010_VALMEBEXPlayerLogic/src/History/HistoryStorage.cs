@@ -120,6 +120,7 @@ namespace VALMEBEX.Player.Logic.History
         {
           var xmlDoc = new XmlDocument();
           var rootElement = xmlDoc.CreateElement("HistoryStorage");
+          xmlDoc.AppendChild(rootElement);
 
           foreach (HistoryTrack track in Tracks)
           {
@@ -130,7 +131,6 @@ namespace VALMEBEX.Player.Logic.History
 
             if (File.Exists(track.Path))
             {
-              xmlDoc.AppendChild(rootElement);
               track.SaveToXml(rootElement);
             }
           }
@@ -204,11 +204,11 @@ namespace VALMEBEX.Player.Logic.History
     {
       var directoryPath = Path.GetDirectoryName(_historyStoragePath);
       var fileName = Path.GetFileName(_historyStoragePath);
-      var wrongPath = Path.GetInvalidPathChars().ToString();
-      var wrongFileName = Path.GetInvalidFileNameChars().ToString();
+      var wrongPath = Path.GetInvalidPathChars();
+      var wrongFileName = Path.GetInvalidFileNameChars();
 
       if (string.IsNullOrEmpty(fileName) || directoryPath == string.Empty
-          || (directoryPath != null && directoryPath.Contains(wrongPath)) || fileName.Contains(wrongFileName))
+          || (directoryPath != null && directoryPath.IndexOfAny(wrongPath) >= 0) || fileName.IndexOfAny(wrongFileName) >= 0)
       {
         throw new InvalidOperationException("Path is invalid");
       }
@@ -237,7 +237,7 @@ namespace VALMEBEX.Player.Logic.History
       }
 
       var collection = sender as ObservableCollection<ITrack>;
-      if (collection == null || collection.Count == 0)
+      if (collection == null)
       {
         return;
       }
