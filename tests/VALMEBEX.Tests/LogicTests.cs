@@ -17,6 +17,7 @@ using VALMEBEX.Player.Logic.Search.Apple;
 using VALMEBEX.Player.Logic.Search.Requests;
 using VALMEBEX.Player.Logic.Suggestions.Youtube;
 using VALMEBEX.Player.Logic.Threading;
+using VALMEBEX.Player.Logic.Threading.AsyncTasks;
 using VALMEBEX.Player.PluginCommons;
 using Xunit;
 using NativeTrack = VALMEBEX.Player.InfoSearch.Models.Track;
@@ -101,6 +102,40 @@ namespace VALMEBEX.Tests
     [Collection("services")]
     public class LogicTests
     {
+        /// <summary>
+        /// A task whose work waits until it is let go and then waits on its token.
+        /// </summary>
+        private class HeldTask : BaseAsyncTask
+        {
+            public readonly ManualResetEventSlim Started = new ManualResetEventSlim();
+            public readonly ManualResetEventSlim Release = new ManualResetEventSlim();
+
+            protected override void DoWork(CancellationToken cancellationToken)
+            {
+                Started.Set();
+                Release.Wait();
+                WaitHandle.WaitAny(new[] { cancellationToken.WaitHandle }, 0);
+            }
+        }
+
+        [Fact]
+        public void TaskDisposedWhileWorkingFinishesItsWork()
+        {
+            Logic.Start();
+            var task = new HeldTask();
+            var outcome = new ManualResetEventSlim();
+            Exception error = null;
+            task.Completed += (s, e) => outcome.Set();
+            task.ErrorOccurred += (s, e) => { error = e.Exception; outcome.Set(); };
+            task.Execute();
+            Assert.True(task.Started.Wait(10000));
+
+            task.Dispose();
+            task.Release.Set();
+            Assert.True(outcome.Wait(10000));
+            Assert.Null(error);
+        }
+
         [Fact]
         public void TextSearchGroupsTracksIntoAlbumsAndContinuesWithTheNextPage()
         {

@@ -113,6 +113,15 @@ namespace VALMEBEX.Player.Logic.Threading.AsyncTasks
 
         private void DisposeResources()
         {
+            if (Task != null && !Task.IsCompleted)
+            {
+                // The worker still runs with these token sources; they are left to the collector.
+                Task = null;
+                _commonTokenSource = null;
+                _cancellationTokenSource = null;
+                return;
+            }
+
             if (Task != null)
             {
                 Task.Dispose();
