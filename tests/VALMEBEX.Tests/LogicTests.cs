@@ -221,6 +221,17 @@ namespace VALMEBEX.Tests
             Assert.Equal(300, artists[0].Cover.Width);
             Assert.Same(unknownCover, artists[1].Cover);
         }
+
+        [Fact]
+        public void ImageFromAMissingOrNonImageFileIsRefused()
+        {
+            var text = Path.GetTempFileName();
+            File.WriteAllText(text, "not a picture");
+            IImage image;
+            Assert.False(new ImageToolsImplementor().TryCreateImageFromFile(text, out image));
+            Assert.False(new ImageToolsImplementor().TryCreateImageFromFile(text + ".missing.png", out image));
+            File.Delete(text);
+        }
     }
 
     public class SearchQueueTests

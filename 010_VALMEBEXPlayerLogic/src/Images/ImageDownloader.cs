@@ -49,10 +49,9 @@ namespace VALMEBEX.Player.Logic.Images
                              AttemptionsCount = _maxAttemptCount
                            };
 
-        using (var stream = new MemoryStream(WebHelper.GetAllWebContentAsBytes(url, webContext)))
-        {
-          image = ImageTools.Instance.CreateImageFromStream(stream);
-        }
+        // The bitmap reads its stream for as long as it lives, so the stream is left open.
+        var stream = new MemoryStream(WebHelper.GetAllWebContentAsBytes(url, webContext));
+        image = ImageTools.Instance.CreateImageFromStream(stream);
       }
       catch (Exception)
       {

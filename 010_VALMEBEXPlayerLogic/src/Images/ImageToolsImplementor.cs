@@ -51,6 +51,10 @@ namespace VALMEBEX.Player.Logic.Images
       {
         return false;
       }
+      catch (ArgumentException)
+      {
+        return false;
+      }
     }
   }
 }
