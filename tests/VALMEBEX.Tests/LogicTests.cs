@@ -158,6 +158,32 @@ namespace VALMEBEX.Tests
         }
 
         [Fact]
+        public void TracksProviderAskedAgainAfterTheLastTrackHasNoMore()
+        {
+            var provider = new AppleTunesTracksProvider("en");
+            provider.Initialize("nova lark", new[] { "US" });
+            AppleTunesTrack track;
+            var count = 0;
+            while (provider.GetNextTrack(out track))
+                count++;
+
+            Assert.NotEqual(0, count);
+            Assert.False(provider.GetNextTrack(out track));
+        }
+
+        [Fact]
+        public void TracksWithAnAlbumButNoArtistShareOneAlbumAndShowTheirArtist()
+        {
+            var result = new SearchResult();
+            result.AppendTrack(new NativeTrack { AlbumName = "Harbour Tapes", TrackName = "Side A" });
+            result.AppendTrack(new NativeTrack { AlbumName = "Harbour Tapes", TrackName = "Side B" });
+            var album = Assert.Single(result.Albums);
+            Assert.Equal(new[] { "Side A", "Side B" }, album.Tracks.Select(t => t.Name));
+
+            Assert.Equal("Nova Lark - Tidewater", new Track(new NativeTrack { ArtistName = "Nova Lark", TrackName = "Tidewater" }).ToString());
+        }
+
+        [Fact]
         public void YoutubeSuggestionsSplitArtistAndTrackAtTheSeparatorOnly()
         {
             Logic.Start();

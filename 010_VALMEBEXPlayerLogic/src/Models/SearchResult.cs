@@ -53,7 +53,7 @@ namespace VALMEBEX.Player.Logic.Models
             }
             else if (string.IsNullOrEmpty(nativeTrack.ArtistName))
             {
-                result = Albums.FirstOrDefault(x => x.ArtistName == _unknownArtistName && x.Name == _unknowAlbumName);
+                result = Albums.FirstOrDefault(x => x.ArtistName == _unknownArtistName && x.Name == nativeTrack.AlbumName);
             }
             else
             {

@@ -248,7 +248,7 @@ namespace VALMEBEX.Player.Logic.Models
 
         public override string ToString()
         {
-            return string.Format("{0} - {1}", Album.ArtistName, Name);
+            return string.Format("{0} - {1}", Album != null ? Album.ArtistName : _track.ArtistName, Name);
         }
 
         public override bool Equals(object obj)

@@ -557,7 +557,7 @@ namespace VALMEBEX.Player.Logic.Search.Apple
             {
                 var searchContexts = _backgroundSearchContext.SearchContexts;
                 _searchContextIndex++;
-                if (_searchContextIndex == searchContexts.Length)
+                if (_searchContextIndex >= searchContexts.Length)
                     return false;
 
                 var searchContext = searchContexts[_searchContextIndex];
