@@ -55,8 +55,12 @@ namespace VALMEBEX.Player.Logic
             }
             if (IsNotShuffleOrRadio())
             {
-                _currentPlaylistIterator = _simplePlaylistIterator;
-                _currentPlaylistIterator.CurrentTrack = _shuffledPlaylistIterator.CurrentTrack;
+                // In radio mode the ordered iterator stays active and keeps its own track.
+                if (_currentPlaylistIterator != _simplePlaylistIterator)
+                {
+                    _currentPlaylistIterator = _simplePlaylistIterator;
+                    _currentPlaylistIterator.CurrentTrack = _shuffledPlaylistIterator.CurrentTrack;
+                }
             }
             else
             {

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.ComponentModel;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -9,9 +11,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using VALMEBEX.Player.ContentSearch;
+using VALMEBEX.Player.Logic;
 using VALMEBEX.Player.Logic.Covers;
+using VALMEBEX.Player.Logic.DataStructures.Collections;
 using VALMEBEX.Player.Logic.Images;
 using VALMEBEX.Player.Logic.Models;
+using VALMEBEX.Player.Logic.Playback;
 using VALMEBEX.Player.Logic.Search;
 using VALMEBEX.Player.Logic.Search.Apple;
 using VALMEBEX.Player.Logic.Search.Requests;
@@ -181,6 +186,40 @@ namespace VALMEBEX.Tests
             Assert.Equal(new[] { "Side A", "Side B" }, album.Tracks.Select(t => t.Name));
 
             Assert.Equal("Nova Lark - Tidewater", new Track(new NativeTrack { ArtistName = "Nova Lark", TrackName = "Tidewater" }).ToString());
+        }
+
+        [Fact]
+        public void PlaylistIteratorsKnowTheLastTrackAndKeepTheCurrentOneInRadioMode()
+        {
+            var result = new SearchResult();
+            result.AppendTrack(new NativeTrack { ArtistName = "Nova Lark", AlbumName = "Glass Harbour", TrackName = "Tidewater" });
+            result.AppendTrack(new NativeTrack { ArtistName = "Nova Lark", AlbumName = "Glass Harbour", TrackName = "Slow Signal" });
+            var tracks = result.Albums[0].Tracks;
+            var iterator = new SearchResultPlaylistIterator();
+            iterator.Initialize(result);
+            iterator.CurrentTrack = tracks[1];
+            Assert.True(iterator.IsCurrentTrackLast);
+
+            var playlist = new SimplePlaylist();
+            playlist.ReloadTracks(tracks.ToList());
+            var radio = new PlaylistIteratorAggregator(new PlaylistIterator(playlist), new ShuffledPlaylistIterator(playlist), true);
+            radio.CurrentTrack = tracks[1];
+            radio.UseShuffledPlaylist = true;
+            Assert.Same(tracks[1], radio.CurrentTrack);
+        }
+
+        [Fact]
+        public void RangeAddedToAPlaylistIsAnnouncedAsAListViewTakesIt()
+        {
+            var collection = new ObservableRangeCollection<string>();
+            var changes = new List<NotifyCollectionChangedEventArgs>();
+            var properties = new List<string>();
+            collection.CollectionChanged += (s, e) => changes.Add(e);
+            ((INotifyPropertyChanged)collection).PropertyChanged += (s, e) => properties.Add(e.PropertyName);
+
+            collection.AddRange(new[] { "Tidewater", "Slow Signal" });
+            Assert.All(changes, c => Assert.True(c.NewItems == null || c.NewItems.Count == 1));
+            Assert.Contains("Count", properties);
         }
 
         [Fact]

@@ -50,12 +50,12 @@ namespace VALMEBEX.Player.Logic.Playback
 			}
 			set
 			{
+				IsCurrentTrackLast = !value;
 				if (_hasNextTrack == value)
 					return;
 
 				_hasNextTrack = value;
 				NotifyPropertyChanged("HasNextTrack");
-				IsCurrentTrackLast = !_hasNextTrack;
 			}
 		}
 

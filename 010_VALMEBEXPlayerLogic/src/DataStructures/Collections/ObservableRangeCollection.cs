@@ -4,6 +4,7 @@ namespace VALMEBEX.Player.Logic.DataStructures.Collections
   using System.Collections.Generic;
   using System.Collections.ObjectModel;
   using System.Collections.Specialized;
+  using System.ComponentModel;
   
   public class ObservableRangeCollection<T> : ObservableCollection<T>
   {
@@ -19,7 +20,9 @@ namespace VALMEBEX.Player.Logic.DataStructures.Collections
         Items.Add(i);
       }
 
-      OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, new List<T>(collection)));
+      OnPropertyChanged(new PropertyChangedEventArgs("Count"));
+      OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
+      OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
     }
 
     public void RemoveRange(IEnumerable<T> collection)
@@ -34,7 +37,9 @@ namespace VALMEBEX.Player.Logic.DataStructures.Collections
         Items.Remove(i);
       }
 
-      OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, new List<T>(collection)));
+      OnPropertyChanged(new PropertyChangedEventArgs("Count"));
+      OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
+      OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
     }
 
     public ObservableRangeCollection()
