@@ -24,6 +24,7 @@ using VALMEBEX.Player.Logic.Suggestions.Youtube;
 using VALMEBEX.Player.Logic.Threading;
 using VALMEBEX.Player.Logic.Threading.AsyncTasks;
 using VALMEBEX.Player.PluginCommons;
+using VALMEBEX.Player.Playback;
 using Xunit;
 using NativeTrack = VALMEBEX.Player.InfoSearch.Models.Track;
 
@@ -367,6 +368,38 @@ namespace VALMEBEX.Tests
 
             Assert.True(outcomes.Wait(10000));
             Assert.Equal(new[] { "Later dequeued", "Broken: service down", "Tidewater: vk.com", "Quiet Rooms: " }, events);
+        }
+
+        [Fact]
+        public void PlayerSkipsTracksWithoutSourcesOnceEachAndAnnouncesNoSources()
+        {
+            var searched = new List<string>();
+            var loader = new ContentLoadController(new ContentSearcherDelegatedFactory(() => new ContentSearchAggregator(new IContentSearcher[]
+            {
+                new FunctionContentSearcher(t => { lock (searched) searched.Add(t.TrackName); return null; })
+            })), 1) { IsEnabled = true };
+            var result = new SearchResult();
+            result.AppendTrack(new NativeTrack { ArtistName = "Nova Lark", AlbumName = "Glass Harbour", TrackName = "Tidewater" });
+            result.AppendTrack(new NativeTrack { ArtistName = "Nova Lark", AlbumName = "Glass Harbour", TrackName = "Slow Signal" });
+            var iterator = new SearchResultPlaylistIterator();
+            iterator.Initialize(result);
+
+            using (var contentPlayer = new SleeperPlayer())
+            {
+                var player = new TrackPlayer(contentPlayer, loader) { PlaylistIterator = iterator };
+                var found = 0;
+                var errors = new CountdownEvent(3);
+                player.ContentInfoFound += (s, infos) => found++;
+                player.ErrorOccured += (s, e) => errors.Signal();
+                player.Play();
+
+                // The last track has no next one: its failure ends playback with a last error.
+                Assert.True(errors.Wait(10000));
+                Thread.Sleep(500);
+                Assert.Equal(new[] { "Tidewater", "Slow Signal" }, searched);
+                Assert.Equal(0, found);
+                player.Dispose();
+            }
         }
     }
 }

@@ -446,9 +446,9 @@ namespace VALMEBEX.Player.Logic.Playback {
                         this.Next();
                         break;
                 }
-                // If playback is still requested after the move, DoPlay starts the newly selected
-                // track.
-                if (this.IsPlayed) {
+                // If playback is still requested and the move has not already started initializing
+                // a track, DoPlay starts the newly selected track.
+                if (this.IsPlayed && !this.IsInitialization) {
                     this.DoPlay();
                 }
             } else {
@@ -591,7 +591,9 @@ namespace VALMEBEX.Player.Logic.Playback {
             };
             // Handlers are attached before Enqueue so a result raised during the call still
             // releases the wait. They are removed after the wait so later loads do not affect this
-            // run.
+            // run. Sources of the previous track are dropped first, so a failed search can't
+            // leave them to the player initialization task.
+            this._contentInfos = null;
             _contentLoadController.ContentInfoLoaded += onContentInfoLoaded;
             _contentLoadController.TrackLoadingErrorOccurred += onTrackLoadingErrorOccurred;
             _contentLoadController.Enqueue(CurrentTrack.NativeTrack, highestPriority: true);
@@ -610,8 +612,9 @@ namespace VALMEBEX.Player.Logic.Playback {
                 } else if (this._contentInfos == null || this._contentInfos.FirstOrDefault() == null) {
                     this.NotifyErrorOccured(new TrackPlayerException(TrackPlayerException.ErrorKind.ContentUnavailable));
                     this.TrySkip();
+                } else {
+                    this.NotifyOnContentFound(this._contentInfos);
                 }
-                this.NotifyOnContentFound(this._contentInfos);
             }
         }
 
