@@ -20,6 +20,8 @@ using VALMEBEX.Player.Logic.Playback;
 using VALMEBEX.Player.Logic.Search;
 using VALMEBEX.Player.Logic.Search.Apple;
 using VALMEBEX.Player.Logic.Search.Requests;
+using VALMEBEX.Player.Logic.Suggestions.Base;
+using VALMEBEX.Player.Logic.Suggestions.LastFm;
 using VALMEBEX.Player.Logic.Suggestions.Youtube;
 using VALMEBEX.Player.Logic.Threading;
 using VALMEBEX.Player.Logic.Threading.AsyncTasks;
@@ -235,6 +237,29 @@ namespace VALMEBEX.Tests
             Assert.True(done.Wait(10000));
             Assert.Equal(new[] { "Jay-Ohm - Ohm's Law", "Jay-Ohm - Capacitor Blues", "Jay-Ohm - Short Circuit" },
                          Logic.OnGuiThread(() => suggestor.Suggestions.Select(s => s.Artist + " - " + s.Track).ToList()));
+        }
+
+        private class FailingSuggestor : BaseSuggestor
+        {
+            protected override void DoWork(CancellationToken cancellationToken)
+            {
+                throw new WebException("service down");
+            }
+        }
+
+        [Fact]
+        public void CombinedSuggestionsReportASuggestorsError()
+        {
+            Logic.Start();
+            var suggestor = new LastFmImprovedByYoutubeSuggestor(new FailingSuggestor(), new FailingSuggestor());
+            Exception error = null;
+            var failed = new ManualResetEventSlim();
+            suggestor.ErrorOccurred += (s, e) => { error = e.Exception; failed.Set(); };
+
+            suggestor.UpdateSuggestions("nova");
+            Assert.True(failed.Wait(10000));
+            Assert.Equal("service down", error.Message);
+            suggestor.Dispose();
         }
 
         [Fact]

@@ -30,6 +30,8 @@ namespace VALMEBEX.Player.Logic.Suggestions.LastFm
 
         private CancellationToken _cancellationToken;
 
+        private readonly object _runLock = new object();
+
         public LastFmImprovedByYoutubeSuggestor(ISuggestor lastFmSuggestor, ISuggestor youTubeSuggestor)
         {
             if (lastFmSuggestor == null)
@@ -77,6 +79,9 @@ namespace VALMEBEX.Player.Logic.Suggestions.LastFm
             {
                 return;
             }
+
+            _timer.Enabled = false;
+            _timer.Elapsed -= OnTimerElapsed;
 
             if (_youTubeSuggestor != null)
             {
@@ -163,7 +168,29 @@ namespace VALMEBEX.Player.Logic.Suggestions.LastFm
         private void OnTimerElapsed(object sender, EventArgs e)
         {
             _timer.Enabled = false;
-            InternalDoWork();
+            // Runs share the events and the suggestions, so a run for a newer query waits for the
+            // earlier one to end.
+            lock (_runLock)
+            {
+                try
+                {
+                    InternalDoWork();
+                }
+                catch (OperationCanceledException)
+                {
+                }
+                catch (ObjectDisposedException)
+                {
+                    // A newer query or Dispose has released what this run waited on.
+                }
+                catch (Exception exception)
+                {
+                    if (!WasDisposed)
+                    {
+                        GuiThreadDispatcher.Instance.RequestGuiThreadAction(() => OnErrorOccurred(exception));
+                    }
+                }
+            }
         }
 
         private bool WaitForSuggestorCompleted(CancellationToken cancellationToken)
