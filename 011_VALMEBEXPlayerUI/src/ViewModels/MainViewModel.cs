@@ -424,9 +424,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                 {
                     return;
                 }
-                _currentSearchResultViewModel.Albums.CollectionChanged -= OnAlbumsCollectionChanged;
-                _currentSearchResultViewModel = searchViewModel.SearchResultViewModel;
-                _currentSearchResultViewModel.Albums.CollectionChanged += OnAlbumsCollectionChanged;
+                TrackSearchResult(searchViewModel.SearchResultViewModel);
                 HasSearchResult = _currentSearchResultViewModel.Albums.Any();
                 if (!searchViewModel.IsSearching && !string.IsNullOrEmpty(searchViewModel.SearchText))
                 {
@@ -450,6 +448,17 @@ namespace VALMEBEX.Player.UI.ViewModels
                 // WebSearchViewModel.IsSearching is itself an input to the visibility rule.
                 UpdateIsGenresVisible();
             }
+        }
+
+        /// <summary>
+        /// Points the album subscription at the given result model: the old Albums handler is
+        /// detached before the new one is attached.
+        /// </summary>
+        private void TrackSearchResult(SearchResultViewModel searchResultViewModel)
+        {
+            _currentSearchResultViewModel.Albums.CollectionChanged -= OnAlbumsCollectionChanged;
+            _currentSearchResultViewModel = searchResultViewModel;
+            _currentSearchResultViewModel.Albums.CollectionChanged += OnAlbumsCollectionChanged;
         }
 
         /// <summary>
@@ -526,9 +535,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                             WebSearchViewModel.IsActive = true;
                             HistorySearchViewModel.IsActive = false;
                             HasSearchResult = WebSearchViewModel.SearchResultViewModel.Albums.Any();
-                            _currentSearchResultViewModel.Albums.CollectionChanged -= OnAlbumsCollectionChanged;
-                            _currentSearchResultViewModel = WebSearchViewModel.SearchResultViewModel;
-                            _currentSearchResultViewModel.Albums.CollectionChanged += OnAlbumsCollectionChanged;
+                            TrackSearchResult(WebSearchViewModel.SearchResultViewModel);
                             if (!WebSearchViewModel.IsSearching && !string.IsNullOrEmpty(WebSearchViewModel.SearchText))
                             {
                                 IsSearchRequestNotNull = true;
@@ -544,9 +551,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                             WebSearchViewModel.IsActive = false;
                             HistorySearchViewModel.IsActive = true;
                             HasSearchResult = HistorySearchViewModel.SearchResultViewModel.Albums.Any();
-                            _currentSearchResultViewModel.Albums.CollectionChanged -= OnAlbumsCollectionChanged;
-                            _currentSearchResultViewModel = HistorySearchViewModel.SearchResultViewModel;
-                            _currentSearchResultViewModel.Albums.CollectionChanged += OnAlbumsCollectionChanged;
+                            TrackSearchResult(HistorySearchViewModel.SearchResultViewModel);
                             if (!HistorySearchViewModel.IsSearching && !string.IsNullOrEmpty(HistorySearchViewModel.SearchText))
                             {
                                 IsSearchRequestNotNull = true;
