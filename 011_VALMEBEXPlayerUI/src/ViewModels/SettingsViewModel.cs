@@ -62,9 +62,6 @@ namespace VALMEBEX.Player.UI.ViewModels
             _userSettings = _applicationContext.GlobalContext.UserSettings;
             _systemSettings = _applicationContext.GlobalContext.SystemSettings;
 
-            // The field starts from the stored user setting, which is left as the user chose it.
-            _isCreateDirectoryStructureForAlbum = _userSettings.IsCreateDirectoryStructureForAlbum;
-
             SupportedLanguages = new ObservableCollection<LanguageDescription>();
             _hasChecked = false;
             // Must run after _userSettings is assigned, since the current language is looked up by
