@@ -145,13 +145,13 @@ namespace VALMEBEX.Player.SCollector
             }
         }
 
-        private void RemoveRunningRequest(Task result)
+        private void RemoveRunningRequest(Task task)
         {
             lock (_locker)
             {
-                if (_runningRequests.Contains(result))
+                if (_runningRequests.Contains(task))
                 {
-                    _runningRequests.Remove(result);
+                    _runningRequests.Remove(task);
                 }
             }
         }
