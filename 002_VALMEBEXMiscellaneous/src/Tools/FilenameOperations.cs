@@ -8,11 +8,8 @@ namespace VALMEBEX.Miscellaneous.Tools
     {
         public static string ValidateFileName(string fileName)
         {
-            string validPath = "";
-            validPath = fileName;
-
             return new System.Collections.Generic.List<char>(Path.GetInvalidFileNameChars()) {'*'}
-                .Aggregate(validPath, (current, invalidFileChar) => current.Replace(invalidFileChar, '_'));
+                .Aggregate(fileName, (current, invalidFileChar) => current.Replace(invalidFileChar, '_'));
         }
     }
 
