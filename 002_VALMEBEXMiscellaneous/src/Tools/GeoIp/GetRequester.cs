@@ -26,8 +26,7 @@ namespace VALMEBEX.Miscellaneous.Tools.GeoIp
                     Timeout = TimeSpan.FromSeconds(timeoutInSeconds)
                 })
                 {
-                    var result = httpClient.GetStringAsync(_uri).Result;
-                    return result;
+                    return httpClient.GetStringAsync(_uri).Result;
                 }
             }
             catch (Exception)
