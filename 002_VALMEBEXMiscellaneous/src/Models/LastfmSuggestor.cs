@@ -151,13 +151,12 @@ namespace VALMEBEX.Miscellaneous.Models
             if (_isBusy)
                 return;
             _isBusy = true;
-            var task = new TaskFactory(TaskScheduler.Default);
-            task.StartNew(() =>
+            new TaskFactory(TaskScheduler.Default).StartNew(() =>
             {
                 List<Interface.Common> results = new List<Interface.Common>();
                 try
                 {
-                    var request = (HttpWebRequest)HttpWebRequest.Create(string.Format("http://www.last.fm/search/autocomplete?q={0}&force=1", Uri.EscapeDataString((query.Replace("-", string.Empty)))));
+                    var request = (HttpWebRequest)HttpWebRequest.Create(string.Format("http://www.last.fm/search/autocomplete?q={0}&force=1", Uri.EscapeDataString(query.Replace("-", string.Empty))));
                     using (var reader = new StreamReader(request.GetResponse().GetResponseStream()))
                     {
                         var jsonObj = new JSONObject(reader.ReadToEnd());
