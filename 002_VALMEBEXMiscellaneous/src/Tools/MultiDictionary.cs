@@ -9,14 +9,14 @@ namespace VALMEBEX.Miscellaneous.Tools
     {
         public void Add(TKey key, TValue newItem)
         {
-            KeyExist(key);
+            EnsureKeyExists(key);
 
             this[key].Add(newItem);
         }
 
         public void AddRange(TKey key, IEnumerable<TValue> items)
         {
-            KeyExist(key);
+            EnsureKeyExists(key);
 
             this[key].AddRange(items);
         }
@@ -55,7 +55,7 @@ namespace VALMEBEX.Miscellaneous.Tools
             return true;
         }
 
-        void KeyExist(TKey key)
+        void EnsureKeyExists(TKey key)
         {
 
             if (ContainsKey(key))
