@@ -92,8 +92,7 @@ namespace VALMEBEX.Miscellaneous.Models
         {
             if (!HasNext)
                 return;
-            var count = _history.Count;
-            _history.RemoveRange(count - _position, _position);
+            _history.RemoveRange(_history.Count - _position, _position);
             _position = 0;
         }
 
