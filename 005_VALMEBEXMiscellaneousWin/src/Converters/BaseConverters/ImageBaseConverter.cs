@@ -55,7 +55,7 @@ namespace VALMEBEX.Miscellaneous.Win.Converters.BaseConverters
 
       return result;
     }
-    [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+    [DllImport("gdi32.dll")]
     public static extern bool DeleteObject(IntPtr hObject);
   }
 }

@@ -9,7 +9,7 @@ namespace VALMEBEX.Miscellaneous.Win.Converters.BaseConverters
     public class PartToValueBaseConverter : ConverterBase<PartToValueBaseConverter>
     {
 
-        public override object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        public override object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             if (value == null || !(value is double))
             {
