@@ -21,7 +21,7 @@ namespace VALMEBEX.Miscellaneous.Win.Converters.BaseConverters
             }
 
             bool result;
-            Action<bool> anonymous;
+            Action<bool> accumulate;
 
             var invert = param.Contains("invert") || param.Contains("Invert");
             if (param.Contains("or") || param.Contains("Or"))
@@ -29,11 +29,11 @@ namespace VALMEBEX.Miscellaneous.Win.Converters.BaseConverters
                 result = invert;
                 if (!invert)
                 {
-                    anonymous = (val) => result = (val || result);
+                    accumulate = (val) => result = (val || result);
                 }
                 else
                 {
-                    anonymous = (val) => result = (!val && result);
+                    accumulate = (val) => result = (!val && result);
                 }
             }
             else if (param.Contains("and") || param.Contains("And"))
@@ -41,11 +41,11 @@ namespace VALMEBEX.Miscellaneous.Win.Converters.BaseConverters
                 result = !invert;
                 if (!invert)
                 {
-                    anonymous = (val) => result = (val && result);
+                    accumulate = (val) => result = (val && result);
                 }
                 else
                 {
-                    anonymous = (val) => result = (!val || result);
+                    accumulate = (val) => result = (!val || result);
                 }
             }
             else
@@ -57,7 +57,7 @@ namespace VALMEBEX.Miscellaneous.Win.Converters.BaseConverters
             {
                 if (value == DependencyProperty.UnsetValue)
                 {
-                    anonymous(false);
+                    accumulate(false);
                     continue;
                 }
                 if (!(value is bool))
@@ -66,7 +66,7 @@ namespace VALMEBEX.Miscellaneous.Win.Converters.BaseConverters
                 }
 
                 var val = (bool)value;
-                anonymous(val);
+                accumulate(val);
             }
 
             return result;

@@ -20,7 +20,7 @@ namespace VALMEBEX.Miscellaneous.Win.Converters.BaseConverters
             }
 
             bool result;
-            Action<bool> anonymous;
+            Action<bool> accumulate;
 
             var invert = param.Contains("invert") || param.Contains("Invert");
             if (param.Contains("or") || param.Contains("Or"))
@@ -28,11 +28,11 @@ namespace VALMEBEX.Miscellaneous.Win.Converters.BaseConverters
                 result = invert;
                 if (!invert)
                 {
-                    anonymous = (val) => result = (val || result);
+                    accumulate = (val) => result = (val || result);
                 }
                 else
                 {
-                    anonymous = (val) => result = (!val && result);
+                    accumulate = (val) => result = (!val && result);
                 }
             }
             else if (param.Contains("and") || param.Contains("And"))
@@ -40,11 +40,11 @@ namespace VALMEBEX.Miscellaneous.Win.Converters.BaseConverters
                 result = !invert;
                 if (!invert)
                 {
-                    anonymous = (val) => result = (val && result);
+                    accumulate = (val) => result = (val && result);
                 }
                 else
                 {
-                    anonymous = (val) => result = (!val || result);
+                    accumulate = (val) => result = (!val || result);
                 }
             }
             else
@@ -56,7 +56,7 @@ namespace VALMEBEX.Miscellaneous.Win.Converters.BaseConverters
             {
                 if (value == DependencyProperty.UnsetValue)
                 {
-                    anonymous(false);
+                    accumulate(false);
                     continue;
                 }
                 if (!(value is bool))
@@ -65,7 +65,7 @@ namespace VALMEBEX.Miscellaneous.Win.Converters.BaseConverters
                 }
 
                 var val = (bool)value;
-                anonymous(val);
+                accumulate(val);
             }
 
             if (result)
