@@ -65,8 +65,7 @@ namespace VALMEBEX.Miscellaneous.Win.Converters
                     throw new ArgumentException("All argument values must be 'bool'");
                 }
 
-                var val = (bool)value;
-                accumulate(val);
+                accumulate((bool)value);
             }
 
             if (result)

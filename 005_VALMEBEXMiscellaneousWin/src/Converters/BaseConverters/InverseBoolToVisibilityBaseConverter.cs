@@ -17,8 +17,7 @@ namespace VALMEBEX.Miscellaneous.Win.Converters.BaseConverters
 
             if (value is bool)
             {
-                bool rslt = (bool)value;
-                if (rslt)
+                if ((bool)value)
                 {
                     if (parameter is string)
                     {

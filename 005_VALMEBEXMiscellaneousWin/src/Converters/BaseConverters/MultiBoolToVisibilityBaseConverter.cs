@@ -64,8 +64,7 @@ namespace VALMEBEX.Miscellaneous.Win.Converters.BaseConverters
                     throw new ArgumentException("All argument values must be 'bool'");
                 }
 
-                var val = (bool)value;
-                accumulate(val);
+                accumulate((bool)value);
             }
 
             if (result)
