@@ -1,7 +1,6 @@
 using System.IO;
 using VALMEBEX.Player.AudioExtractor.SignatureDeciphers;
 using VALMEBEX.Player.AudioExtractor.Youtube;
-using Chunk = VALMEBEX.Player.AudioExtractor.Chunk;
 
 namespace VALMEBEX.Player.AudioExtractor
 {

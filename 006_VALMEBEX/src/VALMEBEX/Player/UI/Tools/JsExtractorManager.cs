@@ -19,8 +19,7 @@ namespace VALMEBEX.Player.UI.Tools
         static string GetCurrentExtractorFolder()
         {
             var localApplicationData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            var result = $@"{localApplicationData}{System.IO.Path.DirectorySeparatorChar}Mp3Jam{System.IO.Path.DirectorySeparatorChar}extractors";
-            return result;
+            return $@"{localApplicationData}{System.IO.Path.DirectorySeparatorChar}Mp3Jam{System.IO.Path.DirectorySeparatorChar}extractors";
         }
 
 

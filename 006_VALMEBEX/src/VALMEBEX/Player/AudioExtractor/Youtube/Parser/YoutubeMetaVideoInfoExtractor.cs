@@ -67,10 +67,8 @@ namespace VALMEBEX.Player.AudioExtractor.Youtube.Parser
             return new ThumbnailUrls
             {
                 Default = new Uri(withoutGetParameters
-                    .ToString()
                     .Replace(@"hqdefault", @"default")), 
                 Mq = new Uri(withoutGetParameters
-                    .ToString()
                     .Replace(@"hqdefault", @"mqdefault")),
                 Hq = new Uri(withoutGetParameters)
             };
