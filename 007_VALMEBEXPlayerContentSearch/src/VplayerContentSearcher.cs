@@ -294,7 +294,7 @@ namespace VALMEBEX.Player.ContentSearch
 
                 var cookieCollection = PrepareCookies(keyWord);
 
-                var url = string.Format("http://vpleer.ru/music/{0}/", keyWord);
+                var url = string.Format(MobileSearchUrlTemplate, keyWord);
 
                 var content = GetPage(url, cookieCollection);
 
