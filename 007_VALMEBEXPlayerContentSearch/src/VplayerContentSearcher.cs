@@ -222,7 +222,7 @@ namespace VALMEBEX.Player.ContentSearch
                 {
                     var jsParams = match.Groups[2].ToString().Split(',');
 
-                    var url = jsParams.ToArray()[1].Substring(2, jsParams.ToArray()[1].Length - 3);
+                    var url = jsParams[1].Substring(2, jsParams[1].Length - 3);
                     url = url.Replace("amp;", "");
 
                     if (!url.Contains("http"))
