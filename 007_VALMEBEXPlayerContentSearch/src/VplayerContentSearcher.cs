@@ -28,7 +28,7 @@ namespace VALMEBEX.Player.ContentSearch
             lock (_thisLock)
             {
                 contentInfos = new List<IContentInfo>();
-                var runningTask = new TaskFactory(TaskScheduler.Default)
+                new TaskFactory(TaskScheduler.Default)
                     .StartNew(StartInternal, track);
             }
         }

@@ -31,7 +31,7 @@ namespace VALMEBEX.Player.ContentSearch
                 }
 
                 contentInfos = new List<IContentInfo>();
-                var runningTask = new TaskFactory(TaskScheduler.Default)
+                new TaskFactory(TaskScheduler.Default)
                     .StartNew(StartInternal, track);
             }
         }
