@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using VALMEBEX.Player.Infrastructure.Abstract;
 
 namespace VALMEBEX.Player.Infrastructure.Abstract
 {

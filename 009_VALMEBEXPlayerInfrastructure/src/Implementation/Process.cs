@@ -1,7 +1,6 @@
 using System.IO;
 using VALMEBEX.Player.Infrastructure.Abstract;
 using SystemProcess = System.Diagnostics.Process;
-using SystemProcessStartInfo = System.Diagnostics.ProcessStartInfo;
 
 namespace VALMEBEX.Player.Infrastructure.Implementation
 {
