@@ -170,8 +170,7 @@ namespace VALMEBEX.Player.Logic.Covers
 
     private void StartAlbumCoverValidation(Album albumToValidate)
     {
-      var tf = new TaskFactory(TaskScheduler.Default);
-      var task = tf.StartNew(() => ValidateAlbumCover(albumToValidate));
+      new TaskFactory(TaskScheduler.Default).StartNew(() => ValidateAlbumCover(albumToValidate));
     }
 
     private void ValidateAlbumCover(Album albumToValidate)
@@ -357,10 +356,10 @@ namespace VALMEBEX.Player.Logic.Covers
 
       if (currentSize.Height > desiredSize.Height)
       {
-        var s2 = currentSize;
-        s2.Height = desiredSize.Height;
-        s2.Width = (int)((desiredSize.Height / (double)currentSize.Height) * currentSize.Width);
-        currentSize = s2;
+        var fittedSize = currentSize;
+        fittedSize.Height = desiredSize.Height;
+        fittedSize.Width = (int)((desiredSize.Height / (double)currentSize.Height) * currentSize.Width);
+        currentSize = fittedSize;
       }
 
       return ImageTools.Instance.CreateThumbnail(source, currentSize.Width, currentSize.Height);
