@@ -51,12 +51,12 @@ namespace VALMEBEX.Player.Logic.History
 
                 try
                 {
-                    LocalContentInfo s = _storage.Find(track);
+                    LocalContentInfo contentInfo = _storage.Find(track);
                     var result = new List<IContentInfo>();
 
-                    if (s != null)
+                    if (contentInfo != null)
                     {
-                        result.Add(s);
+                        result.Add(contentInfo);
                     }
 
                     IsSearching = false;

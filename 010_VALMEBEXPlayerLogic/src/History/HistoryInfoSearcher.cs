@@ -178,8 +178,7 @@ namespace VALMEBEX.Player.Logic.History
 
         List<string> SplitKeywordStringByWords(string input)
         {
-            string s = @"(\S+)\s*";
-            MatchCollection matchCollection = Regex.Matches(input, s);
+            MatchCollection matchCollection = Regex.Matches(input, @"(\S+)\s*");
             if (matchCollection.Count > 0)
             {
                 var keys = new List<string>();
