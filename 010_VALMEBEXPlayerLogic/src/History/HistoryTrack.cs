@@ -238,11 +238,11 @@ namespace VALMEBEX.Player.Logic.History
         /// <summary>
         /// Does nothing when no handler is attached.
         /// </summary>
-        private void NotifyPropertyChanged(string attributeName)
+        private void NotifyPropertyChanged(string propertyName)
         {
             if (PropertyChanged != null)
             {
-                PropertyChanged(this, new PropertyChangedEventArgs(attributeName));
+                PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
             }
         }
 

@@ -109,11 +109,11 @@ namespace VALMEBEX.Player.Logic.History
         /// <summary>
         /// Does nothing when there are no subscribers.
         /// </summary>
-        private void NotifyPropertyChanged(string attributeName)
+        private void NotifyPropertyChanged(string propertyName)
         {
             if (PropertyChanged != null)
             {
-                PropertyChanged(this, new PropertyChangedEventArgs(attributeName));
+                PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
             }
         }
 
