@@ -83,7 +83,7 @@ namespace VALMEBEX.Player.Logic.Playback {
             this._contentPlayer.PropertyChanged += this.PlayerSelectorOnPropertyChanged;
             this._contentPlayer.ErrorOccured += this.PlayerSelectorOnErrorOccured;
             this._contentPlayer.TrackStarted += this.ContentPlayerOnTrackStarted;
-            this._contentPlayer.BufferingStarted += new EventHandler<BufferingEventArgs>(this.NotifyBufferingStarted);
+            this._contentPlayer.BufferingStarted += this.NotifyBufferingStarted;
             this._contentLoadController = contentLoadController;
             // The defaults keep PlaylistIterator and Playlist non-null. The dummy iterator never
             // yields a track, so Play has nothing to start until a real iterator is assigned.
@@ -472,7 +472,7 @@ namespace VALMEBEX.Player.Logic.Playback {
             // When the content player finishes a track, playback advances if there is a next track
             // or repeat mode is on; otherwise it stops.
             if (args.PropertyName == "IsFinished" && this._contentPlayer.IsFinished) {
-                if (this.PlaylistIterator.HasNextTrack == true || this.IsRepeatMode) {
+                if (this.PlaylistIterator.HasNextTrack || this.IsRepeatMode) {
                     if (this.NextTrackAutoExecuted != null) {
                         this.NextTrackAutoExecuted();
                     }
@@ -483,7 +483,7 @@ namespace VALMEBEX.Player.Logic.Playback {
                     this.Stop();
                 }
             }
-            if (this.UnsupressingEventsName.Contains(args.PropertyName) == true && this.PropertyChanged != null) {
+            if (this.UnsupressingEventsName.Contains(args.PropertyName) && this.PropertyChanged != null) {
                     this.PropertyChanged(this, args);
             }
         }
