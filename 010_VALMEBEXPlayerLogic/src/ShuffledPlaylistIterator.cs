@@ -58,10 +58,10 @@ namespace VALMEBEX.Player.Logic
                 if (_playlist.Tracks.Count > 0)
                 {
                     //return a random track from the playlist
-                    var currentTrackIndex = _randomProvider.Next(_playlist.Tracks.Count);
+                    var randomTrackIndex = _randomProvider.Next(_playlist.Tracks.Count);
                     // The value Next returns for a count is used directly as an index into that
                     // many tracks.
-                    return _playlist.Tracks.ElementAt(currentTrackIndex);
+                    return _playlist.Tracks.ElementAt(randomTrackIndex);
                 }
                 return null;
             }
