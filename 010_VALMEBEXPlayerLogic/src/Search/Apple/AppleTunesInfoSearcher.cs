@@ -176,9 +176,9 @@ namespace VALMEBEX.Player.Logic.Search.Apple
         private void AddToSearchResult(ITrack track) // it`s appreciated that this method will be called in different threads (UI and background)
         {
             // do not add duplicate results
-            if ((from _track in _searchResult.Results.ToList()
-                 where _track.Duration == track.Duration && _track.TrackName == track.TrackName
-                 select _track).Count() > 0)
+            if ((from existingTrack in _searchResult.Results.ToList()
+                 where existingTrack.Duration == track.Duration && existingTrack.TrackName == track.TrackName
+                 select existingTrack).Count() > 0)
                 return;
 
             _searchResult.Results.Add(track);
@@ -188,11 +188,11 @@ namespace VALMEBEX.Player.Logic.Search.Apple
         {
             try
             {
-                var _completed = false;
+                var completed = false;
 
                 if (_tracksProvider != null)
                 {
-                    int _trackIndex = 0; // it`s appreciated that we support index of int.MaxValue only
+                    int trackIndex = 0; // it`s appreciated that we support index of int.MaxValue only
                     while (true)
                     {
                         if (_cancellationSource.IsCancellationRequested)
@@ -209,10 +209,10 @@ namespace VALMEBEX.Player.Logic.Search.Apple
 
                         if (!_isAlbumSearching) // we search one page at a moment only when searching by query, when selecting artist or album we know the countries list and take as many results as we can
                         {
-                            _trackIndex++;
-                            if (_trackIndex == _onePageResultsCount)
+                            trackIndex++;
+                            if (trackIndex == _onePageResultsCount)
                             {
-                                _completed = true;
+                                completed = true;
                                 break;
                             }
                         }
@@ -223,7 +223,7 @@ namespace VALMEBEX.Player.Logic.Search.Apple
                 if (_cancellationSource.IsCancellationRequested)
                     EventsHelper.Raise(Cancelled, this, EventArgs.Empty);
                 else
-                    EventsHelper.Raise(Completed, this, new InfoSearcherCompletedEventArgs(_completed));
+                    EventsHelper.Raise(Completed, this, new InfoSearcherCompletedEventArgs(completed));
             }
             catch (Exception error)
             {

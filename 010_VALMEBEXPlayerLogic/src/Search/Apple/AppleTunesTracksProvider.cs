@@ -314,9 +314,9 @@ namespace VALMEBEX.Player.Logic.Search.Apple
             if (cultureInfo.TextInfo.CultureName == null)
                 return "";
 
-            var arr = cultureInfo.TextInfo.CultureName.Split(new[] { '-' });
-            if (arr.Length == 2)
-                return arr[1];
+            var cultureNameParts = cultureInfo.TextInfo.CultureName.Split(new[] { '-' });
+            if (cultureNameParts.Length == 2)
+                return cultureNameParts[1];
 
             return "";
         }
