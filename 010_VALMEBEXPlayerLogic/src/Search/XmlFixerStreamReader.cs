@@ -76,17 +76,17 @@ namespace VALMEBEX.Player.Logic.Search
         [System.Security.SecuritySafeCritical]
         public XmlFixerStreamReader(string path) : base(path) {}
         public XmlFixerStreamReader(Stream stream, bool detectEncodingFromByteOrderMarks) : base(stream, detectEncodingFromByteOrderMarks) {}
-        public XmlFixerStreamReader(Stream stream, System.Text.Encoding encoding) : base(stream, encoding) {}
+        public XmlFixerStreamReader(Stream stream, Encoding encoding) : base(stream, encoding) {}
         [System.Security.SecuritySafeCritical]
         public XmlFixerStreamReader(string path, bool detectEncodingFromByteOrderMarks) : base(path, detectEncodingFromByteOrderMarks) {}
         [System.Security.SecuritySafeCritical]
-        public XmlFixerStreamReader(string path, System.Text.Encoding encoding) : base(path, encoding) {}
-        public XmlFixerStreamReader(Stream stream, System.Text.Encoding encoding, bool detectEncodingFromByteOrderMarks) : base(stream, encoding, detectEncodingFromByteOrderMarks) {}
+        public XmlFixerStreamReader(string path, Encoding encoding) : base(path, encoding) {}
+        public XmlFixerStreamReader(Stream stream, Encoding encoding, bool detectEncodingFromByteOrderMarks) : base(stream, encoding, detectEncodingFromByteOrderMarks) {}
         [System.Security.SecuritySafeCritical]
-        public XmlFixerStreamReader(string path, System.Text.Encoding encoding, bool detectEncodingFromByteOrderMarks) : base(path, encoding, detectEncodingFromByteOrderMarks) {}
-        public XmlFixerStreamReader(Stream stream, System.Text.Encoding encoding, bool detectEncodingFromByteOrderMarks, int bufferSize) : base(stream, encoding, detectEncodingFromByteOrderMarks, bufferSize) {}
+        public XmlFixerStreamReader(string path, Encoding encoding, bool detectEncodingFromByteOrderMarks) : base(path, encoding, detectEncodingFromByteOrderMarks) {}
+        public XmlFixerStreamReader(Stream stream, Encoding encoding, bool detectEncodingFromByteOrderMarks, int bufferSize) : base(stream, encoding, detectEncodingFromByteOrderMarks, bufferSize) {}
         [System.Security.SecuritySafeCritical]
-        public XmlFixerStreamReader(string path, System.Text.Encoding encoding, bool detectEncodingFromByteOrderMarks, int bufferSize) : base(path, encoding, detectEncodingFromByteOrderMarks, bufferSize) {}
+        public XmlFixerStreamReader(string path, Encoding encoding, bool detectEncodingFromByteOrderMarks, int bufferSize) : base(path, encoding, detectEncodingFromByteOrderMarks, bufferSize) {}
 
         protected override void Dispose(bool disposing)
         {
