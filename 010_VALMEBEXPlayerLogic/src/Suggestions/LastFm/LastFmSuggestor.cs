@@ -25,10 +25,10 @@ namespace VALMEBEX.Player.Logic.Suggestions.LastFm
 
             GuiThreadDispatcher.Instance.InvokeGuiThreadAction(Suggestions.Clear);
 
-            var local_query = Query;
-            var local_suggestions = Suggestions;
+            var query = Query;
+            var suggestionsCollection = Suggestions;
 
-            if (string.IsNullOrEmpty(local_query))
+            if (string.IsNullOrEmpty(query))
             {
                 throw new InvalidOperationException("Query should be non-empty string");
             }
@@ -38,8 +38,8 @@ namespace VALMEBEX.Player.Logic.Suggestions.LastFm
                 throw new InvalidOperationException("Suggestions should be valid allocated collection");
             }
 
-            ArrayList suggestions = GetResponseFromWeb(new LastFmQuery(LastFmMethod.artist, local_query, 3)).ToArray();
-            var tracks = GetResponseFromWeb(new LastFmQuery(LastFmMethod.track, local_query, 15)).ToArray();
+            ArrayList suggestions = GetResponseFromWeb(new LastFmQuery(LastFmMethod.artist, query, 3)).ToArray();
+            var tracks = GetResponseFromWeb(new LastFmQuery(LastFmMethod.track, query, 15)).ToArray();
             suggestions.AddRange(tracks);
 
             for (int i = 0; i < suggestions.Count; i++)
@@ -51,7 +51,7 @@ namespace VALMEBEX.Player.Logic.Suggestions.LastFm
                     Suggestion suggestion = GetSuggestion((JSONObject)suggestions[i]);
                     GuiThreadDispatcher.Instance.InvokeGuiThreadAction(() =>
                     {
-                        local_suggestions.Add(suggestion);
+                        suggestionsCollection.Add(suggestion);
                     });
                 }
                 catch (Exception)
