@@ -12,7 +12,7 @@ namespace VALMEBEX.Player.Logic.Threading
 		public GuiThreadDispatcherImplementor()
 		{
 			_guiThread = Thread.CurrentThread;
-			_mainDispathcer = System.Windows.Threading.Dispatcher.CurrentDispatcher;
+			_mainDispathcer = Dispatcher.CurrentDispatcher;
 		}
 
 		public override Thread GuiThread
