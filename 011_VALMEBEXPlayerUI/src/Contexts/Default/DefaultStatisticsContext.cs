@@ -151,11 +151,11 @@ namespace VALMEBEX.Player.UI.Contexts.Default
         /// </summary>
         private void ChooseExperimentCase()
         {
-            var schotchRandom = new Random();
+            var random = new Random();
 
             // Draws a value in [0, 1) and picks the first slice that contains it. For example, a
             // draw of 0.42 meets 0.42 >= 0.0 and 0.42 < 1.0 + 0.0, so First is chosen.
-            var generatedDouble = schotchRandom.NextDouble();
+            var generatedDouble = random.NextDouble();
 
             double threshold = 0.0;
             foreach (var caseSlot in _casesDistribution)
@@ -229,13 +229,13 @@ namespace VALMEBEX.Player.UI.Contexts.Default
                 // One fresh Guid ties together this run's arguments, event name and IPC channel
                 // name. The helper receives it with this process's id, giving arguments such as
                 // "<guid> 1234".
-                var rnd = Guid.NewGuid();
+                var channelGuid = Guid.NewGuid();
 
-                arguments += rnd.ToString();
+                arguments += channelGuid.ToString();
                 arguments += " ";
                 arguments += currentProcessId;
 
-                var pacemakerChannelName = "EService-" + rnd.ToString();
+                var pacemakerChannelName = "EService-" + channelGuid.ToString();
 
                 // The event is named system-wide, starts unsignalled and resets automatically, so
                 // a signal on the same name from another process ends the wait below.
