@@ -179,7 +179,7 @@ namespace VALMEBEX.Player.UI.Contexts.Default
             // Each YouTube download builds its own context when its downloader is created, reading
             // the decipher from PlaybackContext at that moment and naming the local MP4 audio
             // extractor and first-track selector types.
-            var result = new DownloaderFactory(new Dictionary<string, Func<Download, PluginCommons.IContentDownloader>>
+            return new DownloaderFactory(new Dictionary<string, Func<Download, PluginCommons.IContentDownloader>>
             {
                 {"vk.com", (downloadInfo) => new Downloader(downloadInfo)},
                 {"youtube.com", (downloadInfo) =>
@@ -192,8 +192,6 @@ namespace VALMEBEX.Player.UI.Contexts.Default
                     return new YoutubeContentDownloader(downloadInfo, context);
                 }}
             });
-
-            return result;
         }
 
         private void ClearCacheFolder()
