@@ -66,7 +66,7 @@ namespace VALMEBEX.Player.UI.Contexts.Default
             InfoSearchController = new InfoSearchController(searcherFactory);
             
             var dummyCover = ImageTools.Instance.CreateImageFromNative(Resources.ImgUnknownAlbumCover);
-            CoverValidator = new AlbumCoverValidationManager(dummyCover, "YOUR_LASTFM_API_KEY", 3);
+            CoverValidator = new AlbumCoverValidationManager(dummyCover, LastFmApiKeyStorage.GetKey(), 3);
 
             _historyController = new HistoryController(HistoryStorage, downloadContext.DownloadManager);
             (HistoryStorage as HistoryStorage).BindToFile(GetHistoryPath());
