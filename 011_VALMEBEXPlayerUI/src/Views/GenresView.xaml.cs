@@ -54,9 +54,9 @@ namespace VALMEBEX.Player.UI.Views
 			var scrollViewer = sender as ScrollViewer;
 			// Example: ScrollableHeight 1000 and VerticalOffset 960 give 40, under 50, so true;
 			// offset 900 gives 100, so false.
-			double dif = scrollViewer.ScrollableHeight - scrollViewer.VerticalOffset;
+			double distanceToBottom = scrollViewer.ScrollableHeight - scrollViewer.VerticalOffset;
 
-			if (scrollViewer != null && dif < 50)
+			if (scrollViewer != null && distanceToBottom < 50)
 			{
 				// SetCurrentValue, unlike SetValue, keeps the OneWayToSource binding in place.
 				SetCurrentValue(IsNeedContinueSearchingProperty, true);

@@ -71,8 +71,8 @@ namespace VALMEBEX.Player.UI.Views
             var scrollViewer = sender as ScrollViewer;
             // For example, ScrollableHeight 400 and VerticalOffset 370 leave 30, which is under
             // 50, so the flag becomes true.
-            double height = scrollViewer.ScrollableHeight - scrollViewer.VerticalOffset;
-            if (scrollViewer != null && height < 50)
+            double distanceToBottom = scrollViewer.ScrollableHeight - scrollViewer.VerticalOffset;
+            if (scrollViewer != null && distanceToBottom < 50)
             {
                 // SetCurrentValue keeps the binding, whereas SetValue would replace it and stop
                 // updates from reaching the source.
