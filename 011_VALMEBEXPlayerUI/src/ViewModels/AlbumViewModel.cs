@@ -1113,8 +1113,8 @@ namespace VALMEBEX.Player.UI.ViewModels
             // the year is left out of the result.
             if (messageText.Length == 65)
             {
-                string artistName = AlbumName.Remove(AlbumName.Length - 3);
-                messageText = artistName + match + ArtistName;
+                string shortenedAlbumName = AlbumName.Remove(AlbumName.Length - 3);
+                messageText = shortenedAlbumName + match + ArtistName;
                 return messageText;
             }
             string albumName = AlbumName;
@@ -1134,8 +1134,8 @@ namespace VALMEBEX.Player.UI.ViewModels
                     isChecked = true;
                     if (messageText.Length == 65)
                     {
-                        string artistName = albumName.Remove(albumName.Length - 3);
-                        messageText = artistName + match + ArtistName;
+                        string shortenedAlbumName = albumName.Remove(albumName.Length - 3);
+                        messageText = shortenedAlbumName + match + ArtistName;
                         return messageText;
                     }
                 }
@@ -1144,9 +1144,9 @@ namespace VALMEBEX.Player.UI.ViewModels
                 messageText = albumName + match + ArtistName;
                 if (messageText.Length == 65)
                 {
-                    string artistName = albumName.Remove(albumName.Length - 3);
+                    string shortenedAlbumName = albumName.Remove(albumName.Length - 3);
                     const string threeDots = "...";
-                    messageText = artistName + threeDots + match + ArtistName;
+                    messageText = shortenedAlbumName + threeDots + match + ArtistName;
                     return messageText;
                 }
             }
