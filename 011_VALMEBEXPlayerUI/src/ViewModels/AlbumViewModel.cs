@@ -183,7 +183,7 @@ namespace VALMEBEX.Player.UI.ViewModels
             }
 
             _updateLock = new object();
-            _wordsToHighlight = new System.Collections.ObjectModel.Collection<string>();
+            _wordsToHighlight = new Collection<string>();
             _album = album;
             // The album's own changes are mirrored into this view model's properties by
             // OnAlbumPropertyChanged.
@@ -1520,8 +1520,7 @@ namespace VALMEBEX.Player.UI.ViewModels
             // The cover is always saved as cover.jpg in the album folder. An existing file is
             // never overwritten.
             string coverPath = Path.Combine(_folderToSave, "cover.jpg");
-            bool isCoverExist = File.Exists(coverPath);
-            if (!isCoverExist)
+            if (!File.Exists(coverPath))
             {
                 // The download is started asynchronously. This method does not wait for it or
                 // report its result.
