@@ -178,11 +178,11 @@ namespace VALMEBEX.Player.UI.ViewModels
         /// </summary>
         private SearchQueryHistory _searchQueryHistory;
 
-        private VALMEBEX.Player.UI.Tools.DelegateCommand _previousSearchCommand;
-        private VALMEBEX.Player.UI.Tools.DelegateCommand _nextSearchCommand;
-        private VALMEBEX.Player.UI.Tools.DelegateCommand _clearAllChunksCommand;
-        private VALMEBEX.Player.UI.Tools.DelegateCommand<string> _searchCommand;
-        private VALMEBEX.Player.UI.Tools.DelegateCommand<string> _suggestCommand;
+        private DelegateCommand _previousSearchCommand;
+        private DelegateCommand _nextSearchCommand;
+        private DelegateCommand _clearAllChunksCommand;
+        private DelegateCommand<string> _searchCommand;
+        private DelegateCommand<string> _suggestCommand;
         private SearchResultViewModel _searchResultViewModel;
         private ObservableCollection<string> _suggestionsToHighlight;
         /// <summary>
@@ -1033,10 +1033,10 @@ namespace VALMEBEX.Player.UI.ViewModels
             System.Collections.Generic.List<string> ret = new System.Collections.Generic.List<string>();
             // Each run of non-whitespace characters becomes one highlight word. Example: "  deep
             // purple " gives "deep" and "purple". An all-blank query gives no words.
-            System.Text.RegularExpressions.MatchCollection matches = System.Text.RegularExpressions.Regex.Matches(query, @"(\S+)\s*");
+            MatchCollection matches = Regex.Matches(query, @"(\S+)\s*");
             if (matches.Count > 0)
             {
-                foreach (System.Text.RegularExpressions.Match m in matches)
+                foreach (Match m in matches)
                 {
                     ret.Add(m.Groups[1].Value);
                 }
