@@ -1053,7 +1053,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                 foreach (object item in e.NewItems) {
                     var albumViewModel = item as AlbumViewModel;
                     if (albumViewModel != null) {
-                        albumViewModel.ArtistTopAlbumsRequested += OnSearchViewModelArtistTopAlbumsRequested;
+                        albumViewModel.ArtistTopAlbumsRequested += OnAlbumViewModelArtistTopAlbumsRequested;
                         if (albumViewModel.ArtistName != _suggestionString) {
                             albumViewModel.SearchArtistTopAlbumsAvailable = true;
                         }
@@ -1062,7 +1062,7 @@ namespace VALMEBEX.Player.UI.ViewModels
             }
         }
 
-        private void OnSearchViewModelArtistTopAlbumsRequested(object sender, EventArgs e)
+        private void OnAlbumViewModelArtistTopAlbumsRequested(object sender, EventArgs e)
         {
             var albumViewModel = sender as AlbumViewModel;
             if (albumViewModel != null) {
