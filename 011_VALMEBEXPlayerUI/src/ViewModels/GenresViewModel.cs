@@ -34,8 +34,8 @@ namespace VALMEBEX.Player.UI.ViewModels
         private IApplicationContext _applicationContext;
         private IGenreInfoLoader _genreInfoLoader;
 
-        private DelegateCommand<string> _selectedArtistExecute;
-        private DelegateCommand<string> _selectedTagExecute;
+        private DelegateCommand<string> _selectedArtistCommand;
+        private DelegateCommand<string> _selectedTagCommand;
         
         private string _artistName;
         private string _tagName;
@@ -193,12 +193,12 @@ namespace VALMEBEX.Player.UI.ViewModels
         {
             get
             {
-                if (_selectedArtistExecute == null)
+                if (_selectedArtistCommand == null)
                 {
-                    _selectedArtistExecute = new DelegateCommand<string>(SelectedArtistExecute);
+                    _selectedArtistCommand = new DelegateCommand<string>(SelectedArtistExecute);
                 }
 
-                return _selectedArtistExecute;
+                return _selectedArtistCommand;
             }
         }
 
@@ -211,12 +211,12 @@ namespace VALMEBEX.Player.UI.ViewModels
         {
             get
             {
-                if (_selectedTagExecute == null)
+                if (_selectedTagCommand == null)
                 {
-                    _selectedTagExecute = new DelegateCommand<string>(SelectedTagExecute);
+                    _selectedTagCommand = new DelegateCommand<string>(SelectedTagExecute);
                 }
 
-                return _selectedTagExecute;
+                return _selectedTagCommand;
             }
         }
 
