@@ -345,7 +345,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                 }
                 else if (e.PropertyName == "Rate")
                 {
-                    Speed = Math.Round((double)_downloadManager.Rate * 8, 0);
+                    Speed = Math.Round(_downloadManager.Rate * 8, 0);
                 }
                 else if (e.PropertyName == "Left")
                 {
