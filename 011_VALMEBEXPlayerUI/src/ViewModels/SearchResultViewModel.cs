@@ -78,7 +78,7 @@ namespace VALMEBEX.Player.UI.ViewModels
             // argument and watched like those added later through OnAlbumsCollectionChanged.
             foreach (Album album in _searchResult.Albums)
             {
-                AlbumViewModel albumViewModel = new AlbumViewModel(applicationContext, album, /*highLight:*/false);
+                AlbumViewModel albumViewModel = new AlbumViewModel(applicationContext, album, false);
                 albumViewModel.WordsToHighlight = _wordsToHighlight;
                 albumViewModel.PropertyChanged += OnAlbumViewModelPropertyChanged;
                 Albums.Add(albumViewModel);
@@ -205,7 +205,7 @@ namespace VALMEBEX.Player.UI.ViewModels
                 AlbumViewModel albumViewModel = sender as AlbumViewModel;
                 if (albumViewModel != null && albumViewModel.SelectedTrack != null)
                 {
-                    SelectedTrack = (sender as AlbumViewModel).SelectedTrack;
+                    SelectedTrack = albumViewModel.SelectedTrack;
                     foreach (AlbumViewModel album in Albums)
                     {
                         if (album.SelectedTrack != SelectedTrack)
