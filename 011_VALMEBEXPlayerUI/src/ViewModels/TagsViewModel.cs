@@ -37,8 +37,7 @@ namespace VALMEBEX.Player.UI.ViewModels
 				// as night_drive.
 				var resourceIconObject = Resources.ResourceManager.GetObject(tagName.Replace(' ', '_'));
 				var image = ImageTools.Instance.CreateImageFromNative(resourceIconObject);
-				var tvm = new TagViewModel(_applicationContext, tagName, image);
-				TagViewModels.Add(tvm);
+				TagViewModels.Add(new TagViewModel(_applicationContext, tagName, image));
 			}
 		}
 
