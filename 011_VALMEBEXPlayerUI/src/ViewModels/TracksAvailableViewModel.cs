@@ -216,7 +216,7 @@ namespace VALMEBEX.Player.UI.ViewModels
             // Progress falls linearly as the remaining wait grows. A wait of 900 s gives 0, a wait
             // of 300 s gives 100 * (1 - 300 / 900) ≈ 66.7, and a wait of 0 s gives 100. A wait
             // longer than 900 s gives a negative value.
-            Progress = 100.0 * (1 - _tracksDownloadLimiter.TimeToWait.TotalSeconds / 900.0);
+            Progress = 100.0 * (1 - _tracksDownloadLimiter.TimeToWait.TotalSeconds / TracksDownloadLimiter.AllTracksReleassSeconds);
         }
 
         /// <summary>
