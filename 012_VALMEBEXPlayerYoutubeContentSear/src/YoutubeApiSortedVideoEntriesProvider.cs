@@ -86,8 +86,8 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
 
             foreach (var videoEntry in entries)
             {
-                bool notSuitableByTitle = videoEntry.TitleSimilarity < 0.5f;
-                bool notSuitableByDuration = videoEntry.DurationDifference > 60;
+                bool notSuitableByTitle = videoEntry.TitleSimilarity < YoutubeVideoEntryComparer.TitleSimilarityThreshold;
+                bool notSuitableByDuration = videoEntry.DurationDifference > YoutubeVideoEntryComparer.DurationDifferenceThreshold;
 
                 if (notSuitableByTitle || notSuitableByDuration)
                 {

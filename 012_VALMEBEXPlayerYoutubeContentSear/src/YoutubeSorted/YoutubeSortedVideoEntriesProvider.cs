@@ -64,10 +64,10 @@ namespace VALMEBEX.Player.YoutubeContentSearcher.YoutubeSorted
 
             var newVideoEntry = new YoutubeVideoEntry { Url = videoPageLink, Title = title, Duration = duration, TitleSimilarity = similarity, DurationDifference = difference, HasTrustedWords = trusted, SearchResultIndex = searchResultIndex};
 
-            if (similarity < 0.5 || difference > 60)
+            if (similarity < YoutubeVideoEntryComparer.TitleSimilarityThreshold || difference > YoutubeVideoEntryComparer.DurationDifferenceThreshold)
             {
-                newVideoEntry.NotSuitableByTitle = similarity < 0.5;
-                newVideoEntry.NotSuitableByDuration = difference > 60;
+                newVideoEntry.NotSuitableByTitle = similarity < YoutubeVideoEntryComparer.TitleSimilarityThreshold;
+                newVideoEntry.NotSuitableByDuration = difference > YoutubeVideoEntryComparer.DurationDifferenceThreshold;
                 _notSuitableRecords.Add(newVideoEntry);
                 return null;
             }
