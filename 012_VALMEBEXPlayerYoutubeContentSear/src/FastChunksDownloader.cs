@@ -66,10 +66,9 @@ namespace VALMEBEX.Player.YoutubeContentSearcher {
 
 			var totalBuffer = new byte[_bytesToDownload];
 			var directLinks = GetDirectLinksForVideoId (uri, MaxTasks, _timestampDependedSignatureDecipher);
-			var initNumberOfDownloaders = directLinks.Count;
 			// Parallelism matches the link count. A link whose request failed is not put back, so
 			// later workers can find the queue empty and fail with InvalidOperationException.
-			var paralleloptions = new ParallelOptions () { MaxDegreeOfParallelism = initNumberOfDownloaders };
+			var paralleloptions = new ParallelOptions () { MaxDegreeOfParallelism = directLinks.Count };
 			try {
 				var exceptions = new ConcurrentQueue<Exception> ();
 				Parallel.ForEach (chunksMap, paralleloptions, chunk => {

@@ -30,8 +30,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher {
 			// The entry is changed in place, so the caller's array element carries the selector
 			// info and local track as well as the returned value.
 			youtubeVideoEntries[0].ContentSelectorInfo = ContentSelectorInfo.YoutubeFirstRecord;
-			var track = _trackProvider.ObtainTrack (youtubeVideoEntries[0]);
-			youtubeVideoEntries[0].LocalEntry = track;
+			youtubeVideoEntries[0].LocalEntry = _trackProvider.ObtainTrack (youtubeVideoEntries[0]);
 			return youtubeVideoEntries[0];
 		}
 

@@ -61,9 +61,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
                 return null;
             }
 
-            JSONObject[] sortedArray = GetTracksSortedByNameSimilarity(track, resultsInfo);
-            
-            return sortedArray;
+            return GetTracksSortedByNameSimilarity(track, resultsInfo);
         }
 
         private ItunesStandardEntry[] GetItunesStandardEntries(JSONObject[] sortedArray, bool needReturnFirst = true)

@@ -77,9 +77,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
 
         private JSONObject[] GetSortedResultsArray(ITrack track)
         {
-            string responseStringResult = GetResponseResult(track);
-
-            JSONObject jsonObject = new JSONObject(responseStringResult);
+            JSONObject jsonObject = new JSONObject(GetResponseResult(track));
 
             var resultsArray = jsonObject.Get("results") as JSONArray;
             if (resultsArray.Length == 0)
@@ -87,8 +85,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
                 return null;
             }
 
-            JSONObject[] sortedArray = GetTracksSortedByNameSimilarity(track, resultsArray);
-            return sortedArray;
+            return GetTracksSortedByNameSimilarity(track, resultsArray);
         }
 
         private ItunesStandardEntry[] GetItunesStandardEntries(JSONObject[] sortedArray, bool needReturnFirst = true)

@@ -49,9 +49,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
 			if (standardEntry != null)
 			{
 				// Compute audio fingerprint
-				object standardEntryFingerprint = _fingerprintsProvider.ComputeFingerprint(standardEntry);
-
-				fingerprintsAccumulator.StandardFingerprint = standardEntryFingerprint;
+				fingerprintsAccumulator.StandardFingerprint = _fingerprintsProvider.ComputeFingerprint(standardEntry);
 			}
 
 			// Process youtube entries

@@ -30,8 +30,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
             }
             if (youtubeVideoEntries[0].CanBuyContent)
             {
-                LocalEntry localEntry = _trackProvider.ObtainTrack(youtubeVideoEntries[0]);
-                youtubeVideoEntries[0].LocalEntry = localEntry;
+                youtubeVideoEntries[0].LocalEntry = _trackProvider.ObtainTrack(youtubeVideoEntries[0]);
 
                 return youtubeVideoEntries[0];
              }

@@ -96,8 +96,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
             _emergencyYoutubeParser = GetYoutubeDirectLinkParser(audioMode);
             var directLinkEntriesProvider = new YoutubePlayableVideoEntriesProvider(youtubeVideoEntriesProvider, _emergencyYoutubeParser);
 
-            YoutubeVideoEntriesProviderSwitcher videoEntriesProvider = new YoutubeVideoEntriesProviderSwitcher(entriesProvider, directLinkEntriesProvider);
-            YoutubeVideoEntriesProvider = videoEntriesProvider;
+            YoutubeVideoEntriesProvider = new YoutubeVideoEntriesProviderSwitcher(entriesProvider, directLinkEntriesProvider);
 
 
 
@@ -117,9 +116,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
 
         protected virtual IYoutubeExtendedParser GetYoutubeDirectLinkParser(bool isAudioMode)
         {
-            IYoutubeExtendedParser youtubeDirectLinkParser = new YoutubeDirectLinkParser(_timestampDependedSignatureDecipher, new WebContext());
-
-            return youtubeDirectLinkParser;
+            return new YoutubeDirectLinkParser(_timestampDependedSignatureDecipher, new WebContext());
         }
         #endregion
     }

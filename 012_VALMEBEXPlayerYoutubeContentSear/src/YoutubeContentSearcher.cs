@@ -48,8 +48,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
             IsSearching = true;
             _track = track;
 
-            TaskFactory taskFactory = new TaskFactory(TaskScheduler.Default);
-            taskFactory.StartNew(ObtainContentInfo);
+            new TaskFactory(TaskScheduler.Default).StartNew(ObtainContentInfo);
         }
 
         private void ObtainContentInfo()
@@ -99,24 +98,19 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
                 standardEntry = ObtainStandardEntry();
             }
 
-            int entriesCount = YoutubeSortedVideoEntriesForReturn;
-            int entriesProcessingCount = YoutubeSortedVideoEntriesForProcessing;
-            YoutubeVideoEntry[] entries = _searchContext.YoutubeVideoEntriesProvider.GetEntries(track, entriesCount, entriesProcessingCount);
+            YoutubeVideoEntry[] entries = _searchContext.YoutubeVideoEntriesProvider.GetEntries(track, YoutubeSortedVideoEntriesForReturn, YoutubeSortedVideoEntriesForProcessing);
             if (entries == null || entries.Length == 0)
             {
                 throw new YoutubeContentSearcherException("Youtube content not found");
             }
 
             double percentage = 0.4;
-            YoutubeContentInfo result =
-                    new YoutubeContentInfo("youtube.com",
+            return new YoutubeContentInfo("youtube.com",
                         percentage,
                         0,
                         standardEntry != null ? standardEntry.Duration : TimeSpan.Zero,
                         standardEntry,
                         entries);
-
-            return result;
         }
 
         private YoutubeContentInfo ObtainYoutubeContentInfoFromIYoutubeUrlTrack(IYoutubeUrlTrack youtubeUrlTrack)
@@ -127,9 +121,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
                 throw new YoutubeContentSearcherException("Youtube content not found");
             }
 
-            YoutubeContentInfo result = new YoutubeContentInfo("youtube.com", 0.99, 0, TimeSpan.Zero, null, entries);
-
-            return result;
+            return new YoutubeContentInfo("youtube.com", 0.99, 0, TimeSpan.Zero, null, entries);
         }
 
         private void NotifySearchCompleted(ITrack track, IContentInfo result)

@@ -75,8 +75,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
 
             _cachedFilesPaths.Add(outputFilePath);
             var wavFilePath = outputFilePath.Replace(".m4a", ".wav");
-            var isConverted = ConvertOutputToWav(outputFilePath, wavFilePath);
-            if (!isConverted)
+            if (!ConvertOutputToWav(outputFilePath, wavFilePath))
             {
                 return null;
             }

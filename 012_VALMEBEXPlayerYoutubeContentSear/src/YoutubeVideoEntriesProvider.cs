@@ -39,10 +39,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
             _resultEntriesCount = resultEntriesCount;
             _processingEntriesCount = processingEntriesCount;
 
-            var 
-            searchResults = GetSearchResults(track);
-
-            return ParseSearchResultPage(track, searchResults);
+            return ParseSearchResultPage(track, GetSearchResults(track));
         }
 
         protected virtual YoutubeVideoEntry ProcessSearchResult(ITrack track, int searchResultIndex, String videoPageLink, String title, TimeSpan duration)
