@@ -35,8 +35,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
 
             foreach (Match match in matches)
             {
-                var targetedString = match.Groups[1].ToString();
-                var videoEntry = GetVideoInfoFromEntry(targetedString);
+                var videoEntry = GetVideoInfoFromEntry(match.Groups[1].ToString());
 
                 if (videoEntry.Title == null || string.IsNullOrEmpty(videoEntry.Url) || videoEntry.Duration == TimeSpan.Zero)
                 {
@@ -81,8 +80,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
             var match = urlMatch.Match(source);
             if (match.Success)
             {
-                var url = match.Groups[1].ToString();
-                return "/watch?v=" + url;
+                return "/watch?v=" + match.Groups[1].ToString();
             }
             throw new Exception("UrlFromStr Parsing failed");
         }
@@ -103,8 +101,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
             try
             {
                 title = Uri.UnescapeDataString(title.Replace('+', ' '));
-                var result = WebUtility.HtmlDecode(title);
-                return result;
+                return WebUtility.HtmlDecode(title);
             }
             catch (Exception)
             {
@@ -118,8 +115,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
             var match = durationMatch.Match(source);
             if (match.Success)
             {
-                var durationStr = match.Groups[1].Value;
-                return GetDurationFromTimeSpanString(durationStr);
+                return GetDurationFromTimeSpanString(match.Groups[1].Value);
             }
 
             throw new Exception("DurationFromStr Parsing failed");
@@ -134,9 +130,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
         {
             try
             {
-                int seconds = Int32.Parse(duration);
-
-                return TimeSpan.FromSeconds(seconds);
+                return TimeSpan.FromSeconds(Int32.Parse(duration));
             }
             catch (Exception)
             {
