@@ -28,14 +28,14 @@ namespace VALMEBEX.Player.YoutubeContentSearcher.Fingerprints
 
 		public object ComputeFingerprint(IEntry entry)
 		{
-			var resultPath = _trackProvider.ObtainTrack(entry);
-			if (resultPath == null)
+			var localEntry = _trackProvider.ObtainTrack(entry);
+			if (localEntry == null)
 				return null;
 
-			entry.LocalEntry = resultPath;
+			entry.LocalEntry = localEntry;
 			_cachedFilesPaths.Add(entry.LocalEntry.TrackPath);
 
-			var fpcalcArguments = string.Format(FpcalcArgumentsTemplate, resultPath.TrackLength, resultPath.TrackPath);
+			var fpcalcArguments = string.Format(FpcalcArgumentsTemplate, localEntry.TrackLength, localEntry.TrackPath);
 			var fpcalcInfo = new ProcessStartInfo(_fpcalcPath, fpcalcArguments)
 				{
 					UseShellExecute = false,
