@@ -44,7 +44,6 @@ namespace VALMEBEX.Player.YoutubeContentSearcher.Fingerprints
 					WindowStyle = ProcessWindowStyle.Hidden
 				};
 
-			UInt32 elementToHashFromFpcalc = 0;
 			var fingerPrintList = new List<UInt32>();
 
 			string output = string.Empty;
@@ -65,8 +64,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher.Fingerprints
 
 						foreach (var elementFromFpcalc in rawFingerprints)
 						{
-							elementToHashFromFpcalc = (UInt32)int.Parse(elementFromFpcalc);
-							fingerPrintList.Add(elementToHashFromFpcalc);
+							fingerPrintList.Add((UInt32)int.Parse(elementFromFpcalc));
 						}
 					}
 					else
