@@ -67,11 +67,11 @@ namespace VALMEBEX.Player.YoutubeContentSearcher.InfoSearcher
 		private void TuneTrack(YoutubeUrlTrack track, string title, CancellationToken cancellationToken)
 		{
 			var cleanedTitle = YoutubeTitleProcessor.ProcessTitle(title);
-			var unformattedUrl = string.Format(
+			var lastFmApiUrl = string.Format(
 				LastFmApiUrlTemplate, LastFmApiKeyStorage.GetKey(), Uri.EscapeDataString(cleanedTitle));
 
 			var webContext = new WebHelper.WebContext { Cancellation = cancellationToken };
-			var response = new JSONObject(WebHelper.GetAllWebContentAsText(unformattedUrl, webContext));
+			var response = new JSONObject(WebHelper.GetAllWebContentAsText(lastFmApiUrl, webContext));
 			var tracks = response.GetJSONObject("results").
 				GetJSONObject("trackmatches").GetJSONArray("track");
 
@@ -86,10 +86,10 @@ namespace VALMEBEX.Player.YoutubeContentSearcher.InfoSearcher
 				var curModel = tracks.GetJSONObject(i);
 				var curTrackName = curModel.GetString("name");
 				var curArtistName = curModel.GetString("artist");
-				var curSearchResultoCompareString =
+				var curSearchResultCompareString =
 					(curArtistName + " " + curTrackName).ToLower(CultureInfo.InvariantCulture);
 
-				var curValue = StringMetric.GetSimilarity(curSearchResultoCompareString, searchResultCompareString);
+				var curValue = StringMetric.GetSimilarity(curSearchResultCompareString, searchResultCompareString);
 				if (curValue < SimilarityThreshold)
 					continue;
 
