@@ -67,7 +67,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
         private ItunesStandardEntry[] GetItunesStandardEntries(JSONObject[] sortedArray, bool needReturnFirst = true)
         {
             string url = string.Empty;
-            var durationMs = TimeSpan.Zero;
+            var duration = TimeSpan.Zero;
             var resultList = new List<ItunesStandardEntry>();
 
             for (int i = 0; i < sortedArray.Length; i++)
@@ -77,18 +77,18 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
                 try
                 {
                     url = sortedArray[i].GetString("previewUrl");
-                    durationMs = TimeSpan.FromMilliseconds(sortedArray[i].GetInt("trackTimeMillis"));
+                    duration = TimeSpan.FromMilliseconds(sortedArray[i].GetInt("trackTimeMillis"));
                 }
                 catch (Exception)
                 {
                     url = string.Empty;
-                    durationMs = TimeSpan.Zero;
+                    duration = TimeSpan.Zero;
                 }
 
                 if (!string.IsNullOrEmpty(url))
                 {
                     result.Url = url;
-                    result.Duration = durationMs;
+                    result.Duration = duration;
 
                     resultList.Add(result);
                     
@@ -109,13 +109,13 @@ namespace VALMEBEX.Player.YoutubeContentSearcher
             webRequest.Timeout = WaitingTimeout;
             webRequest.UserAgent = ITunesUserAgent;
 
-            string responseHtml = string.Empty;
+            string responseJson = string.Empty;
             using (var response = webRequest.GetResponse() as HttpWebResponse)
             using (var sr = new StreamReader(response.GetResponseStream()))
             {
-                responseHtml = sr.ReadToEnd();
+                responseJson = sr.ReadToEnd();
             }
-            return responseHtml;
+            return responseJson;
         }
 
         private JSONObject[] GetTracksSortedByNameSimilarity(ITrack track, JSONArray inputArray)
