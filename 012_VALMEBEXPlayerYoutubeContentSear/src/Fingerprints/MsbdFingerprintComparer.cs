@@ -153,7 +153,7 @@ namespace VALMEBEX.Player.YoutubeContentSearcher.Fingerprints
 		private int ComputeBitsDifference(int value1, int value2)
 		{
 			var differenceInt = (uint)(value1 ^ value2);
-			var result =
+			return
 				0 +
 				  ((int)differenceInt & 1) + ((int)(differenceInt >> 1) & 1) + ((int)(differenceInt >> 2) & 1) + ((int)(differenceInt >> 3) & 1) +
 				  ((int)(differenceInt >> 4) & 1) + ((int)(differenceInt >> 5) & 1) + ((int)(differenceInt >> 6) & 1) + ((int)(differenceInt >> 7) & 1) +
@@ -163,8 +163,6 @@ namespace VALMEBEX.Player.YoutubeContentSearcher.Fingerprints
 				  ((int)(differenceInt >> 20) & 1) + ((int)(differenceInt >> 21) & 1) + ((int)(differenceInt >> 22) & 1) + ((int)(differenceInt >> 23) & 1) +
 				  ((int)(differenceInt >> 24) & 1) + ((int)(differenceInt >> 25) & 1) + ((int)(differenceInt >> 26) & 1) + ((int)(differenceInt >> 27) & 1) +
 				  ((int)(differenceInt >> 28) & 1) + ((int)(differenceInt >> 29) & 1) + ((int)(differenceInt >> 30) & 1) + ((int)(differenceInt >> 31) & 1);
-
-			return result;
 		}
 
 		private bool CheckIsSimilar(int value1, int value2)
